@@ -1,0 +1,30 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Weltezo.UI.GUI
+{
+  class ListViewItemStyleSelector : StyleSelector
+  {
+    /// <summary>
+    /// Running row counter shared by all containers that use this selector. It restarts whenever
+    /// the first item's container is styled, so rows alternate even, odd, even and so on from the
+    /// top.
+    /// </summary>
+    private int i = 0;
+    public override Style SelectStyle(object item, DependencyObject container)
+    {
+      ItemsControl control = ItemsControl.ItemsControlFromItemContainer(container);
+      string styleResourceName;
+      // A control with no items would throw here; this selector is only called for existing
+      // containers.
+      if (item == control.Items[0])
+        i = 0;
+      if ((i % 2) == 0)
+        styleResourceName = "listBoxRowEvenRow";
+      else
+        styleResourceName = "listBoxRowOddRow";
+      i++;
+      return (Style)control.FindResource(styleResourceName);
+    }
+  }
+}
