@@ -497,6 +497,7 @@ namespace Weltezo.UI.GUI
             paneNameSharedListView = new Dictionary<string, ListView>();
             paneNameSharedTestTextBox = new Dictionary<string, TextBox>();
             singlePaneList = new List<Guid>();
+            observablePanePersonaDictionary = new Dictionary<string, ObservablePanePersona>();
         }
 
         /// <summary>

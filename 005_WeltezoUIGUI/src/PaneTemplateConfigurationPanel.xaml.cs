@@ -419,7 +419,7 @@ namespace Weltezo.UI.GUI
 
             // This is a relative folder name, so it depends on the working directory. Saves go
             // into it, and Refresh lists it.
-            DirectoryPath = "paneTemplate";
+            DirectoryPath = "PaneTemplate";
 
             paneTemplateProperties = new List<PropertyInfo>();
             // Only public properties are returned, and their order is not fixed. The editor lists
@@ -1003,9 +1003,9 @@ namespace Weltezo.UI.GUI
                     if (DirectoryPath != "")
                     {
 
-                        // Example: folder "paneTemplate" and PaneName "Main" give
-                        // "paneTemplate\Main.xml".
-                        pathname = DirectoryPath + "\\" + pathname;
+                        // Example: folder "PaneTemplate" and PaneName "Main" give
+                        // "PaneTemplate/Main.xml".
+                        pathname = DirectoryPath + Path.DirectorySeparatorChar + pathname;
 
                     }
 

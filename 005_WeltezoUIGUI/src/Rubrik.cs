@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using Titan.Effects;
 
 namespace Weltezo.UI.GUI
 {
