@@ -1,5 +1,5 @@
 using Weltezo.AvoTalk;
-using Weltezo.AvoTalk.AvoTalkLib;
+using static Weltezo.AvoTalk.AvoTalkLib;
 using System;
 using System.Collections.Generic;
 using System.IO;

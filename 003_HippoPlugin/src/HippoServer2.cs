@@ -7,6 +7,8 @@ using Weltezo.AvoTalk;
 using Weltezo.ActiveFixture;
 using Properties = Weltezo.HippoPlugin.Properties;
 
+namespace Weltezo.HippoPlugin;
+
 internal class HippoServer2 : HippoServer
 {
 	public HippoServer2(FIDo parent) : base(parent)
@@ -126,7 +128,7 @@ internal class HippoServer2 : HippoServer
         // Add a new fixture to the console...
         _parent.AddNewFixture(myId, "Preset Mode", numDMXChannels);
         // Set the personality of the new fixture...
-        _parent.SetMyPersonality(myId, Path.Combine(Environment.CurrentDirectory, "Personalities\\HippoPreset.d4a"));
+        _parent.SetMyPersonality(myId, Path.Combine(Environment.CurrentDirectory, "Personalities", "HippoPreset.d4a"));
 	}
 
 	private void GenerateDualPresetMode(XPathNavigator XmlNode, string artNetUniverse, int numDMXChannels)
@@ -135,7 +137,7 @@ internal class HippoServer2 : HippoServer
         // Add a new fixture to the console...
         _parent.AddNewFixture(myId, "Preset Mode", numDMXChannels);
         // Set the personality of the new fixture...
-        _parent.SetMyPersonality(myId, Path.Combine(Environment.CurrentDirectory, "Personalities\\HippoDualPreset.d4a"));
+        _parent.SetMyPersonality(myId, Path.Combine(Environment.CurrentDirectory, "Personalities", "HippoDualPreset.d4a"));
     }
     #endregion
 
@@ -228,7 +230,7 @@ internal class HippoServer2 : HippoServer
         // Add a new fixture to the console...
         _parent.AddNewFixture(myId, "Master Layer", numDMXChannels);
         // Set the personality of the new fixture...
-        _parent.SetMyPersonality(myId, Path.Combine(Environment.CurrentDirectory, "Personalities\\HippoMaster.d4a"));
+        _parent.SetMyPersonality(myId, Path.Combine(Environment.CurrentDirectory, "Personalities", "HippoMaster.d4a"));
     }
 
     private void CreateMediaLayer(XPathNavigator XmlNode, string artNetUniverse, int numDMXChannels, int LayerId)
@@ -237,7 +239,7 @@ internal class HippoServer2 : HippoServer
         // Add a new fixture to the console...
         _parent.AddNewFixture(myId, "Media Layer", numDMXChannels);
         // Set the personality of the new fixture...
-        _parent.SetMyPersonality(myId, Path.Combine(Environment.CurrentDirectory, "Personalities\\HippoMedia.d4a"));
+        _parent.SetMyPersonality(myId, Path.Combine(Environment.CurrentDirectory, "Personalities", "HippoMedia.d4a"));
     }
 
     private void UpdateBankAndClipAttributes(XPathNavigator XmlNode, DeviceId id)

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Windows.Forms;
 namespace DiamondShell
 {
-    class ProcessEx : Process
+    public class ProcessEx : Process
     { 
         IntPtr _parentWindowHandle = IntPtr.Zero;
         public bool StartAsChild(IntPtr parentWindowHandle)

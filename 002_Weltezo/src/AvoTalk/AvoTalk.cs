@@ -8,7 +8,7 @@ using System.Reflection;
 using System.Net.Sockets;
 using System.Net;
 using System.Threading;
-using AvoUniPC;
+using AvoUniPC = Weltezo.AvoTalk;
 using System.Collections.Generic;
 
 namespace Weltezo.AvoTalk {
@@ -506,7 +506,7 @@ public class AvoTalkCollectionMessage : AvoTalkMessageEx
     {
         switch (message.PacketId)
         {
-            case AvoTalkLib.AvoTalk.RequestFixtureIds:
+            case AvoTalkLib.AvoTalk.FixtureIds:
             case AvoTalkLib.AvoTalk.Playbacks:
             case AvoTalkLib.AvoTalk.RequestPlaybackProperties:
             case AvoTalkLib.AvoTalk.PlaybackProperties:
@@ -725,20 +725,28 @@ public class DeviceId
 
         string processorID = null;
 
-        WqlObjectQuery topDevice = new WqlObjectQuery("SELECT * FROM Win32_Processor");
-        ManagementObjectSearcher searchTopDevices = new ManagementObjectSearcher(topDevice);
-
-        foreach (ManagementObject process in searchTopDevices.Get())
+        try
         {
-            processorID = (string)process["ProcessorId"];
-            char[] processIDChars = processorID.ToCharArray();
-            processorID = "";
-            for (int i = 0; i < 16; i += 3)
-            {
-                processorID += processIDChars[i];
-            }
+            WqlObjectQuery topDevice = new WqlObjectQuery("SELECT * FROM Win32_Processor");
+            ManagementObjectSearcher searchTopDevices = new ManagementObjectSearcher(topDevice);
 
-            break;
+            foreach (ManagementObject process in searchTopDevices.Get())
+            {
+                processorID = (string)process["ProcessorId"];
+                break;
+            }
+        }
+        catch (NotImplementedException)
+        {
+            // No WMI on this host (Mono): the same ProcessorId, read from this machine
+            processorID = Weltezo.Stubs.Windows.Win32Processor.ProcessorId;
+        }
+
+        char[] processIDChars = processorID.ToCharArray();
+        processorID = "";
+        for (int i = 0; i < 16; i += 3)
+        {
+            processorID += processIDChars[i];
         }
 
         _localId = new DeviceId(manufacturerId + productId + processorID);

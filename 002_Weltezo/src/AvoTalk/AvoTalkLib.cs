@@ -341,6 +341,7 @@ namespace Weltezo.AvoTalk
             PersonalityChanged,
             RequestFixtureIds,
             FixtureIds,
+            SetDmx,                  // ushort fixture index + ushort DMX address
 
             // Playbacks
             RequestPlaybacks = 201,
@@ -392,7 +393,8 @@ namespace Weltezo.AvoTalk
             Misc = 0,
             Console = 1,
             Fixture = 2,
-            Remote = 3
+            Remote = 3,
+            Hippotizer = 4
         };
 
         public enum AvoTalkPersType

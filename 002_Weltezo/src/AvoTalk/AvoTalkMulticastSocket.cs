@@ -83,12 +83,12 @@ namespace Weltezo.AvoTalk
             }
 
             int bytesSent = 0;
-            while (bytesSent < Message.PacketData.Length)
+            do
             {
                 IPEndPoint ep = new IPEndPoint(IPAddress.Parse(AvoTalkLib.AvoTalkMulticastGroup), AvoTalkLib.AvoTalkMulticastPort);
                 bytesSent = socket.Send(data, data.Length, ep);
                 bytesSent += data.Length;
-            }
+            } while (bytesSent < Message.PacketData.Length);
             
             return true;
        }

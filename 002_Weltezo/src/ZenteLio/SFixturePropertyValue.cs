@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.IO;
-using ZenteLioLib;
+using static Weltezo.AvoTalk.AvoTalkLib;
 
 namespace Weltezo.ZenteLio
 {

@@ -119,7 +119,7 @@ namespace Weltezo.HippoPlugin
 			// null check after the loop relies on this.
 			if (!closing)
 			{
-				string logPath = System.Windows.Forms.Application.UserAppDataPath + @"\Logs\" + string.Format(@"AvoTalk{0:yyMMdd}", DateTime.Today) + @".log";
+				string logPath = Path.Combine(System.Windows.Forms.Application.UserAppDataPath, "Logs", string.Format(@"AvoTalk{0:yyMMdd}", DateTime.Today) + @".log");
 
 				AvoNetworkManager = new NetworkManager(this, id, "Green Hippo", "Hippotizer", "Hippo " + System.Environment.MachineName, true, true, Weltezo.AvoTalk.AvoTalkLib.AvoTalkType.Hippotizer, logPath);
 				ActiveFixtureServer afcom = new ActiveFixtureServer(AvoNetworkManager);

@@ -213,7 +213,7 @@ namespace Weltezo.HippoPlugin
 				// Entries without a numeric idx are skipped.
 				if (int.TryParse(node.GetAttribute("idx", string.Empty), out clipNumber))
 				{
-					bankId = (clipNumber / 0xFF);
+					bankId = (clipNumber / 0x100);
 					clipId = (clipNumber % 0x100);
 					// The media id is the base name of both the .nfo and .thumb.png files in the
 					// media folder.
@@ -271,7 +271,7 @@ namespace Weltezo.HippoPlugin
 			FixtureId myId = new FixtureId(DeviceId.LocalId, (ushort)LayerId);
 
 			_parent.AddNewFixture(myId, name, numDMXChannels);
-			_parent.SetMyPersonality(myId, Path.Combine(System.Environment.CurrentDirectory,"Personalities\\Hippo3Master.d4a"));
+			_parent.SetMyPersonality(myId, Path.Combine(System.Environment.CurrentDirectory,"Personalities", "Hippo3Master.d4a"));
 		}
 
 		private void CreateMasterPanLayer(string name, int artNetUniverse, int numDMXChannels, int LayerId)
@@ -279,7 +279,7 @@ namespace Weltezo.HippoPlugin
 			FixtureId myId = new FixtureId(DeviceId.LocalId, (ushort)LayerId);
 
 			_parent.AddNewFixture(myId, name, numDMXChannels);
-			_parent.SetMyPersonality(myId, Path.Combine(System.Environment.CurrentDirectory,"Personalities\\Hippo3PanMaster.d4a"));
+			_parent.SetMyPersonality(myId, Path.Combine(System.Environment.CurrentDirectory,"Personalities", "Hippo3PanMaster.d4a"));
 		}
 
 		private void CreateMediaLayer(string name, int artNetUniverse, int numDMXChannels, int LayerId)
@@ -287,7 +287,7 @@ namespace Weltezo.HippoPlugin
 			FixtureId myId = new FixtureId(DeviceId.LocalId, (ushort)LayerId);
 
 			_parent.AddNewFixture(myId, name, numDMXChannels);
-			_parent.SetMyPersonality(myId, Path.Combine(System.Environment.CurrentDirectory,"Personalities\\Hippo3Media.d4a"));
+			_parent.SetMyPersonality(myId, Path.Combine(System.Environment.CurrentDirectory,"Personalities", "Hippo3Media.d4a"));
 		}
 
 		#endregion

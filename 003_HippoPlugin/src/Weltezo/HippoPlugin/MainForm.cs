@@ -101,6 +101,7 @@ namespace Weltezo.HippoPlugin
 		public MainForm()
         {
             InitializeComponent();
+			CreateHandle();	// FIDo's thread posts its status to this window from the start
 			fido = new FIDo(this);
         }
 
