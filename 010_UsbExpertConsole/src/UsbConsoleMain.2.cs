@@ -693,6 +693,8 @@ namespace UsbExpertConsole
                 {
                     TestLedValue += 4;
                 }
+
+                SetLedRangeLevel((int)LedTestStart.Value, (int)LedTestEnd.Value, TestLedValue);
             }
             else
             {

@@ -293,7 +293,7 @@ namespace UsbExpertConsole
         {
             while (true)
             {
-                this.processingDelay.Reset();
+                this.processingDelay.Restart();
 
                 switch (this.CurrentDmxTest)
                 {
@@ -582,7 +582,7 @@ namespace UsbExpertConsole
         }
         private void OpenMnu_Click(object sender, System.EventArgs e)
         {
-            string defaultLogLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Weltezo\UsbExpertService");
+            string defaultLogLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Weltezo", "UsbExpertService");
 
             if (Directory.Exists(defaultLogLocation))
             {

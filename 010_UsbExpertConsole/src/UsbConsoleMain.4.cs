@@ -6,8 +6,6 @@ using System.Linq;
 using System.Diagnostics;
 using Weltezo.Branolia.UsbExpert;
 using Weltezo.Branolia.UsbExpert.Midi;
-using Weltezo.Branolia.UsbExpert.Services;
-using Weltezo.Branolia.UsbExpert.Contracts;
 using System.ServiceProcess;
 using Weltezo.General.ExceptionHandling;
 using Weltezo.Branolia.UsbExpert.Boot;
@@ -15,7 +13,6 @@ using UsbExpertConsole.Properties;
 using Weltezo.UsbExpert;
 using System.IO;
 using System.Threading;
-using Weltezo.Branolia.UsbExpert.Services.Fpga;
 
 
 namespace UsbExpertConsole
@@ -679,6 +676,7 @@ namespace UsbExpertConsole
             if (timecodeTriggerList.SelectedItems.Count > 0)
             {
                 timecodeTriggerList.Items.Remove(timecodeTriggerList.SelectedItems[0]);
+                SaveTriggerSettings();
             }
         }
 

@@ -14,13 +14,9 @@ namespace UsbExpertConsole
     using System.Threading;
     using System.Windows.Forms;
     using Weltezo.Branolia.UsbExpert;
-    using Weltezo.Branolia.UsbExpert.Attitude;
     using Weltezo.Branolia.UsbExpert.Audio;
-    using Weltezo.Branolia.UsbExpert.Device;
     using Weltezo.Branolia.UsbExpert.Dmx;
     using Weltezo.Branolia.UsbExpert.Edid;
-    using Weltezo.Branolia.UsbExpert.Fader;
-    using Weltezo.Branolia.UsbExpert.Hub;
     using Weltezo.Branolia.UsbExpert.Ups;
     using Weltezo.UsbExpert;
     using UsbExpertConsole.Test;
@@ -585,7 +581,7 @@ namespace UsbExpertConsole
         private void playMenu_Click(object sender, EventArgs e)
         {
             // The log folder is used as the starting folder only when it exists.
-            string defaultLoggingFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Weltezo\\UsbExpertService");
+            string defaultLoggingFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Weltezo", "UsbExpertService");
             if (Directory.Exists(defaultLoggingFolder))
             {
                 this.OpenLogDialog.InitialDirectory = defaultLoggingFolder;

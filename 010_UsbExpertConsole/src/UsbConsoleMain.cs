@@ -145,7 +145,7 @@ namespace UsbExpertConsole
             // and the first connection attempt.
             System.Threading.Thread.Sleep(1000);
 
-            _panelSoftware.Find(Application.StartupPath + "\\Panel Software\\");
+            _panelSoftware.Find(System.IO.Path.Combine(Application.StartupPath, "Panel Software"));
             _TestBench.SoftwareCatalogue = _panelSoftware;
 
             ConnectToService(true);
