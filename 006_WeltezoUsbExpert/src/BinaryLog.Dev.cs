@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using Weltezo.Branolia.UsbExpert;
-using Weltezo.Branolia.UsbExpert.Common;
 using Weltezo.Branolia.UsbExpert.Contracts;
 using Weltezo.General.ExceptionHandling;
 
@@ -13,6 +12,9 @@ namespace Weltezo.UsbExpert
 	/// </summary>
 	public class UsbExpertLogException : ApplicationException
 	{
-
+		public UsbExpertLogException(Exception innerException)
+			: base(innerException.Message, innerException)
+		{
+		}
 	}
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Runtime.Serialization.Formatters.Binary;
 
 using Weltezo.Branolia.UsbExpert;
-using Weltezo.Branolia.UsbExpert.Common;
 using Weltezo.Branolia.UsbExpert.Contracts;
 using Weltezo.General.ExceptionHandling;
 

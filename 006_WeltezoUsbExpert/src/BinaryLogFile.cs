@@ -123,7 +123,7 @@ namespace Weltezo.UsbExpert
 
 					this.StartDate = DateTime.Now.ToUniversalTime();
 
-					string name = "\\Log";
+					string name = "Log";
 
 					// With a serial number "A1" the name becomes "LogA1__yyMMdd", since DateStamp
 					// adds its own underscore.
@@ -136,13 +136,13 @@ namespace Weltezo.UsbExpert
 
 					try
 					{
-						m_logFile = new BinaryWriter(new FileStream(m_directoryInfo.FullName + name + ".dlg", System.IO.FileMode.Append));
+						m_logFile = new BinaryWriter(new FileStream(System.IO.Path.Combine(m_directoryInfo.FullName, name + ".dlg"), System.IO.FileMode.Append));
 					}
 					catch (System.UnauthorizedAccessException)
 					{
 						// Falls back to a second file name when the primary one cannot be opened
 						// for access reasons.
-						m_logFile = new BinaryWriter(new FileStream(m_directoryInfo.FullName + name + "_Secondary.dlg", System.IO.FileMode.Append));
+						m_logFile = new BinaryWriter(new FileStream(System.IO.Path.Combine(m_directoryInfo.FullName, name + "_Secondary.dlg"), System.IO.FileMode.Append));
 					}
 				}
 			}
@@ -164,7 +164,7 @@ namespace Weltezo.UsbExpert
 				num = this.FolderSize() - this.FileSizeLimit;
 				if (num > 0L)
 				{
-					FileInfo[] files = this.m_directoryInfo.GetFiles("*.DLG");
+					FileInfo[] files = this.m_directoryInfo.GetFiles("*.dlg");
 					Array.Sort<FileInfo>(files, delegate(FileInfo f1, FileInfo f2)
 					{
 						// Names sort by serial then yyMMdd, so oldest dates are deleted first
@@ -191,7 +191,7 @@ namespace Weltezo.UsbExpert
 			long num = 0L;
 			if (this.m_directoryInfo != null)
 			{
-				FileInfo[] files = this.m_directoryInfo.GetFiles("*.DLG");
+				FileInfo[] files = this.m_directoryInfo.GetFiles("*.dlg");
 				foreach (FileInfo fileInfo in files)
 				{
 					num += fileInfo.Length;

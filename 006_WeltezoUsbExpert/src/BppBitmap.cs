@@ -12,61 +12,10 @@ namespace Weltezo.UsbExpert
     /// </summary>
     internal class BppBitmap
     {
-        // Copies the source rectangle directly to the destination rectangle.
-        private static int SRCCOPY = 0x00CC0020;
-        private static uint BI_RGB = 0x0;
-        private static uint DIB_RGB_COLORS = 0x00;
         private bool invertColour = false;
         private System.Drawing.Bitmap copiedImage = null;
 
         #region System Methods
-
-        [DllImport("gdi32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-        private extern static bool DeleteObject(IntPtr hDc);
-
-        [DllImport("user32.dll", ExactSpelling = true, CharSet = CharSet.Auto)]
-        private static extern IntPtr GetDC(IntPtr hwnd);
-
-        [DllImport("gdi32.dll", ExactSpelling = true)]
-        private extern static IntPtr CreateCompatibleDC(IntPtr hDC);
-
-        [DllImport("user32.dll")]
-        private static extern int ReleaseDC(IntPtr hwnd, IntPtr dc);
-
-        [DllImport("gdi32.dll")]
-        private static extern int DeleteDC(IntPtr hdc);
-
-        [DllImport("gdi32.dll")]
-        private static extern IntPtr SelectObject(IntPtr hdc, IntPtr bmp);
-
-        [DllImport("gdi32.dll")]
-        private static extern Boolean BitBlt(IntPtr hdcDest, int xDest, int yDest, int width, int height, IntPtr hdcSrc, int xSrc, int ySrc, Int32 rop);
-
-        [DllImport("gdi32.dll")]
-        private static extern IntPtr CreateDIBSection(IntPtr hdc, ref BITMAPINFOHEADER pBMI, uint Usage, out IntPtr ppvBits, IntPtr hSection, uint dwOffset);
-
-        [StructLayout(LayoutKind.Sequential, Pack = 1)]
-        private struct BITMAPINFOHEADER
-        {
-            public uint biSize;
-            public int biWidth;
-            public int biHeight;
-            public short biPlanes;
-            public short biBitCount;
-            public uint biCompression;
-            public uint biSizeImage;
-            public int biXPelsPerMeter;
-            public int biYPelsPerMeter;
-            public uint biClrUsed;
-            public uint biClrImportant;
-
-            /// <summary>
-            /// The colour table always holds 256 entries. biSize still reports only the 40-byte
-            /// header, so GDI reads the table that follows it.
-            /// </summary>
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256)]
-            public uint[] cols;
-        }
 
         /// <summary>
         /// Pack a colour table entry.
@@ -176,84 +125,65 @@ namespace Weltezo.UsbExpert
         public byte[] BppData(int offset)
         {
             int arraySize;
-
-            System.Drawing.Bitmap dataBitmap;
+            int stride;
             byte[] byteData = null;
 
-            dataBitmap = Map(this.copiedImage, 1);
-            // Locking as Format1bppIndexed keeps the DIB's own bit layout, so the copied bytes are
-            // exactly the packed data that was produced.
-            System.Drawing.Imaging.BitmapData imgdata = dataBitmap.LockBits(new Rectangle(new Point(0,0), dataBitmap.Size), ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format1bppIndexed);
-            // The sign flip assumes a negative stride, which GDI+ reports when the rows are stored
-            // bottom-up, so the top row is last in memory. Example: a stride of -16 with a height
-            // of 128 gives 2048 bytes.
-            arraySize = -imgdata.Stride * imgdata.Height;
+            // The packed rows of a bottom-up DIB: the bottom row first, each row padded to whole
+            // 32-bit words.
+            byte[] dibData = Map(this.copiedImage, 1, out stride);
+            arraySize = stride * this.copiedImage.Height;
 
             byteData = new byte[arraySize];
-            // Scan0 points at the top row, which sits at the highest address. Stepping back
-            // (arraySize - offset) bytes from there lands on the buffer start when offset equals
-            // the row size. Example: 2048 - 16 = 2032, and Scan0 - 2032 is the first byte.
-            Marshal.Copy(new IntPtr(imgdata.Scan0.ToInt64() - (arraySize - offset)), byteData, 0, arraySize);
-
-            dataBitmap.UnlockBits(imgdata);
-            dataBitmap.Dispose();
+            // The copy starts (offset - stride) bytes into the packed rows, so an offset equal to
+            // the row size copies them all. Bytes that would come from before or after the rows
+            // stay 0.
+            int start = offset - stride;
+            for (int i = 0; i < arraySize; i++)
+            {
+                if (start + i >= 0 && start + i < dibData.Length)
+                {
+                    byteData[i] = dibData[start + i];
+                }
+            }
 
             return byteData;
         }
 
         /// <summary>
-        /// Create a bitmap of the given format from the bitmap
+        /// Pack the bitmap into palette indices of the given depth, as a bottom-up DIB holds them
         /// </summary>
         /// <param name="bitmap">bitmap to convert</param>
         /// <param name="greyScaleFormat">bits per pixel 8 for greyscale or 1 for 1BPP</param>
-        /// <returns>bitmap of specified format</returns>
-        private System.Drawing.Bitmap Map(System.Drawing.Bitmap bitmap, int greyScaleFormat)
+        /// <param name="stride">bytes per packed row</param>
+        /// <returns>packed rows, bottom row first</returns>
+        private byte[] Map(System.Drawing.Bitmap bitmap, int greyScaleFormat, out int stride)
         {
             switch (greyScaleFormat)
             {
                 case 1:
                 case 8: break;
-                // Any bit depth other than 1 or 8 is rejected before any GDI objects are created.
+                // Any bit depth other than 1 or 8 is rejected before anything is converted.
                 default: throw new ArgumentException("Only BPP values of 8 and 1 are supported.", "greyscalebpp");
             }
             int width = bitmap.Width;
             int height = bitmap.Height;
 
-            IntPtr bitmapPointer = bitmap.GetHbitmap();
-
-            BITMAPINFOHEADER bitmapInfo = new BITMAPINFOHEADER();
-            // The value 40 is the size of the header fields alone, without the colour table.
-            bitmapInfo.biSize = 40u;
-            bitmapInfo.biWidth = width;
-            bitmapInfo.biHeight = height;
-            bitmapInfo.biPlanes = 1;
-            bitmapInfo.biBitCount = (short)greyScaleFormat;
-            bitmapInfo.biCompression = BI_RGB;
-            // The width is rounded up to a whole byte and counted at one bit per pixel. Example:
-            // width 130 becomes 136, and 136 * 64 / 8 gives 1088 bytes for a height of 64.
-            bitmapInfo.biSizeImage = (uint)(((width + 7L & 0xfffffff8) * height) / 8L);
-            bitmapInfo.biXPelsPerMeter = 1000000;
-            bitmapInfo.biYPelsPerMeter = 1000000;
-
-            // 1 bpp gives 2 palette entries and 8 bpp gives 256, which matches the size of the
-            // cols array.
+            // 1 bpp gives 2 palette entries and 8 bpp gives 256.
             uint numberOfColors = (uint)(1 << greyScaleFormat);
-            bitmapInfo.biClrUsed = numberOfColors;
-            bitmapInfo.biClrImportant = numberOfColors;
-            bitmapInfo.cols = new uint[256];
+            uint[] cols = new uint[numberOfColors];
             if (greyScaleFormat == 1)
             {
                 // Inverting swaps only the palette, so the same picture packs with 0 and 1 bits
                 // exchanged.
                 if (InvertColour)
                 {
-                    bitmapInfo.cols[0] = CreateColourData(0xff, 0xff, 0xff);
-                    bitmapInfo.cols[1] = CreateColourData(0x00, 0x00, 0x00);
+                    cols[0] = CreateColourData(0xff, 0xff, 0xff);
+                    cols[1] = CreateColourData(0x00, 0x00, 0x00);
                 }
                 else
                 {
-                    bitmapInfo.cols[0] = CreateColourData(0x00, 0x00, 0x00);
-                    bitmapInfo.cols[1] = CreateColourData(0xff, 0xff, 0xff);
+                    cols[0] = CreateColourData(0x00, 0x00, 0x00);
+                    cols[1] = CreateColourData(0xff, 0xff, 0xff);
                 }
             }
             else
@@ -261,40 +191,74 @@ namespace Weltezo.UsbExpert
                 // At 8 bpp, palette index n is a grey of level n, from 0 up to 255.
                 for (int index = 0; index < (long)numberOfColors; index++)
                 {
-                    bitmapInfo.cols[index] = CreateColourData(index, index, index);
+                    cols[index] = CreateColourData(index, index, index);
                 }
             }
 
-            IntPtr bitsPointer;
-            // DIB_RGB_COLORS makes GDI read the cols table as literal RGB values.
-            IntPtr hbitmap = CreateDIBSection(IntPtr.Zero, ref bitmapInfo, DIB_RGB_COLORS, out bitsPointer, IntPtr.Zero, 0);
+            // Rows are rounded up to whole 32-bit words.
+            stride = ((width * greyScaleFormat + 31) / 32) * 4;
+            byte[] packed = new byte[stride * height];
 
-            IntPtr dc = GetDC(IntPtr.Zero);
+            int[] pixels = new int[width * height];
+            using (var argb = new Bitmap(width, height, PixelFormat.Format32bppArgb))
+            {
+                using (Graphics g = Graphics.FromImage(argb))
+                {
+                    g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
+                    g.DrawImage(bitmap, new Rectangle(0, 0, width, height), 0, 0, width, height, GraphicsUnit.Pixel);
+                }
+                BitmapData argbData = argb.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                for (int y = 0; y < height; y++)
+                {
+                    Marshal.Copy(new IntPtr(argbData.Scan0.ToInt64() + (long)y * argbData.Stride), pixels, y * width, width);
+                }
+                argb.UnlockBits(argbData);
+            }
 
-            IntPtr bgSrcDC = CreateCompatibleDC(dc);
-            // The source HBITMAP has to be selected into a DC before BitBlt can read from it.
-            SelectObject(bgSrcDC, bitmapPointer);
+            for (int y = 0; y < height; y++)
+            {
+                // Bottom-up: the top row of the image is the last packed row.
+                int rowStart = (height - 1 - y) * stride;
+                for (int x = 0; x < width; x++)
+                {
+                    int pixel = pixels[y * width + x];
+                    int alpha = (pixel >> 24) & 0xff;
+                    // Transparent pixels show the light grey (211) background a GDI bitmap gets
+                    // from GetHbitmap.
+                    int red = (((pixel >> 16) & 0xff) * alpha + 211 * (255 - alpha)) / 255;
+                    int green = (((pixel >> 8) & 0xff) * alpha + 211 * (255 - alpha)) / 255;
+                    int blue = ((pixel & 0xff) * alpha + 211 * (255 - alpha)) / 255;
 
-            IntPtr hdcDest = CreateCompatibleDC(dc);
+                    // Each pixel takes the nearest entry of the palette, as a blit into a DIB
+                    // section does.
+                    int nearest = 0;
+                    long nearestDistance = long.MaxValue;
+                    for (int index = 0; index < cols.Length; index++)
+                    {
+                        int dr = red - (int)((cols[index] >> 16) & 0xff);
+                        int dg = green - (int)((cols[index] >> 8) & 0xff);
+                        int db = blue - (int)(cols[index] & 0xff);
+                        long distance = (long)dr * dr + (long)dg * dg + (long)db * db;
+                        if (distance < nearestDistance)
+                        {
+                            nearestDistance = distance;
+                            nearest = index;
+                        }
+                    }
 
-            SelectObject(hdcDest, hbitmap);
-            // Blitting into the DIB section converts each pixel to the nearest entry of the
-            // palette set above.
-            BitBlt(hdcDest, 0, 0, width, height, bgSrcDC, 0, 0, SRCCOPY);
+                    if (greyScaleFormat == 1)
+                    {
+                        // The leftmost pixel is the highest bit of its byte.
+                        packed[rowStart + x / 8] |= (byte)(nearest << (7 - x % 8));
+                    }
+                    else
+                    {
+                        packed[rowStart + x] = (byte)nearest;
+                    }
+                }
+            }
 
-            // FromHbitmap runs before the DCs and handles are freed, because hbitmap must still be
-            // valid when it is read.
-            System.Drawing.Bitmap fBitmap = System.Drawing.Bitmap.FromHbitmap(hbitmap);
-            DeleteDC(bgSrcDC);
-            DeleteDC(hdcDest);
-            ReleaseDC(IntPtr.Zero, dc);
-
-            // GetHbitmap creates a new GDI handle, so it is deleted here together with the DIB
-            // section.
-            DeleteObject(bitmapPointer);
-            DeleteObject(hbitmap);
-
-            return fBitmap;
+            return packed;
         }
 
         #endregion //Public Methods

@@ -210,6 +210,7 @@ namespace Weltezo.UsbExpert
 			/// </summary>
 			SendDmxA	   		= 0x4D,	// indicates a DMX packet to follow - this to egress port A
 			SendDmxB	   		= 0x5A,	// indicates a DMX packet to follow - this to egress port B
+			HostRawDmxPacket	= SendDmxA,	// DMX packet whose address counts 513 slots per port
 			GetCrypt	   		= 0x4E,	// get the crypt value that the panel wants from the PC
 			ScreenCommand   	= 0x4F, // Sets the next item sent to panel to be a gLCD command
 			ScreenContrast  	= 0x50, // Sets the contrast of the screen.
@@ -351,7 +352,10 @@ namespace Weltezo.UsbExpert
 			ReadTable	    = 0xFC, // read EDID Table.
 			BurnUser	    = 0xFD, // burn user EDID - internal boot flash.
 			BurnDefault	    = 0xFE, // burn default EDID - internal boot flash.
-			CopyBurn	    = 0xFF	// copy external "live" flash to internal user flash.
+			CopyBurn	    = 0xFF,	// copy external "live" flash to internal user flash.
+			Data            = LoadData,     // EDID data sent from the host.
+			Internal        = ReadInternal, // internal EDID data read back.
+			External        = ReadExternal  // external EDID data read back.
 		}
 
 		/// <summary>

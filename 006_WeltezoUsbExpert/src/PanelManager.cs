@@ -93,25 +93,20 @@ namespace Weltezo.UsbExpert
 
 			// Each panel type is paired with a signing key, and OnPanelTouch signs key events by
 			// the sender's type.
-			AcwSigning.OpenKey(typeof(UsbPanels::FaderPanel), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::ScreenPanelUsb), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::EdidPanel), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::UpsPanel), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::DmxPanelRdm), "<signing-key-2>");
-			AcwSigning.OpenKey(typeof(UsbPanels::UpsPanelResponse), "<signing-key-2>");
-			AcwSigning.OpenKey(typeof(UsbPanels::DmxPanelRdmOutput), "<signing-key-2>");
-			AcwSigning.OpenKey(typeof(UsbPanels::DmxPanelExecute), "<signing-key-2>");
-			AcwSigning.OpenKey(typeof(UsbPanels::DmxPanelStream), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::DmxPanelInput), "<signing-key-3>");
-			AcwSigning.OpenKey(typeof(UsbPanels::DmxPanelMidiInput), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::UpsPanelOutput), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::DmxPanelCommand), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::UpsPanelCommand), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::ScreenEdidPanel), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::PlaybackPanel), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::PlaybackPanelOutput), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::StatusPanel), "<signing-key-1>");
-			AcwSigning.OpenKey(typeof(UsbPanels::FaderKeyPanel), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(PresetPanelUsb), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(PlaybackPanelUsb), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(ProgramPanelUsb), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(MasterPanelUsb), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(Panels.TouchProgramPanelUsb), "<signing-key-2>");
+			AcwSigning.OpenKey(typeof(Panels.TigerIIProgramPanelUsb), "<signing-key-2>");
+			AcwSigning.OpenKey(typeof(Panels.TigerTouchWingPanelUsb), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(Panels.TitanMobileWingPanelUsb), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(UsbPanels::SapphireFaderPanel), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(UsbPanels::SapphireSmptePanel), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(Panels.QuartzMainPanelUsb), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(Panels.QuartzDmxPanelUsb), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(Panels.QuartzAuxiliaryPanelUsb), "<signing-key-1>");
+			AcwSigning.OpenKey(typeof(Panels.ArenaAuxiliaryPanelUsb), "<signing-key-1>");
 			// The table must be filled before usbManager.Start, which receives its keys as the set
 			// of devices to watch.
 			BuildPanelTable();
@@ -130,44 +125,35 @@ namespace Weltezo.UsbExpert
 		private void BuildPanelTable()
 		{
 			panelTable.Clear();
-			panelTable.Add(0x0100, typeof(UsbPanels.FaderPanel));
-			panelTable.Add(0x0110, typeof(UsbPanels.ScreenPanelUsb));
-			panelTable.Add(0x0140, typeof(UsbPanels.UpsPanel));
-			panelTable.Add(0x0120, typeof(UsbPanels.EdidPanel));
-			panelTable.Add(0x0130, typeof(UsbPanels.AudioPanel));
-			panelTable.Add(0x0220, typeof(UsbPanels.DmxPanelResponse));
-			panelTable.Add(0x0160, typeof(UsbPanels.SlimFaderKeyPanel));
-			panelTable.Add(0x0210, typeof(UsbPanels.DmxPanelData));
-			panelTable.Add(0x02C0, typeof(UsbPanels.DmxPanelUsb));
-			panelTable.Add(0x0250, typeof(UsbPanels.DmxPanelRdm));
-			panelTable.Add(0x0230, typeof(UsbPanels.DmxPanelRdmOutput));
-			panelTable.Add(0x0240, typeof(UsbPanels.DmxPanelExecute));
-			panelTable.Add(0x0340, typeof(UsbPanels.DmxPanelStream));
-			panelTable.Add(0x0260, typeof(UsbPanels.DmxPanelInput));
-			panelTable.Add(0x0290, typeof(UsbPanels.DmxPanelMidiInput));
-			panelTable.Add(0x0320, typeof(UsbPanels.UpsPanelOutput));
-			panelTable.Add(ToInt(0x0290, 2), typeof(UsbPanels.DmxPanelMidiOutput));
-			panelTable.Add(0x02A0, typeof(UsbPanels.UpsPanelCommand));
-			panelTable.Add(ToInt(0x02B0, 1), typeof(UsbPanels.DmxPanelCommand));
-			panelTable.Add(ToInt(0x02D0, 0), typeof(UsbPanels.MotorFaderPanel));
-			panelTable.Add(ToInt(0x0390, 0), typeof(UsbPanels.HidBootPanel));
-			panelTable.Add(0x02C1, typeof(UsbPanels.DmxPanelUsbRev2));
-			panelTable.Add(ToInt(0x02F0, 1), typeof(UsbPanels.ScreenPanel));
-			panelTable.Add(ToInt(0x02F0, 0), typeof(UsbPanels.ScreenEdidPanel));
-			panelTable.Add(0x0298, typeof(UsbPanels.FaderWingPanel));
-			panelTable.Add(ToInt(0x0298, 2), typeof(UsbPanels.FaderWingPanelOutput));
-			panelTable.Add(0x02E0, typeof(UsbPanels.KeyPanel));
-			panelTable.Add(ToInt(0x0300, 0), typeof(UsbPanels.ExpansionPanel));
-			panelTable.Add(ToInt(0x0310, 0), typeof(UsbPanels.BootPanel));
-			panelTable.Add(0x02E1, typeof(UsbPanels.KeyPanelRev2));
-			panelTable.Add(0x0330, typeof(UsbPanels.UpsPanelResponse));
-			panelTable.Add(0x0294, typeof(UsbPanels.PlaybackPanel));
-			panelTable.Add(ToInt(0x0294, 2), typeof(UsbPanels.PlaybackPanelOutput));
-			panelTable.Add(0x0350, typeof(UsbPanels.StatusPanel));
-			panelTable.Add(ToInt(0x0400, 1), typeof(UsbPanels.FaderKeyPanel));
-			panelTable.Add(0x0410, typeof(UsbPanels.TouchPanel));
-			panelTable.Add(ToInt(0x0430, 0), typeof(UsbPanels.UpsPanelData));
-			panelTable.Add(ToInt(0x0430, 1), typeof(UsbPanels.ScreenPanelUsbRev2));
+			panelTable.Add(0x0100, typeof(PresetPanelUsb));
+			panelTable.Add(0x0110, typeof(PlaybackPanelUsb));
+			panelTable.Add(0x0140, typeof(MasterPanelUsb));
+			panelTable.Add(0x0120, typeof(ProgramPanelUsb));
+			panelTable.Add(0x0130, typeof(Panels.ScreenPanelUsb));
+			panelTable.Add(0x0220, typeof(Panels.ShowSafeScreenPanelUsb));
+			panelTable.Add(0x0160, typeof(UsbPanels.ExpertDmxPanel));
+			panelTable.Add(0x0210, typeof(BootPanelUsb));
+			panelTable.Add(0x02C0, typeof(UsbPanels.HidBootPanel));
+			panelTable.Add(0x0250, typeof(Panels.TouchProgramPanelUsb));
+			panelTable.Add(0x0340, typeof(Panels.TigerTouchWingPanelUsb));
+			panelTable.Add(0x0320, typeof(Panels.TitanMobileWingPanelUsb));
+			panelTable.Add(0x02A0, typeof(UsbPanels.SapphireFaderPanel));
+			panelTable.Add(ToInt(0x02D0, 0), typeof(Panels.UpsPanelUsb));
+			panelTable.Add(ToInt(0x0390, 0), typeof(Panels.UpsDCPanel));
+			panelTable.Add(0x02C1, typeof(UsbPanels.SapphireBootPanel));
+			panelTable.Add(ToInt(0x02F0, 1), typeof(UsbPanels.SapphireDmxPanel));
+			panelTable.Add(ToInt(0x02F0, 0), typeof(UsbPanels.SapphireSmptePanel));
+			panelTable.Add(0x02E0, typeof(UsbPanels.SecurityKeyPanel));
+			panelTable.Add(ToInt(0x0300, 0), typeof(UsbPanels.InfinityEdidPanel));
+			panelTable.Add(ToInt(0x0310, 0), typeof(UsbPanels.InfinityDsbPanel));
+			panelTable.Add(0x0330, typeof(Panels.TigerIIProgramPanelUsb));
+			panelTable.Add(0x0294, typeof(Panels.QuartzMainPanelUsb));
+			panelTable.Add(ToInt(0x0294, 2), typeof(Panels.QuartzDmxPanelUsb));
+			panelTable.Add(0x0350, typeof(Panels.QuartzAuxiliaryPanelUsb));
+			panelTable.Add(ToInt(0x0400, 1), typeof(Panels.ArenaAuxiliaryPanelUsb));
+			panelTable.Add(0x0410, typeof(Panels.TitanNetSwitchPanel));
+			panelTable.Add(ToInt(0x0430, 0), typeof(UsbPanels.AiQ3AuxilaryPanel));
+			panelTable.Add(ToInt(0x0430, 1), typeof(UsbPanels.AiQ3SmptePanel));
 		}
 
 		//*****************************************************************
@@ -1489,7 +1475,7 @@ namespace Weltezo.UsbExpert
 			var panel = sender as Panels.PanelBase;
 			if (panel != null)
 			{
-				SendStatusChange(panel.DeviceId, panel.PanelIndex, panel.Name, e.Status, e.Message);
+				SendStatusChange(panel.DeviceId, panel.PanelIndex, panel.Name, (PanelState)e.Status, e.Message);
 			}
 		}
 
@@ -1633,7 +1619,7 @@ namespace Weltezo.UsbExpert
 				info.Name = panel.Name;
 				info.Description = panel.Description;
 				info.Roles = panel.Roles;
-				info.Status = panel.Status;
+				info.Status = (int)panel.Status;
 				info.RevisionNumber = panel.RevisionNumber;
 				info.SoftwareVersion = panel.SoftwareVersion;
 				info.BootVersion = panel.BootVersion;
@@ -2098,7 +2084,7 @@ namespace Weltezo.UsbExpert
 				if (virtualPanels.TryGetValue(status.PanelId, out panel))
 				{
 					panel.Name = status.PanelName;
-					panel.Status = status.State;
+					panel.Status = (int)status.State;
 				}
 			}
 

@@ -69,6 +69,15 @@ namespace Weltezo.UsbExpert
             /// We can't tell, possibly because it is not newly formatted or is an old page.
             /// </summary>
             Unknown = -1 & 0xFF,
+
+            /// <summary>
+            /// The names the console uses: Old for Older, and Invalid, Missing and NotFound for
+            /// Unknown.
+            /// </summary>
+            Old = Older,
+            Invalid = Unknown,
+            Missing = Unknown,
+            NotFound = Unknown,
         }
 
 

@@ -34,7 +34,7 @@ namespace Weltezo.UsbExpert.Dmx
 
         #region Properties
 
-        public Acw.UsbExpert.Dmx.DmxMergeMethod MergeType
+        public Weltezo.Branolia.UsbExpert.Dmx.DmxMergeMethod MergeType
         {
             get { return _MergeType; }
             set { _MergeType = value; }
@@ -93,9 +93,8 @@ namespace Weltezo.UsbExpert.Dmx
                         foreach (var address in stream.ChangedAddresses)
                         {
                             // Takes the highest level each changed channel has across all sources,
-                            // active or not. Writes DmxData directly, so Output's change set and
-                            // Modified time are not updated.
-                            _Output.DmxData[address] = (from item in _DmxStreams.Values select item.DmxData[address]).Max();
+                            // active or not.
+                            _Output.SetChannel(address, (from item in _DmxStreams.Values select item.DmxData[address]).Max());
                         }
                         stream.ResetChanges();
                     }

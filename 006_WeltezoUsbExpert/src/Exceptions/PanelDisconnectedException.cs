@@ -31,18 +31,36 @@ namespace Weltezo.UsbExpert.Exceptions
 
     class PanelDisconnectedException : PanelException
     {
+        public PanelDisconnectedException(PanelInformation panel)
+            : base(panel, "Panel disconnected: " + panel.Name)
+        {
+        }
     }
 
 
     class PanelConnectedException : PanelException
     {
+        public PanelConnectedException(PanelInformation panel)
+            : base(panel, "Panel connected: " + panel.Name)
+        {
+        }
     }
 
     public class PanelStatusException : Exception
     {
+        public PanelStatusException(PanelStatus status)
+            : base(status.PanelName + " " + status.Message)
+        {
+            this.Data["DeviceId"] = status.DeviceId;
+            this.Data["State"] = status.State;
+        }
     }
 
     public class UpsStatusReport : ApplicationException
     {
+        public UpsStatusReport(Weltezo.Branolia.UsbExpert.Ups.UpsBatteryInformation status)
+            : base(string.Format("UPS panel {0}: {1}, {2:P0}, {3} min", status.PanelId, status.BatteryStatus, status.BatteryLevel, status.BatteryTime))
+        {
+        }
     }
 }

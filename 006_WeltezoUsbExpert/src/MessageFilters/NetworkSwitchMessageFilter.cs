@@ -1,6 +1,6 @@
 using Weltezo.UsbExpert.Panels;
 
-using PanelDefs;
+using static Weltezo.UsbExpert.PanelDefs;
 using System.Timers;
 
 namespace Weltezo.UsbExpert.MessageFilters

@@ -6,7 +6,7 @@ using Weltezo.Branolia.UsbExpert.Ups;
 using Weltezo.UsbExpert.AbstractPanels;
 using Weltezo.UsbExpert.Panels;
 
-using PanelDefs;
+using static Weltezo.UsbExpert.PanelDefs;
 
 namespace Weltezo.UsbExpert.MessageFilters
 {

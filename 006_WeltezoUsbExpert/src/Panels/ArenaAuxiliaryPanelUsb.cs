@@ -84,13 +84,13 @@ namespace Weltezo.UsbExpert.Panels
 
         public override int PanelIndex { get { return base.PanelIndex; } }
 
-        public override Acw.UsbExpert.PanelRoles Roles
+        public override Weltezo.Branolia.UsbExpert.PanelRoles Roles
         {
             get
             {
                 // Screen and Audio are added to the base roles; the screen filter receives these
                 // roles when it is created above.
-                return base.Roles | Acw.UsbExpert.PanelRoles.Screen | Acw.UsbExpert.PanelRoles.Audio;
+                return base.Roles | Weltezo.Branolia.UsbExpert.PanelRoles.Screen | Weltezo.Branolia.UsbExpert.PanelRoles.Audio;
             }
         }
 
@@ -203,14 +203,14 @@ namespace Weltezo.UsbExpert.Panels
             m_Screen.SetBrightness( screenId , percentageValue );
         }
 
-        public void SetBacklightStrobe( int screenId , Acw.UsbExpert.StrobeStates state )
+        public void SetBacklightStrobe( int screenId , Weltezo.Branolia.UsbExpert.StrobeStates state )
         {
             m_Screen.SetBacklightStrobe( screenId , state );
         }
         #endregion
 
         #region IPanelControl Members
-        public List<Acw.UsbExpert.ScreenProperties> CurrentProperties
+        public List<Weltezo.Branolia.UsbExpert.ScreenProperties> CurrentProperties
         {
             get
             {
@@ -234,7 +234,7 @@ namespace Weltezo.UsbExpert.Panels
         /// Handlers are attached straight to the audio filter, so events are raised from wherever
         /// the filter raises them.
         /// </summary>
-        public event Acw.UsbExpert.PanelItemsEventHandler<AudioLevel> NewLevel
+        public event Weltezo.Branolia.UsbExpert.PanelItemsEventHandler<AudioLevel> NewLevel
         {
             add
             {
@@ -247,7 +247,7 @@ namespace Weltezo.UsbExpert.Panels
         }
 
 
-        public event Acw.UsbExpert.PanelItemsEventHandler<AudioLevel> NewTrigger
+        public event Weltezo.Branolia.UsbExpert.PanelItemsEventHandler<AudioLevel> NewTrigger
         {
             add
             {

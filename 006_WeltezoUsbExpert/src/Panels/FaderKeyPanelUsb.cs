@@ -72,10 +72,11 @@ namespace Weltezo.UsbExpert.Panels
         }
         protected void OnWheelVelocity(IEnumerable<WheelVelocityValue> e)
         {
-            var handler = Events[m_EventWheelVelocity] as PanelItemsWithSenderEventHandler<WheelVelocityValue>;
+            var handler = Events[m_EventWheelVelocity] as PanelItemWithSenderEventHandler<WheelVelocityValue>;
             if (handler != null)
             {
-                handler(this, e);
+                foreach (var value in e)
+                    handler(this, value);
             }
         }
 

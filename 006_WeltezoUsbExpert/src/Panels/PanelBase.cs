@@ -501,13 +501,13 @@ namespace Weltezo.UsbExpert.Panels
 
         // Formatting of panel packets
 
-        public void ConstructPacketHeader(BinaryWriter Packet, byte Command, ushort Size)
+        public void ConstructPacketHeader(BinaryWriter packet, byte commandType, ushort sizeOrAddress)
         {
             //endian safe writing of the syn command
-            Packet.Write((byte)_PanelId);
-            Packet.Write(Command);
-            Packet.Write((byte)((Size >> 8) & 0xff));
-            Packet.Write((byte)(Size & 0xff));
+            packet.Write((byte)_PanelId);
+            packet.Write(commandType);
+            packet.Write((byte)((sizeOrAddress >> 8) & 0xff));
+            packet.Write((byte)(sizeOrAddress & 0xff));
         }
 
         protected PanelDefs.PanelPacketHeader ReadHeader(BinaryReader Data)
@@ -561,7 +561,7 @@ namespace Weltezo.UsbExpert.Panels
         }
 
         //all data processing happens on the background thread
-        private void ProcessPipeInput(IUsbPipe pipe, UsbStatusCodes stat, byte[] data, uint size)
+        private void ProcessPipeInput(IUsbPipe pipe, UsbStatusCodes stat, byte[] data, uint size, TimeSpan timeStamp)
         {            
             try
             {

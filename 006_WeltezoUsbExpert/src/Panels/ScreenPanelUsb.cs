@@ -142,7 +142,7 @@ namespace Weltezo.UsbExpert.Panels {
 
         #region IScreenPanel Members
 
-        public void DrawScreen(int layerId, int screenId, Bitmap screenImage) {
+        public void DrawScreen(int screenId, int layerId, Bitmap screenImage) {
 
             // The image is rotated and mirrored to match the panel's scan order; this changes the
             // caller's bitmap in place.

@@ -21,6 +21,10 @@ namespace Weltezo.UsbExpert.Panels {
         public StatusChangedEventArgs() {
         }
 
+        public StatusChangedEventArgs(PanelBase.PanelState status, string message)
+            : this(status, message, null) {
+        }
+
         public StatusChangedEventArgs(PanelBase.PanelState status, string message, Exception ex) {
             Status = status;
             Message = message;

@@ -1,14 +1,9 @@
 using System.ServiceModel;
-using System.Windows.Forms;
 using System.ServiceModel.Description;
-using Weltezo.General.Utilities.Diagnostics;
 using Weltezo.WinUSB;
 using Weltezo.Branolia.UsbExpert;
 using Weltezo.Branolia.UsbExpert.Contracts;
-using Weltezo.Branolia.UsbExpert.Acw;
-using Weltezo.Branolia.UsbExpert.Acw.Enums;
 using Weltezo.Branolia.UsbExpert.Boot;
-using Acw2ClientHardware = Weltezo.Branolia.UsbExpert.Hardware.Acw2ClientHardware;
 
 namespace Weltezo.UsbExpert.Publishers
 {

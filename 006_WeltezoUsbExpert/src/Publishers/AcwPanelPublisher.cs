@@ -3,8 +3,8 @@ using System.ServiceModel;
 
 namespace Weltezo.UsbExpert.Publishers
 {
-    using Acw.UsbExpert;
-    using Acw.UsbExpert.Contracts;
+    using Weltezo.Branolia.UsbExpert;
+    using Weltezo.Branolia.UsbExpert.Contracts;
 
     /// <summary>
     /// One instance per client session, and calls may run in parallel on it, so handlers must not

@@ -112,7 +112,7 @@ namespace Weltezo.UsbExpert.UsbPanels
 
             // Address is one-based within a 513-slot block per port, e.g. port 2 offset 0 gives
             // 514.
-            base.ConstructPacketHeader(Packet, PanelDefs.PanelCommands.HostRawDmxPacket, (ushort)((StartOffset + 1) + ((PortId - 1) * 513)));
+            base.ConstructPacketHeader(Packet, (byte)PanelDefs.PanelCommands.HostRawDmxPacket, (ushort)((StartOffset + 1) + ((PortId - 1) * 513)));
             Packet.Write((byte)length);
             Packet.Write(Data, StartOffset, length);
 

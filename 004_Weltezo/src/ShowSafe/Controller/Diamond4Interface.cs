@@ -120,6 +120,10 @@ namespace Weltezo.ShowSafe.Controller
 
 
                 localInfo.Type = localInfo.SlaveMode ? "Slave" : "Master";
+
+                // Mono serves an open key's values from memory; closing it lets the next read see
+                // what another program wrote.
+                key.Close();
             }
 
             

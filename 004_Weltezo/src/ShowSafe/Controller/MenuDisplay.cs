@@ -456,7 +456,9 @@ namespace Weltezo.ShowSafe.Controller
             // MenuDisplay
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            // None: Mono's default font measures 7x14, not 6x13, and scaling by font grew the
+            // panel's pixel layout.
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.BackColor = System.Drawing.Color.White;
             this.Controls.Add(this.item2Txt);
             this.Controls.Add(this.item3Txt);

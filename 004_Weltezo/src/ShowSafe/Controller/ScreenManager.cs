@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows.Forms;
+using Weltezo.Branolia.UsbExpert;
 using Weltezo.Menus;
 using Weltezo.Screens.Framework;
 
@@ -77,6 +78,10 @@ namespace Weltezo.ShowSafe.Controller
 
                 UpdateBacklight();
 
+                // The screen sets up its layer and size when its connector raises Connected.
+                showSafeWindow.AcwConnector = new AcwScreenConnector();
+                showSafeWindow.AcwConnector.ConnectToAcw();
+
                 showSafeWindow.Show();
         }
 
@@ -88,7 +93,7 @@ namespace Weltezo.ShowSafe.Controller
         }
 
         /// <summary>
-        /// NotConnected and Connected both map to Control, so only Connecting (fast) and Error
+        /// NotConnected and Connected both map to Off (steady), so only Connecting (fast) and Error
         /// (slow) strobe.
         /// </summary>
         private void UpdateBacklight()
@@ -96,16 +101,16 @@ namespace Weltezo.ShowSafe.Controller
             switch (Diamond4Interface.TrackingState)
             {
                 case Diamond4Interface.TrackingStates.NotConnected:
-                    screenLight.Strobe = Acw.UsbExpert.ScreenPanel.StrobeStates.Control;
+                    screenLight.Strobe = StrobeStates.Off;
                     break;
                 case Diamond4Interface.TrackingStates.Connecting:
-                    screenLight.Strobe = Acw.UsbExpert.ScreenPanel.StrobeStates.Fast;
+                    screenLight.Strobe = StrobeStates.SlowBlink;
                     break;
                 case Diamond4Interface.TrackingStates.Error:
-                    screenLight.Strobe = Acw.UsbExpert.ScreenPanel.StrobeStates.Slow;
+                    screenLight.Strobe = StrobeStates.VerySlowBlink;
                     break;
                 case Diamond4Interface.TrackingStates.Connected:
-                    screenLight.Strobe = Acw.UsbExpert.ScreenPanel.StrobeStates.Control;
+                    screenLight.Strobe = StrobeStates.Off;
                     break;
             }
         }

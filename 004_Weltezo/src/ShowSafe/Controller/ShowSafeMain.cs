@@ -11,7 +11,7 @@ namespace Weltezo.ShowSafe.Controller
     /// Front-panel screen with id 113. It layers the connection status, the restart and network
     /// dialogs, and the side menu. It also registers the menu's named actions that drive them.
     /// </summary>
-    public class ShowSafeMain : Screen
+    public class ShowSafeMain : Weltezo.Screens.Framework.Screen
     {
         private System.ComponentModel.IContainer components = null;
 
@@ -92,7 +92,7 @@ namespace Weltezo.ShowSafe.Controller
 
         void menu_Invalidated(object sender, InvalidateEventArgs e)
         {
-            this.PaintScreen();
+            this.RedrawScreen();
         }
 
         private void ShowSafeMain_Load(object sender, EventArgs e)
@@ -298,7 +298,9 @@ namespace Weltezo.ShowSafe.Controller
             // ShowSafeMain
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            // None: Mono's default font measures 7x14, not 6x13, and scaling by font grew the
+            // panel's pixel layout.
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
             this.BackColor = System.Drawing.Color.White;
             this.Controls.Add(this.networkSettings);
             this.Controls.Add(this.connectionStatus1);

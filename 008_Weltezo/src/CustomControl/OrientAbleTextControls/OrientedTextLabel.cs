@@ -140,13 +140,13 @@ namespace CustomControl.OrientAbleTextControls
                     // rad. With empty text the loop draws nothing.
                     var deltaAngle = 2.0f * strLength / radius / Text.Length;
 
-                    if (textDirection == Direction.Top)
+                    if (textDirection == Direction.Clockwise)
                     {
                         for (var InLoopCounter = 0; InLoopCounter < Text.Length; ++InLoopCounter)
                         {
-                            // Top uses 1 − sin, placing characters above the centre because screen
-                            // y grows downward. Bottom mirrors this with 1 + sin and negated
-                            // angles.
+                            // Clockwise uses 1 − sin, placing characters above the centre because
+                            // screen y grows downward. AntiClockwise mirrors this with 1 + sin and
+                            // negated angles.
                             g.TranslateTransform((float)(radius * (1 - Math.Cos(deltaAngle * InLoopCounter + rotationAngle / 180.0 * Math.PI)))
                                 , (float)(radius * (1 - Math.Sin(deltaAngle * InLoopCounter + rotationAngle / 180.0 * Math.PI))));
                             // RotateTransform takes degrees, so the radian step is converted with
@@ -173,7 +173,7 @@ namespace CustomControl.OrientAbleTextControls
 
                 // 文字数で割ることによって、円形に配置する
                 case Orientation.Circle:
-                    if (textDirection == Direction.Top)
+                    if (textDirection == Direction.Clockwise)
                     {
                         for (var InLoopCounter = 0; InLoopCounter < Text.Length; ++InLoopCounter)
                         {

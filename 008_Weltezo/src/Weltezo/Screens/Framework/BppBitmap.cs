@@ -100,7 +100,8 @@ namespace Weltezo.Screens.Framework
             // Allocate a 1 bpp bitmap and copy the bitmap data
             // received from the PanelServer.
 
-            Bitmap bmp1bpp = new Bitmap(width, height);
+            // Made 1 bpp from the start: Mono's GDI+ cannot write 1 bpp bits into a 32 bpp bitmap.
+            Bitmap bmp1bpp = new Bitmap(width, height, PixelFormat.Format1bppIndexed);
 
             // Width and height are swapped because the image is rotated 270° before drawing.
             Bitmap bmp = new Bitmap(height, width);

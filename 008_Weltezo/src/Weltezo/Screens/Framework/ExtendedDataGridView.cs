@@ -92,6 +92,9 @@ namespace Weltezo.Screens.Framework
 			// row's first visible cell is taken instead.
 			if (cell.Visible)
 			{
+				// Mono keeps the cell selected before when another is selected in single-select
+				// mode, so it is cleared first, as DataGridView does on .NET.
+				if (!MultiSelect) ClearSelection();
 				cell.Selected = true;
 			}
 			else
@@ -148,6 +151,7 @@ namespace Weltezo.Screens.Framework
 			DataGridViewCell cell = Rows[selectedCell.RowIndex].Cells[columnIndex];
 			if (cell.Visible)
 			{
+				if (!MultiSelect) ClearSelection();
 				cell.Selected = true;
 			}
 		}
@@ -189,6 +193,7 @@ namespace Weltezo.Screens.Framework
 			DataGridViewCell cell = Rows[rowIndex].Cells[columnIndex];
 			if (cell.Visible)
 			{
+				if (!MultiSelect) ClearSelection();
 				cell.Selected = true;
 			}
 		}
@@ -205,6 +210,7 @@ namespace Weltezo.Screens.Framework
 			{
 				if (FirstDisplayedCell != null)
 				{
+					if (!MultiSelect) ClearSelection();
 					FirstDisplayedCell.Selected = true;
 				}
 			}
@@ -231,6 +237,7 @@ namespace Weltezo.Screens.Framework
 			{
 				if (cell.Visible)
 				{
+					if (!MultiSelect) ClearSelection();
 					cell.Selected = true;
 					return;
 				}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Threading;
 using System.Windows.Forms;
 using Weltezo.Branolia.UsbExpert;
@@ -377,6 +378,9 @@ namespace Weltezo.Screens.Framework
                     {
                         // Cause all controls to be drawn on the backbuffer
                         DrawToBitmap(backBuffer, new Rectangle(0, 0, ScreenWidth, ScreenHeight));
+                        // Under Mono DrawToBitmap paints this control alone, so its children are
+                        // painted over it here.
+                        DrawChildren(this, g);
 
                         // Post the result to the ACW subsystems
                         if (AcwConnector != null)
@@ -391,6 +395,30 @@ namespace Weltezo.Screens.Framework
                             }
                         }
                     }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Paints each visible child at its place in the parent's client area, the lowest first,
+        /// and then that child's own children.
+        /// </summary>
+        private void DrawChildren(Control parent, Graphics g)
+        {
+            int border = (parent.Width - parent.ClientSize.Width) / 2;
+            for (int i = parent.Controls.Count - 1; i >= 0; i--)
+            {
+                Control child = parent.Controls[i];
+                if (child.Visible)
+                {
+                    GraphicsState state = g.Save();
+                    g.TranslateTransform(border + child.Left, border + child.Top);
+                    g.IntersectClip(new Rectangle(0, 0, child.Width, child.Height));
+                    PaintEventArgs e = new PaintEventArgs(g, child.ClientRectangle);
+                    InvokePaintBackground(child, e);
+                    InvokePaint(child, e);
+                    DrawChildren(child, g);
+                    g.Restore(state);
                 }
             }
         }

@@ -1,5 +1,5 @@
 using System;
-using Weltezo.Branolia;
+using System.Collections.Generic;
 using Weltezo.Branolia.UsbExpert;
 
 namespace Weltezo.Screens.Framework
@@ -138,24 +138,14 @@ namespace Weltezo.Screens.Framework
 
 		#endregion
 
-		private AllPanels acwPanel;
+		private Panels acwPanel;
 		/// <summary>
-		/// Gets or sets the AcwService to be used internally to access the User Experience Panel.
+		/// Gets or sets the Panels client used internally to access the User Experience Panel.
 		/// </summary>
-		private AllPanels AcwPanel
+		private Panels AcwPanel
 		{
 			get { return acwPanel; }
 			set { acwPanel = value; }
-		}
-
-		private AcwProvider acw = new AcwProvider();
-
-		/// <summary>
-		/// Gets the AcwProvider used to manage the AcwService
-		/// </summary>
-		private AcwProvider Acw
-		{
-			get { return acw; }
 		}
 
 		private int panelId;
@@ -191,8 +181,8 @@ namespace Weltezo.Screens.Framework
 		/// </summary>
 		public void DisconnectAcw()
 		{
+			AcwPanel.Disconnect();
 			AcwPanel = null;
-			acw.CloseAllConnections();
 		}
 
 		/// <summary>
@@ -204,48 +194,36 @@ namespace Weltezo.Screens.Framework
 			// DisconnectAcw clears the panel, Connect opens a new connection.
 			if (AcwPanel == null)
 			{
-				// service is always null here. It is passed by ref so the provider can hand back
-				// the connected service.
-				AcwService service = AcwPanel;
-				Acw.ConnectToLocalService("localhost", "AcwExpertPresetPanel", typeof(AllPanels), ref service);
-				AcwPanel = (AllPanels)service;
-
-				// If no panel came back, no key handler is attached and the pressed states never
-				// change.
-				if (AcwPanel != null)
-				{
-					// The out argument replaces service, and it is that value which is registered.
-					AcwPanel.OnKeyPress += Acw.AttachAsyncEvent<AllPanels, KeyPressArgs>(
-						new AcwEventHandler<AllPanels, KeyPressArgs>(
-						AcwPanel_OnKeyPress), out service);
-					Acw.Register(service);
-				}
+				AcwPanel = new Panels();
+				AcwPanel.OnKeyPress += AcwPanel_OnKeyPress;
+				AcwPanel.Connect();
 			}
 		}
 
-		private void AcwPanel_OnKeyPress(AllPanels sender, KeyPressArgs eventArgs)
+		private void AcwPanel_OnKeyPress(List<KeyValue> values)
 		{
 			// Exceptions thrown by ButtonX handlers are written to the console rather than
 			// escaping into the service callback.
 			try
 			{
+				foreach (KeyValue eventArgs in values)
 				// Key presses from other panels are ignored.
 				if (eventArgs.PanelId == PanelId)
 				{
 					// Key codes run opposite to the letters: 3 is A and 1 is C. Other codes are
-					// ignored. A KeyState of 1 means pressed, and any other value means released.
-					switch (eventArgs.KeyCode)
+					// ignored. A Value of 1 means pressed, and any other value means released.
+					switch (eventArgs.ItemId)
 					{
 						case 3: // Button A
-							ButtonAPressed = (eventArgs.KeyState == 1);
+							ButtonAPressed = (eventArgs.Value == 1);
 							break;
 
 						case 2: // Button B
-							ButtonBPressed = (eventArgs.KeyState == 1);
+							ButtonBPressed = (eventArgs.Value == 1);
 							break;
 
 						case 1: // Button C
-							ButtonCPressed = (eventArgs.KeyState == 1);
+							ButtonCPressed = (eventArgs.Value == 1);
 							break;
 					}
 				}

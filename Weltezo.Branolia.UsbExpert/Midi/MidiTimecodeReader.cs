@@ -120,10 +120,12 @@ namespace Weltezo.Branolia.UsbExpert.Midi
             }
 
             // A piece that is out of sequence restarts the count. The direction is taken from the
-            // previous piece, and a drop from HourHigh counts as a forward wrap, not a reversal.
+            // previous piece: a drop from HourHigh counts as a forward wrap, not a reversal, and a
+            // rise from FrameLow to HourHigh as a reverse wrap.
             if((byte)frameType != (byte)FrameCount)
             {
-                Reverse = _prevFrame > frameType && _prevFrame != MidiQuarterFrameTypes.HourHigh;
+                Reverse = (_prevFrame > frameType && _prevFrame != MidiQuarterFrameTypes.HourHigh)
+                    || (_prevFrame == MidiQuarterFrameTypes.FrameLow && frameType == MidiQuarterFrameTypes.HourHigh);
                 FrameCount = Reverse ? MidiQuarterFrameTypes.HourHigh : 0;
             }
 

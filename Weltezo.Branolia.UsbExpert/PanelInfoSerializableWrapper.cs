@@ -30,7 +30,7 @@ namespace Weltezo.Branolia.UsbExpert
             Description = info.Description;
             SoftwareVersion = info.SoftwareVersion;
             BootVersion = info.BootVersion;
-            Status = info.Status;
+            Status = (PanelState)info.Status;
             ChipRevision = info.ChipRevision;
             DmxPorts = info.DmxPorts;
             SerialNumber = info.SerialNumber;
@@ -58,7 +58,7 @@ namespace Weltezo.Branolia.UsbExpert
                 ret.Description = this.Description;
                 ret.SoftwareVersion = this.SoftwareVersion;
                 ret.BootVersion = this.BootVersion;
-                ret.Status = this.Status;
+                ret.Status = (int)this.Status;
                 ret.ChipRevision = this.ChipRevision;
                 ret.DmxPorts = this.DmxPorts;
                 ret.SerialNumber = this.SerialNumber;

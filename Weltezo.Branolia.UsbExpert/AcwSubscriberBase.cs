@@ -1,0 +1,148 @@
+using System;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using Weltezo.Branolia.UsbExpert.Contracts;
+
+namespace Weltezo.Branolia.UsbExpert
+{
+    /// <summary>
+    /// A duplex WCF connection to one of the service's publishers. The derived class implements
+    /// the publisher's callback contract; Connect opens the channel and subscribes.
+    /// </summary>
+    [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
+    public abstract class AcwSubscriberBase<TChannel> where TChannel : class, IAcwSubscription
+    {
+        protected EndpointAddress endpoint;
+
+        private DuplexChannelFactory<TChannel> factory;
+        private TChannel openChannel;
+        private TChannel connectedChannel;
+
+        /// <summary>
+        /// Raised when Connect has opened the channel and subscribed.
+        /// </summary>
+        public event EventHandler ChannelConnected;
+
+        /// <summary>
+        /// The channel being opened (set before Subscribe runs).
+        /// </summary>
+        protected TChannel OpenChannel
+        {
+            get { return openChannel; }
+        }
+
+        /// <summary>
+        /// The channel once connected; null while not connected.
+        /// </summary>
+        protected TChannel ConnectedChannel
+        {
+            get { return connectedChannel; }
+        }
+
+        public bool Connected
+        {
+            get { return connectedChannel != null; }
+        }
+
+        /// <summary>
+        /// True while the connection is open and has not faulted.
+        /// </summary>
+        public bool IsAlive()
+        {
+            var channel = connectedChannel as ICommunicationObject;
+            return channel != null && channel.State == CommunicationState.Opened;
+        }
+
+        /// <summary>
+        /// Builds the channel factory for the endpoint; callbacks run on WCF's own threads (the
+        /// class's CallbackBehavior).
+        /// </summary>
+        protected void Initialise(Binding binding)
+        {
+            factory = new DuplexChannelFactory<TChannel>(new InstanceContext(this), binding, endpoint);
+        }
+
+        /// <summary>
+        /// Net.tcp to the local service's publisher at the given endpoint suffix.
+        /// </summary>
+        protected void Initialise(string endpointSuffix)
+        {
+            var binding = new NetTcpBinding(SecurityMode.None);
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.MaxBufferPoolSize = int.MaxValue;
+            binding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
+            binding.ReceiveTimeout = TimeSpan.MaxValue;
+            endpoint = new EndpointAddress(string.Format("net.tcp://localhost:{0}/{1}", Constants.TcpPort, endpointSuffix));
+            Initialise(binding);
+        }
+
+        /// <summary>
+        /// Opens the channel and subscribes. When the service cannot be reached the subscriber
+        /// stays disconnected (Connected is false).
+        /// </summary>
+        public void Connect()
+        {
+            Disconnect();
+
+            TChannel channel = null;
+            try
+            {
+                // Under Mono the connection is made here already.
+                channel = factory.CreateChannel();
+                var communication = (ICommunicationObject)channel;
+                communication.Open();
+                openChannel = channel;
+                Subscribe();
+                communication.Faulted += OnChannelFaulted;
+                communication.Closed += OnChannelFaulted;
+                connectedChannel = channel;
+            }
+            catch (Exception e) when (e is CommunicationException || e is TimeoutException || e is SocketException)
+            {
+                if (channel != null)
+                {
+                    ((ICommunicationObject)channel).Abort();
+                }
+                openChannel = null;
+                return;
+            }
+
+            var handler = ChannelConnected;
+            if (handler != null)
+            {
+                handler(this, EventArgs.Empty);
+            }
+        }
+
+        /// <summary>
+        /// Drops the connection; the service forgets the subscription when its next event to
+        /// this subscriber fails.
+        /// </summary>
+        public void Disconnect()
+        {
+            var channel = openChannel as ICommunicationObject;
+            connectedChannel = null;
+            openChannel = null;
+            if (channel != null)
+            {
+                channel.Faulted -= OnChannelFaulted;
+                channel.Closed -= OnChannelFaulted;
+                channel.Abort();
+            }
+        }
+
+        protected virtual void Subscribe()
+        {
+            OpenChannel.Subscribe();
+        }
+
+        private void OnChannelFaulted(object sender, EventArgs e)
+        {
+            if (ReferenceEquals(sender, connectedChannel))
+            {
+                connectedChannel = null;
+            }
+        }
+    }
+}

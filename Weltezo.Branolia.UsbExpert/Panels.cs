@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+using Weltezo.Branolia.UsbExpert.Contracts;
+
+namespace Weltezo.Branolia.UsbExpert
+{
+    /// <summary>
+    /// Client of the service's panel publisher (AcwFaderPanel): keys, faders, wheels and rollers.
+    /// </summary>
+    public class Panels : AcwSubscriberBase<IPanelPublisher>, IPanelsEvents
+    {
+        public Panels()
+        {
+            Initialise(Constants.ContractPanelEndpointSuffix);
+        }
+
+        public event PanelItemsEventHandler<KeyValue> OnKeyPress;
+        public event PanelItemsEventHandler<FaderValue> OnFaderMoved;
+        public event PanelItemsEventHandler<WheelValue> OnWheelMoved;
+        public event PanelItemsEventHandler<WheelVelocityValue> OnWheelVelocity;
+        public event PanelItemsEventHandler<RollerValue> OnRollerMoved;
+        public event PanelItemsEventHandler<FaderValue> OnMovingFader;
+
+        /// <summary>
+        /// Moves motor faders to the given levels.
+        /// </summary>
+        public void MoveFader(List<FaderValue> faderLevels)
+        {
+            ConnectedChannel.MoveFader(faderLevels);
+        }
+
+        /// <summary>
+        /// Publishes key presses to every subscriber, as if a panel had sent them.
+        /// </summary>
+        public void KeyPress(List<KeyValue> values)
+        {
+            ConnectedChannel.KeyPress(values);
+        }
+
+        /// <summary>
+        /// Publishes fader moves to every subscriber, as if a panel had sent them.
+        /// </summary>
+        public void FaderMoved(List<FaderValue> values)
+        {
+            ConnectedChannel.FaderMoved(values);
+        }
+
+        #region IPanelsEvents
+
+        void IPanelsEvents.KeyPress(List<KeyValue> values)
+        {
+            var handler = OnKeyPress;
+            if (handler != null) handler(values);
+        }
+
+        void IPanelsEvents.FaderMoved(List<FaderValue> values)
+        {
+            var handler = OnFaderMoved;
+            if (handler != null) handler(values);
+        }
+
+        void IPanelsEvents.WheelMoved(List<WheelValue> values)
+        {
+            var handler = OnWheelMoved;
+            if (handler != null) handler(values);
+        }
+
+        void IPanelsEvents.WheelVelocity(List<WheelVelocityValue> values)
+        {
+            var handler = OnWheelVelocity;
+            if (handler != null) handler(values);
+        }
+
+        void IPanelsEvents.RollerMoved(List<RollerValue> values)
+        {
+            var handler = OnRollerMoved;
+            if (handler != null) handler(values);
+        }
+
+        void IPanelsEvents.MovingFader(List<FaderValue> faderLevels)
+        {
+            var handler = OnMovingFader;
+            if (handler != null) handler(faderLevels);
+        }
+
+        #endregion
+    }
+}
