@@ -72,8 +72,8 @@ namespace Weltezo.Branolia.UsbExpert
             binding.MaxReceivedMessageSize = int.MaxValue;
             binding.MaxBufferPoolSize = int.MaxValue;
             binding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
-            binding.ReceiveTimeout = TimeSpan.MaxValue;
-            endpoint = new EndpointAddress(string.Format("net.tcp://localhost:{0}/{1}", Constants.TcpPort, endpointSuffix));
+            binding.ReceiveTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
+            endpoint = new EndpointAddress(string.Format("net.tcp://localhost:{0}/{1}", Constants.TcpPortOf(endpointSuffix), endpointSuffix));
             Initialise(binding);
         }
 
@@ -88,7 +88,7 @@ namespace Weltezo.Branolia.UsbExpert
             TChannel channel = null;
             try
             {
-                // Under Mono the connection is made here already.
+                // Under Mono the connection is made by CreateChannel already.
                 channel = factory.CreateChannel();
                 var communication = (ICommunicationObject)channel;
                 communication.Open();

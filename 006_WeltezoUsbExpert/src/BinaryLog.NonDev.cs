@@ -165,10 +165,8 @@ namespace Weltezo.UsbExpert
 		{
 			try
 			{
-				// Key entries write Value as both the item id and the byte value, unlike the other
-				// handlers, which use ItemId.
 				foreach (var i in e)
-					AddItem(PT_KEY, i.PanelId, i.Value, (byte)i.Value);
+					AddItem(PT_KEY, i.PanelId, i.ItemId, (byte)i.Value);
 			}
 			catch (Exception ex)
 			{

@@ -3,13 +3,11 @@ using System.IO;
 using System.Threading;
 using Weltezo.General.ExceptionHandling;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Weltezo.Tests")]
-
 namespace Weltezo.UsbExpert
 {
     /// <summary>
     /// The USB panel service: starts the panel manager (publishers and USB bus) and the activity
-    /// log, runs until Ctrl+C, then stops both.
+    /// log, runs until Enter or Ctrl+C, then stops both.
     /// </summary>
     internal static class Program
     {
@@ -23,9 +21,11 @@ namespace Weltezo.UsbExpert
             var log = new BinaryLog();
             log.Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Weltezo", "UsbExpertService"));
 
+            // Enter stops it; without a console (end of input) it runs until Ctrl+C or killed.
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
-            Console.WriteLine("USB panel service running; Ctrl+C stops it.");
+            new Thread(() => { if (Console.ReadLine() != null) stop.Set(); }) { IsBackground = true }.Start();
+            Console.WriteLine("USB panel service running; Enter or Ctrl+C stops it.");
             stop.WaitOne();
 
             log.Stop();

@@ -15,16 +15,16 @@ namespace Weltezo.Branolia.UsbExpert.Contracts
     [ServiceContract]
     public interface IDmxEvents
     {
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewDmxInputEvent")]
         void NewDmxInput(DmxData data);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewDmxOutputEvent")]
         void NewDmxOutput(DmxData data);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewRdmDataEvent")]
         void NewRdmData(DmxData data);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewRdmDeviceFoundEvent")]
         void NewRdmDeviceFound(List<RdmDeviceValue> devices);
     }
 
@@ -91,16 +91,16 @@ namespace Weltezo.Branolia.UsbExpert.Contracts
     [ServiceContract]
     public interface IMidiEvents
     {
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewMidiDataEvent")]
         void NewMidiData(MidiData data);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewMidiCommandEvent")]
         void NewMidiCommand(MidiCommand command);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewMidiTimecodeEvent")]
         void NewMidiTimecode(MidiTimeInformation timecode);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewGeneratorTimecodeEvent")]
         void NewGeneratorTimecode(MidiTimeInformation timecode);
     }
 
@@ -147,10 +147,10 @@ namespace Weltezo.Branolia.UsbExpert.Contracts
     [ServiceContract]
     public interface IBootEvents
     {
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "ProgramSoftwareProgressEvent")]
         void ProgramSoftwareProgress(ProgramSoftwareProgress progress);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "ProgramSoftwareCompleteEvent")]
         void ProgramSoftwareComplete(ProgramSoftwareProgress progress);
     }
 
@@ -176,7 +176,7 @@ namespace Weltezo.Branolia.UsbExpert.Contracts
     [ServiceContract]
     public interface IUpsEvents
     {
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "BatteryStatusChangedEvent")]
         void BatteryStatusChanged(UpsBatteryInformation status);
     }
 
@@ -220,10 +220,10 @@ namespace Weltezo.Branolia.UsbExpert.Contracts
     [ServiceContract]
     public interface IAudioEvents
     {
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewAudioLevelEvent")]
         void NewAudioLevel(List<AudioLevel> levels);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewAudioTriggerEvent")]
         void NewAudioTrigger(List<AudioLevel> triggers);
     }
 

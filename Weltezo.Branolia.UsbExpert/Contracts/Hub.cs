@@ -9,22 +9,22 @@ namespace Weltezo.Branolia.UsbExpert.Contracts
     [ServiceContract]
     public interface IHubEvents
     {
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "PanelConnectedEvent")]
         void PanelConnected(PanelInformation panel);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "PanelDisconnectedEvent")]
         void PanelDisconnected(PanelInformation panel);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "PanelRefreshEvent")]
         void PanelRefresh(UsbPanelItem panel);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "PanelStatusEvent")]
         void PanelStatus(PanelStatus status);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "InformationChangedEvent")]
         void InformationChanged(PanelInformation panel);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "ControlResponseEvent")]
         void ControlResponse(PanelItemValue status);
     }
 

@@ -10,22 +10,22 @@ namespace Weltezo.Branolia.UsbExpert.Contracts
     [ServiceContract]
     public interface IPanelsEvents
     {
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "KeyPressEvent")]
         void KeyPress(List<KeyValue> values);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "FaderMovedEvent")]
         void FaderMoved(List<FaderValue> values);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "WheelMovedEvent")]
         void WheelMoved(List<WheelValue> values);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "WheelVelocityEvent")]
         void WheelVelocity(List<WheelVelocityValue> values);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "RollerMovedEvent")]
         void RollerMoved(List<RollerValue> values);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "MovingFaderEvent")]
         void MovingFader(List<FaderValue> faderLevels);
     }
 
@@ -64,13 +64,13 @@ namespace Weltezo.Branolia.UsbExpert.Contracts
     [ServiceContract]
     public interface ILeds
     {
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "LedLevelEvent")]
         void LedLevel(List<LedValue> values);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "LedOnOffEvent")]
         void LedOnOff(List<LedValue> values);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "LedColourEvent")]
         void LedColour(List<LedColour> values);
     }
 
@@ -96,25 +96,25 @@ namespace Weltezo.Branolia.UsbExpert.Contracts
     [ServiceContract]
     public interface IScreens
     {
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "RequestPropertiesEvent")]
         void RequestProperties(UsbPanelItem panelId);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "NewPropertiesEvent")]
         void NewProperties(List<ScreenProperties> properties);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "DrawScreenEvent")]
         void DrawScreen(ScreenImage image);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "LampIntensityEvent")]
         void LampIntensity(PanelItemLevel level);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "ContrastEvent")]
         void Contrast(PanelItemLevel level);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "BrightnessEvent")]
         void Brightness(PanelItemLevel level);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "LayerVisibilityEvent")]
         void LayerVisibility(PanelItemValue visibility);
     }
 

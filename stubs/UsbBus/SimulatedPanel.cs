@@ -60,7 +60,7 @@ namespace Weltezo.WinUSB
 
         // screen memory
         private readonly int width, height, bits, layers;
-        private readonly bool fetch, mirror;
+        private readonly bool fetch, reverse;
         private readonly byte[] screen;
         private int cursor, rawPending = -1, rawEndpoint;
         private byte visibility;
@@ -115,7 +115,7 @@ namespace Weltezo.WinUSB
             bits = size.Length > 2 ? size[2] : 1;
             layers = size.Length > 3 ? size[3] : (bits == 1 ? 3 : 1);
             fetch = value("fetch", "no") == "yes";
-            mirror = value("mirror", "no") == "yes";
+            reverse = value("reverse", "no") == "yes";
             screen = new byte[LayerStride * layers];
         }
 
@@ -647,9 +647,9 @@ namespace Weltezo.WinUSB
                 for (int y = 0; y < height; y++)
                     for (int x = 0; x < width; x++)
                     {
-                        int column = mirror ? width - 1 - x : x;
-                        int at = layer * LayerStride + y * row + (bits == 1 ? column / 8 : column);
-                        int level = bits == 1 ? ((screen[at] & (0x80 >> column % 8)) != 0 ? 0 : 255) : screen[at];
+                        int column = bits == 1 ? x / 8 : x;
+                        int at = layer * LayerStride + y * row + (reverse ? row - 1 - column : column);
+                        int level = bits == 1 ? ((screen[at] & (0x80 >> x % 8)) != 0 ? 0 : 255) : screen[at];
                         image.SetPixel(x, y, Color.FromArgb(level, level, level));
                     }
                 image.Save(path, ImageFormat.Png);

@@ -260,15 +260,15 @@ namespace Weltezo.Tests.UsbService
         [Fact]
         public void EachProductIdAndInterfaceResolvesToThePanelClassDeclaringIt()
         {
+            // The boot loaders (0x0210, 0x02C0, 0x02C1) are left out: they wait up to 30 s for
+            // version replies that this device never sends.
             var expected = new (int pid, int iface, Type type)[]
             {
                 (0x0100, 0, typeof(PresetPanelUsb)), (0x0110, 0, typeof(PlaybackPanelUsb)),
                 (0x0120, 0, typeof(ProgramPanelUsb)), (0x0140, 0, typeof(MasterPanelUsb)),
                 (0x0130, 0, typeof(Panels.ScreenPanelUsb)), (0x0220, 0, typeof(Panels.ShowSafeScreenPanelUsb)),
-                (0x0160, 0, typeof(UsbPanels.ExpertDmxPanel)), (0x0210, 0, typeof(BootPanelUsb)),
-                (0x02C0, 0, typeof(UsbPanels.HidBootPanel)), (0x02C1, 0, typeof(UsbPanels.SapphireBootPanel)),
-                (0x0250, 0, typeof(Panels.TouchProgramPanelUsb)), (0x0340, 0, typeof(Panels.TigerTouchWingPanelUsb)),
-                (0x0320, 0, typeof(Panels.TitanMobileWingPanelUsb)), (0x02A0, 0, typeof(UsbPanels.SapphireFaderPanel)),
+                (0x0160, 0, typeof(UsbPanels.ExpertDmxPanel)), (0x0250, 0, typeof(Panels.TouchProgramPanelUsb)),
+                (0x0340, 0, typeof(Panels.TigerTouchWingPanelUsb)), (0x0320, 0, typeof(Panels.TitanMobileWingPanelUsb)), (0x02A0, 0, typeof(UsbPanels.SapphireFaderPanel)),
                 (0x02D0, 0, typeof(Panels.UpsPanelUsb)), (0x0390, 0, typeof(Panels.UpsDCPanel)),
                 (0x02F0, 0, typeof(UsbPanels.SapphireSmptePanel)), (0x02F0, 1, typeof(UsbPanels.SapphireDmxPanel)),
                 (0x02E0, 0, typeof(UsbPanels.SecurityKeyPanel)), (0x0300, 0, typeof(UsbPanels.InfinityEdidPanel)),
