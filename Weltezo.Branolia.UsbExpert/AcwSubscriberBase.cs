@@ -3,19 +3,23 @@ using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using Weltezo.Branolia.UsbExpert.Contracts;
+using Weltezo.General.Utilities;
 
 namespace Weltezo.Branolia.UsbExpert
 {
     /// <summary>
     /// A duplex WCF connection to one of the service's publishers. The derived class implements
-    /// the publisher's callback contract; Connect opens the channel and subscribes.
+    /// the publisher's callback contract; Connect opens the channel and subscribes. Its events are
+    /// raised on a thread of the subscriber's own, in order, so that a handler may call the service
+    /// (under Mono a call made on WCF's callback thread waits for ever for its reply).
     /// </summary>
     [CallbackBehavior(UseSynchronizationContext = false, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public abstract class AcwSubscriberBase<TChannel> where TChannel : class, IAcwSubscription
     {
         protected EndpointAddress endpoint;
 
-        private DuplexChannelFactory<TChannel> factory;
+        private Binding binding;
+        private readonly InvokeQueue events = new InvokeQueue();
         private TChannel openChannel;
         private TChannel connectedChannel;
 
@@ -55,12 +59,23 @@ namespace Weltezo.Branolia.UsbExpert
         }
 
         /// <summary>
-        /// Builds the channel factory for the endpoint; callbacks run on WCF's own threads (the
-        /// class's CallbackBehavior).
+        /// Sets the binding for the endpoint; callbacks run on WCF's own threads (the class's
+        /// CallbackBehavior).
         /// </summary>
         protected void Initialise(Binding binding)
         {
-            factory = new DuplexChannelFactory<TChannel>(new InstanceContext(this), binding, endpoint);
+            this.binding = binding;
+        }
+
+        /// <summary>
+        /// Queues a call of an event's handlers, if it has any.
+        /// </summary>
+        protected void Raise(Delegate handler, params object[] arguments)
+        {
+            if (handler != null)
+            {
+                events.Invoke(handler, arguments);
+            }
         }
 
         /// <summary>
@@ -73,7 +88,7 @@ namespace Weltezo.Branolia.UsbExpert
             binding.MaxBufferPoolSize = int.MaxValue;
             binding.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
             binding.ReceiveTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
-            endpoint = new EndpointAddress(string.Format("net.tcp://localhost:{0}/{1}", Constants.TcpPortOf(endpointSuffix), endpointSuffix));
+            endpoint = new EndpointAddress(string.Format("net.tcp://localhost:{0}/{1}", Constants.TcpPort, endpointSuffix));
             Initialise(binding);
         }
 
@@ -88,7 +103,9 @@ namespace Weltezo.Branolia.UsbExpert
             TChannel channel = null;
             try
             {
-                // Under Mono the connection is made by CreateChannel already.
+                // A new factory each time: under Mono aborting a channel disposes its factory.
+                // The connection is made by CreateChannel already.
+                var factory = new DuplexChannelFactory<TChannel>(new InstanceContext(this), binding, endpoint);
                 channel = factory.CreateChannel();
                 var communication = (ICommunicationObject)channel;
                 communication.Open();

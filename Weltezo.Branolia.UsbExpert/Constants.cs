@@ -1,9 +1,7 @@
 namespace Weltezo.Branolia.UsbExpert
 {
     /// <summary>
-    /// Where the service's publishers listen: net.tcp://host:TcpPortOf(suffix)/suffix. Mono cannot
-    /// share one TCP port between services, so each publisher has its own port: the hub TcpPort,
-    /// the others the next ports in the order below (the service's app.config lists the same).
+    /// Where the service's publishers listen: net.tcp://host:TcpPort/suffix.
     /// </summary>
     public static class Constants
     {
@@ -19,18 +17,5 @@ namespace Weltezo.Branolia.UsbExpert
         public const string ContractUpsEndpointSuffix = "AcwUps";
         public const string ContractEdidEndpointSuffix = "AcwEdid";
         public const string ContractAudioEndpointSuffix = "AcwAudio";
-
-        private static readonly string[] suffixes =
-        {
-            ContractHubEndpointSuffix, ContractPanelEndpointSuffix, ContractLedsEndpointSuffix,
-            ContractScreenEndpointSuffix, ContractDmxEndpointSuffix, ContractMidiEndpointSuffix,
-            ContractBootEndpointSuffix, ContractUpsEndpointSuffix, ContractEdidEndpointSuffix,
-            ContractAudioEndpointSuffix,
-        };
-
-        public static int TcpPortOf(string endpointSuffix)
-        {
-            return TcpPort + System.Array.IndexOf(suffixes, endpointSuffix);
-        }
     }
 }

@@ -21,7 +21,7 @@ namespace Weltezo.Branolia.UsbExpert
 
         public string WindriverStatus
         {
-            get { return ConnectedChannel.WindriverStatus; }
+            get { return ConnectedChannel == null ? null : ConnectedChannel.WindriverStatus; }
         }
 
         public PanelInformation GetPanel(int panelId)
@@ -83,14 +83,12 @@ namespace Weltezo.Branolia.UsbExpert
 
         void IHubEvents.PanelConnected(PanelInformation panel)
         {
-            var handler = OnPanelConnected;
-            if (handler != null) handler(panel);
+            Raise(OnPanelConnected, panel);
         }
 
         void IHubEvents.PanelDisconnected(PanelInformation panel)
         {
-            var handler = OnPanelDisconnected;
-            if (handler != null) handler(panel);
+            Raise(OnPanelDisconnected, panel);
         }
 
         void IHubEvents.PanelRefresh(UsbPanelItem panel)
@@ -99,20 +97,17 @@ namespace Weltezo.Branolia.UsbExpert
 
         void IHubEvents.PanelStatus(PanelStatus status)
         {
-            var handler = OnPanelStatus;
-            if (handler != null) handler(status);
+            Raise(OnPanelStatus, status);
         }
 
         void IHubEvents.InformationChanged(PanelInformation panel)
         {
-            var handler = OnInformationChanged;
-            if (handler != null) handler(panel);
+            Raise(OnInformationChanged, panel);
         }
 
         void IHubEvents.ControlResponse(PanelItemValue status)
         {
-            var handler = OnControlResponse;
-            if (handler != null) handler(status);
+            Raise(OnControlResponse, status);
         }
 
         #endregion

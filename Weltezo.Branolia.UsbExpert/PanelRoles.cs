@@ -4,8 +4,9 @@ namespace Weltezo.Branolia.UsbExpert
 {
     /// <summary>
     /// What a panel can do. The console tests the first names; the panels report the later ones,
-    /// which share a bit where they mean the same thing. Dmx (0x08) and Timecode (0x400) are the
-    /// bits the SMPTE panel reports by number.
+    /// which share a bit where they mean the same thing (the DMX panels carry MIDI; only the EDID
+    /// panels report Streamable). Dmx (0x08) and Timecode (0x400) are the bits the SMPTE panel
+    /// reports by number.
     /// </summary>
     [Flags]
     public enum PanelRoles
@@ -16,10 +17,8 @@ namespace Weltezo.Branolia.UsbExpert
         Dmx = 0x08,
         Wheels = 0x10,
         Screen = 0x20,
-        Midi = 0x40,
         VideoDisplay = 0x80,
         Ups = 0x100,
-        Edid = 0x200,
         Timecode = 0x400,
         Audio = 0x800,
         LCD = 0x1000,
@@ -46,9 +45,11 @@ namespace Weltezo.Branolia.UsbExpert
         SpecialInScreen = Wheels,
         FloatingPoint = Motor,
         DmxPort = Dmx,
+        Midi = Dmx,
         TimecodeReceiver = Timecode,
         UPS = Ups,
         BatteryMonitor = Ups,
+        Edid = Streamable,
         MonitorIdentification = Edid,
         AudioVideoController = Audio,
     }

@@ -48,38 +48,32 @@ namespace Weltezo.Branolia.UsbExpert
 
         void IPanelsEvents.KeyPress(List<KeyValue> values)
         {
-            var handler = OnKeyPress;
-            if (handler != null) handler(values);
+            Raise(OnKeyPress, values);
         }
 
         void IPanelsEvents.FaderMoved(List<FaderValue> values)
         {
-            var handler = OnFaderMoved;
-            if (handler != null) handler(values);
+            Raise(OnFaderMoved, values);
         }
 
         void IPanelsEvents.WheelMoved(List<WheelValue> values)
         {
-            var handler = OnWheelMoved;
-            if (handler != null) handler(values);
+            Raise(OnWheelMoved, values);
         }
 
         void IPanelsEvents.WheelVelocity(List<WheelVelocityValue> values)
         {
-            var handler = OnWheelVelocity;
-            if (handler != null) handler(values);
+            Raise(OnWheelVelocity, values);
         }
 
         void IPanelsEvents.RollerMoved(List<RollerValue> values)
         {
-            var handler = OnRollerMoved;
-            if (handler != null) handler(values);
+            Raise(OnRollerMoved, values);
         }
 
         void IPanelsEvents.MovingFader(List<FaderValue> faderLevels)
         {
-            var handler = OnMovingFader;
-            if (handler != null) handler(faderLevels);
+            Raise(OnMovingFader, faderLevels);
         }
 
         #endregion

@@ -57,8 +57,7 @@ namespace Weltezo.Branolia.UsbExpert
 
         void IScreens.NewProperties(List<ScreenProperties> properties)
         {
-            var handler = OnNewProperties;
-            if (handler != null) handler(properties);
+            Raise(OnNewProperties, properties);
         }
 
         void IScreens.RequestProperties(UsbPanelItem panelId)

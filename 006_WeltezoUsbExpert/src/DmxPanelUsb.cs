@@ -1091,7 +1091,7 @@ namespace Weltezo.UsbExpert
             List<RdmDeviceValue> values = new List<RdmDeviceValue>();
 
             Int32 port = Data.ReadByte();
-            for (Int32 deviceIndex = 0; deviceIndex < ((PacketLength - 1) / 4); deviceIndex++)
+            for (Int32 deviceIndex = 0; deviceIndex < ((PacketLength - 1) / 6); deviceIndex++)
             {
                 RdmDeviceValue deviceValue = new RdmDeviceValue() {PanelId = this.PanelId, DeviceId = this.DeviceId, ItemId = port};
                 // The manufacturer and the device id arrive in network byte order.

@@ -37,23 +37,22 @@ namespace UsbExpertConsole
 
         public override string ToString()
         {
-            // Loop is not written, so a round trip through Parse always comes back with Loop
-            // false.
-            return string.Format( "{0};{1};{2}", Legend, StartTime.ToString(), StopTime.ToString() );
+            return string.Format( "{0};{1};{2};{3}", Legend, StartTime.ToString(), StopTime.ToString(), Loop );
         }
 
         /// <summary>
-        /// Never throws on bad text: anything other than exactly three fields yields the defaults,
-        /// and each time that fails to parse keeps its default, Zero start or Infinite stop.
+        /// Never throws on bad text: anything other than three fields (four with Loop) yields the
+        /// defaults, and each time that fails to parse keeps its default, Zero start or Infinite stop.
         /// </summary>
         public static TimecodeTrigger Parse( string value )
         {
             TimecodeTrigger ttrig = new TimecodeTrigger();
             // A semicolon inside Legend adds a field, so that trigger parses back as defaults.
             string[] values = value.Split( ';' );
-            if ( values.Length == 3 )
+            if ( values.Length == 3 || values.Length == 4 )
             {
                 ttrig.Legend = values[0];
+                ttrig.Loop = values.Length == 4 && values[3] == bool.TrueString;
 
                 MidiTime mt;
                 if ( MidiTime.TryParse( values[1], out mt ) )

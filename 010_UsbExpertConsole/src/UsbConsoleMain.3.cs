@@ -330,10 +330,10 @@ namespace UsbExpertConsole
 
                 // The time spent sending is subtracted from the sleep, so each pass starts one
                 // interval after the last. For example, a 40 ms interval with a 15 ms send sleeps
-                // 25 ms.
+                // 25 ms; a send longer than the interval does not sleep.
                 this.processingDelay.Stop();
 
-                Thread.Sleep(this.dmxTestInterval - this.processingDelay.Elapsed);
+                Thread.Sleep(this.processingDelay.Elapsed < this.dmxTestInterval ? this.dmxTestInterval - this.processingDelay.Elapsed : TimeSpan.Zero);
             }
         }
 

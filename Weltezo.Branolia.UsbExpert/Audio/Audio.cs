@@ -30,14 +30,12 @@ namespace Weltezo.Branolia.UsbExpert.Audio
 
         void IAudioEvents.NewAudioLevel(List<AudioLevel> levels)
         {
-            var handler = NewAudioLevel;
-            if (handler != null) handler(levels);
+            Raise(NewAudioLevel, levels);
         }
 
         void IAudioEvents.NewAudioTrigger(List<AudioLevel> triggers)
         {
-            var handler = NewAudioTrigger;
-            if (handler != null) handler(triggers);
+            Raise(NewAudioTrigger, triggers);
         }
 
         #endregion

@@ -29,14 +29,12 @@ namespace Weltezo.Branolia.UsbExpert.Boot
 
         void IBootEvents.ProgramSoftwareProgress(ProgramSoftwareProgress progress)
         {
-            var handler = ProgramSoftwareProgress;
-            if (handler != null) handler(progress);
+            Raise(ProgramSoftwareProgress, progress);
         }
 
         void IBootEvents.ProgramSoftwareComplete(ProgramSoftwareProgress progress)
         {
-            var handler = ProgramSoftwareComplete;
-            if (handler != null) handler(progress);
+            Raise(ProgramSoftwareComplete, progress);
         }
 
         #endregion

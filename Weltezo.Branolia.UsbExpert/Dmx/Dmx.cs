@@ -88,26 +88,22 @@ namespace Weltezo.Branolia.UsbExpert.Dmx
 
         void IDmxEvents.NewDmxInput(DmxData data)
         {
-            var handler = NewDmxInput;
-            if (handler != null) handler(data);
+            Raise(NewDmxInput, data);
         }
 
         void IDmxEvents.NewDmxOutput(DmxData data)
         {
-            var handler = NewDmxOutput;
-            if (handler != null) handler(data);
+            Raise(NewDmxOutput, data);
         }
 
         void IDmxEvents.NewRdmData(DmxData data)
         {
-            var handler = NewRdmData;
-            if (handler != null) handler(data);
+            Raise(NewRdmData, data);
         }
 
         void IDmxEvents.NewRdmDeviceFound(List<RdmDeviceValue> devices)
         {
-            var handler = NewRdmDeviceFound;
-            if (handler != null) handler(devices);
+            Raise(NewRdmDeviceFound, devices);
         }
 
         #endregion

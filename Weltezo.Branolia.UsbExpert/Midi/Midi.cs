@@ -64,20 +64,17 @@ namespace Weltezo.Branolia.UsbExpert.Midi
 
         void IMidiEvents.NewMidiCommand(MidiCommand command)
         {
-            var handler = NewMidiCommand;
-            if (handler != null) handler(command);
+            Raise(NewMidiCommand, command);
         }
 
         void IMidiEvents.NewMidiTimecode(MidiTimeInformation timecode)
         {
-            var handler = NewMidiTimecode;
-            if (handler != null) handler(timecode);
+            Raise(NewMidiTimecode, timecode);
         }
 
         void IMidiEvents.NewGeneratorTimecode(MidiTimeInformation timecode)
         {
-            var handler = NewGeneratorTimecode;
-            if (handler != null) handler(timecode);
+            Raise(NewGeneratorTimecode, timecode);
         }
 
         #endregion

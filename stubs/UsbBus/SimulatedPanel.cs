@@ -435,12 +435,13 @@ namespace Weltezo.WinUSB
                 case 11: // RequestPortState: port, then one direction byte for each port (1: output)
                     Reply(pipe, 0x59, new byte[] { 11, p[1] }.Concat(dmxDirections).ToArray());
                     break;
-                case 1: // TxBreak, TxAutoRx: transmit; Rx: receive
+                case 1: // TxBreak, TxAutoRx: transmit (TxAutoRx of 0 frames: receive); Rx: receive
                 case 2:
                 case 3:
+                    bool input = p[0] == 3 || (p[0] == 2 && p.Length > 2 && p[2] == 0);
                     if (p[1] >= 1 && p[1] <= dmxDirections.Length)
-                        dmxDirections[p[1] - 1] = (byte)(p[0] == 3 ? 0 : 1);
-                    Print("DMX port {0} set to {1}", p[1], p[0] == 3 ? "input" : "output");
+                        dmxDirections[p[1] - 1] = (byte)(input ? 0 : 1);
+                    Print("DMX port {0} set to {1}", p[1], input ? "input" : "output");
                     break;
                 default:
                     Print("DMX control {0} port {1}: {2}", p[0], p[1], Hex(p.Skip(2)));

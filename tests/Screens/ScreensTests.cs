@@ -11,6 +11,7 @@ using CustomControl.HungryTextBox;
 using Weltezo.Menus;
 using Weltezo.Menus.Keyboard;
 using Weltezo.Screens.Framework;
+using Weltezo.Tests.Common;
 using Xunit;
 
 namespace Weltezo.Tests.Screens
@@ -296,7 +297,9 @@ namespace Weltezo.Tests.Screens
             // 8 x 4 pixels, one bit a pixel, rows padded to 4 bytes.
             byte[] data = { 0x80, 0, 0, 0, 0x40, 0, 0, 0, 0, 0, 0, 0, 0x01, 0, 0, 0 };
 
-            Bitmap image = new BppBitmap(data, 8, 4).Image;
+            // BppBitmap is internal to the framework.
+            Type type = typeof(Weltezo.Screens.Framework.Screen).Assembly.GetType("Weltezo.Screens.Framework.BppBitmap");
+            var image = (Bitmap)type.GetProperty("Image").GetValue(Activator.CreateInstance(type, data, 8, 4));
 
             Assert.Equal(new Size(4, 8), image.Size);
             var white = new List<Point>();
@@ -311,6 +314,71 @@ namespace Weltezo.Tests.Screens
                 }
             // (x, y) of the panel lands on (y, 7 - x).
             Assert.Equal(new[] { new Point(0, 7), new Point(1, 6), new Point(3, 0) }, white);
+        }
+    }
+
+    public class ScreenRenderTests
+    {
+        /// <summary>
+        /// A panel screen with a black square half covered by a white panel added after it, and a
+        /// framed child that holds a black square of its own.
+        /// </summary>
+        private class PanelScreen : Weltezo.Screens.Framework.Screen
+        {
+            public PanelScreen()
+            {
+                Size = new Size(256, 64);
+                var frame = new UserControl { BorderStyle = BorderStyle.FixedSingle, BackColor = Color.White, Location = new Point(20, 10), Size = new Size(60, 40) };
+                frame.Controls.Add(new Panel { BackColor = Color.Black, Location = new Point(10, 10), Size = new Size(10, 10) });
+                Controls.Add(frame);
+                Controls.Add(new Panel { BackColor = Color.Black, Location = new Point(200, 20), Size = new Size(20, 20) });
+                Controls.Add(new Panel { BackColor = Color.White, Location = new Point(210, 10), Size = new Size(30, 40) });
+            }
+        }
+
+        private static int Dark(Bitmap image, Rectangle area)
+        {
+            int count = 0;
+            for (int x = area.Left; x < area.Right; x++)
+                for (int y = area.Top; y < area.Bottom; y++)
+                    if (Ui.Dark(image.GetPixel(x, y)))
+                        count++;
+            return count;
+        }
+
+        [Fact]
+        public void Screen_SendsThePanelAnImageWithItsChildControlsInTheirPlaces()
+        {
+            Ui.Run(() =>
+            {
+                using (var rig = new UsbServiceRig("showsafe pid=0x0220 id=0x71 version=5.0.3 screen=256x65x1 reverse=yes\n"))
+                using (var screen = new PanelScreen())
+                {
+                    screen.Show();
+                    screen.AcwConnector = new AcwScreenConnector();
+                    screen.AcwConnector.ConnectToAcw();
+                    screen.ScreenId = 113;
+                    // The panel's size comes back, then the screen draws itself and sends the image.
+                    Ui.PumpUntil(() => rig.HasLine("showsafe: screen layer 0 being written"), 20);
+                    Ui.PumpUntil(() => false, 1);
+
+                    string png = Path.Combine(rig.Folder, "screen.png");
+                    rig.Input("showsafe png 0 " + png);
+                    rig.WaitFor("saved to " + png);
+                    Bitmap image;
+                    using (var file = new Bitmap(png))
+                        image = new Bitmap(file);
+
+                    // The panel shows the image a row higher (006 packs the ShowSafe screen one
+                    // row off), so the squares are checked a row inside their top and bottom.
+                    // As DrawToBitmap on Windows draws them, the child added last comes out on top.
+                    Assert.Equal(180, Dark(image, new Rectangle(200, 21, 10, 18)));
+                    Assert.Equal(0, Dark(image, new Rectangle(210, 21, 10, 18)));
+                    // The grandchild sits inside the frame's one-pixel border.
+                    Assert.Equal(80, Dark(image, new Rectangle(31, 22, 10, 8)));
+                    Assert.Equal(300, Dark(image, new Rectangle(0, 0, image.Width, image.Height)));
+                }
+            });
         }
     }
 }

@@ -6,67 +6,56 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Microsoft.Win32;
-using Weltezo.ShowSafe.Controller;
-using Weltezo.Tests.Screens;
+using Weltezo.Tests.Common;
 using Xunit;
 
 namespace Weltezo.Tests.ShowSafe
 {
     /// <summary>
-    /// The USB panel service (006's program) with the USB bus stand-in holding one simulated
-    /// ShowSafe screen panel, id 113, and the AcwShell stand-in, each run as its program. Keys go
-    /// in through the stand-in's input file; the panel's screen comes back as a PNG it saves.
+    /// The USB panel service (006's program, through UsbServiceRig) with the USB bus stand-in
+    /// holding one simulated ShowSafe screen panel, id 113, and the AcwShell stand-in, each run as
+    /// its program. Keys go in through the stand-in's input file; the panel's screen comes back as
+    /// a PNG it saves. The tracking-backup registry values are put back afterwards.
     /// </summary>
     public sealed class ShowSafeRig : IDisposable
     {
         private const string Key = @"Software\Weltezo\Diamond\TrackingBackup";
 
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "ShowSafeTests-" + Guid.NewGuid().ToString("N"));
-        private readonly string input;
-        private readonly Process service;
-        private readonly Process shell;
-        private readonly List<string> serviceLines = new List<string>();
-        private readonly List<string> shellLines = new List<string>();
         private readonly Dictionary<string, object> savedValues = new Dictionary<string, object>();
+        private readonly string bin = Path.GetDirectoryName(typeof(ShowSafeRig).Assembly.Location);
+        private readonly Process shell;
         private int screens;
 
         public ShowSafeRig()
         {
-            Directory.CreateDirectory(folder);
-            string panels = Path.Combine(folder, "UsbPanels.txt");
-            input = Path.Combine(folder, "UsbInput.txt");
-            File.WriteAllText(panels, "showsafe pid=0x0220 id=0x71 version=5.0.3 bootversion=1.4 chip=3 serial=00056789 mac=00-50-C2-11-22-77 screen=256x65x1\n");
-            File.WriteAllText(input, "");
-
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
+            using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Key))
             {
                 foreach (string name in key.GetValueNames())
                     savedValues[name] = key.GetValue(name);
             }
-            SetRegistry("ConnectionState", 0);
-            SetRegistry("SlaveMode", 0);
 
-            string bin = Path.GetDirectoryName(typeof(ShowSafeRig).Assembly.Location);
-            service = Start(Path.Combine(bin, "Weltezo.UsbExpert.exe"), serviceLines, panels);
-            WaitFor(serviceLines, "running", 20);
-            shell = Start(Path.Combine(bin, "AcwShell.exe"), shellLines, panels);
-            WaitFor(shellLines, "listening", 20);
+            Service = new UsbServiceRig("showsafe pid=0x0220 id=0x71 version=5.0.3 bootversion=1.4 chip=3 serial=00056789 mac=00-50-C2-11-22-77 screen=256x65x1 reverse=yes\n");
+            shell = Start("AcwShell.exe", ShellLines);
+            ShellLines.WaitFor(l => l.Contains("listening"));
         }
 
-        private Process Start(string program, List<string> lines, string panels)
+        public UsbServiceRig Service { get; private set; }
+
+        public Received<string> ShellLines { get; } = new Received<string>();
+
+        public Process Start(string program, Received<string> lines)
         {
-            var start = new ProcessStartInfo("mono", "\"" + program + "\"")
+            var process = new Process
             {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-                RedirectStandardInput = true,
-                WorkingDirectory = folder
+                StartInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(bin, program) + "\"")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    WorkingDirectory = bin
+                }
             };
-            start.EnvironmentVariables["USBBUS_PANELS"] = panels;
-            start.EnvironmentVariables["USBBUS_INPUT"] = input;
-            var process = new Process { StartInfo = start };
-            DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            DataReceivedEventHandler add = (s, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.OutputDataReceived += add;
             process.ErrorDataReceived += add;
             process.Start();
@@ -74,19 +63,6 @@ namespace Weltezo.Tests.ShowSafe
             process.BeginErrorReadLine();
             return process;
         }
-
-        /// <summary>
-        /// Pumps the WinForms thread (the tests run on it) until a line holding text appears.
-        /// </summary>
-        public static bool WaitFor(List<string> lines, string text, int seconds = 10)
-        {
-            Ui.PumpUntil(() => { lock (lines) return lines.Any(l => l.Contains(text)); }, seconds);
-            lock (lines) return lines.Any(l => l.Contains(text));
-        }
-
-        public List<string> ServiceLines { get { return serviceLines; } }
-
-        public List<string> ShellLines { get { return shellLines; } }
 
         /// <summary>
         /// Presses (down, then up) panel 113's key A, B or C: key codes 3, 2 and 1.
@@ -99,73 +75,113 @@ namespace Weltezo.Tests.ShowSafe
 
         public void Hold(char key, bool down)
         {
-            File.AppendAllText(input, string.Format("showsafe key {0} {1}\n", 'D' - key, down ? "down" : "up"));
-            Ui.PumpUntil(() => false, 1);
+            Service.Input(string.Format("showsafe key {0} {1}", 'D' - key, down ? "down" : "up"));
+            Thread.Sleep(400);
         }
 
         /// <summary>
-        /// The image the service holds for the panel's screen (layer 0), after the screen has had
-        /// time to send its latest drawing.
+        /// The panel's screen (layer 0) once the WinForms thread this runs on has pumped its
+        /// messages for a second, so that a Screen made on it has sent its latest drawing.
         /// </summary>
         public Bitmap Screen()
         {
-            Ui.PumpUntil(() => false, 1);
-            string png = Path.Combine(folder, "screen" + (++screens) + ".png");
-            File.AppendAllText(input, "showsafe png 0 " + png + "\n");
-            Ui.PumpUntil(() => File.Exists(png) && new FileInfo(png).Length > 0);
-            Thread.Sleep(100);
-            using (var file = new Bitmap(png))
-                return new Bitmap(file);
+            DateTime until = DateTime.UtcNow.AddSeconds(1);
+            Weltezo.Tests.Screens.Ui.PumpUntil(() => DateTime.UtcNow >= until);
+            return Screen(image => true);
+        }
+
+        /// <summary>
+        /// The panel's screen (layer 0) as the service holds it, saved again until it shows what
+        /// the test waits for (or the time is up).
+        /// </summary>
+        public Bitmap Screen(Func<Bitmap, bool> shows, int seconds = 10)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                string png = Path.Combine(Service.Folder, "screen" + (++screens) + ".png");
+                int mark = Service.LineCount;
+                Service.Input("showsafe png 0 " + png);
+                Service.WaitFor("saved to " + png, mark);
+                Bitmap image;
+                using (var file = new Bitmap(png))
+                    image = new Bitmap(file);
+                if (shows(image) || DateTime.UtcNow > end)
+                    return image;
+                Thread.Sleep(300);
+            }
         }
 
         public void SetRegistry(string name, int value)
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
+            using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Key))
                 key.SetValue(name, value);
         }
 
         public int GetRegistry(string name)
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Key))
+            using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Key))
                 return (int)key.GetValue(name, -1);
         }
 
         public void Dispose()
         {
-            foreach (Process process in new[] { shell, service })
-            {
-                if (!process.HasExited)
-                    process.Kill();
-                process.WaitForExit(5000);
-            }
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Key))
+            shell.Kill();
+            shell.WaitForExit();
+            Service.Dispose();
+            using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Key))
             {
                 foreach (string name in key.GetValueNames())
                     key.DeleteValue(name);
                 foreach (var value in savedValues)
                     key.SetValue(value.Key, value.Value);
             }
-            Directory.Delete(folder, true);
         }
     }
 
     /// <summary>
-    /// The controller as its Program starts it: ScreenManager.Start on the WinForms thread, against
-    /// the service, the screen panel 113 and the AcwShell stand-in.
+    /// Each job from `mono Weltezo.ShowSafe.Controller.exe` (its Program: ScreenManager.Start and the
+    /// message loop), against a service, screen panel 113 (blank at first) and AcwShell stand-in of
+    /// its own.
     /// </summary>
-    public class ShowSafeControllerTests : IClassFixture<ShowSafeRig>
+    public class ShowSafeControllerTests : IDisposable
     {
-        // Backlight strobe packets the panel receives (StrobeLoHi, then low, high, up and down
-        // times), as the USB bus stand-in prints them.
-        private const string Steady = "strobe mode 1: 00 00 03 FF FF FF C0 00";
-        private const string SlowBlink = "strobe mode 1: 00 00 03 FF 01 00 C0 00";
-        private const string VerySlowBlink = "strobe mode 1: 00 00 00 01 01 00 C0 00";
+        // Backlight strobe packets as the USB bus stand-in prints them.
+        private const string Steady = "strobe mode 1 low 0 high 1023 trigger 0xFFFF";
+        private const string SlowBlink = "strobe mode 1 low 0 high 1023 trigger 0x0100";
+        private const string VerySlowBlink = "strobe mode 1 low 0 high 1 trigger 0x0100";
 
-        private readonly ShowSafeRig rig;
+        // Places on the 256x64 screen: the status line; the black title strip of the side menu,
+        // closed and opened; the dialogs' black title bar.
+        private static readonly Rectangle StatusLine = new Rectangle(3, 3, 150, 16);
+        private static readonly Rectangle ClosedMenu = new Rectangle(244, 5, 10, 50);
+        private static readonly Rectangle OpenMenu = new Rectangle(163, 5, 10, 50);
+        private static readonly Rectangle DialogTitle = new Rectangle(60, 4, 90, 12);
 
-        public ShowSafeControllerTests(ShowSafeRig rig)
+        private readonly ShowSafeRig rig = new ShowSafeRig();
+        private readonly Received<string> controllerLines = new Received<string>();
+        private Process controller;
+
+        /// <summary>
+        /// Starts the controller with the tracking state Connecting, and waits for the strobe that
+        /// state gives: ScreenManager.Start sends it once the panel keys are subscribed.
+        /// </summary>
+        private void StartController()
         {
-            this.rig = rig;
+            rig.SetRegistry("ConnectionState", 1);
+            int mark = rig.Service.LineCount;
+            controller = rig.Start("Weltezo.ShowSafe.Controller.exe", controllerLines);
+            rig.Service.WaitFor(SlowBlink, mark, 60);
+        }
+
+        public void Dispose()
+        {
+            if (controller != null && !controller.HasExited)
+            {
+                controller.Kill();
+                controller.WaitForExit();
+            }
+            rig.Dispose();
         }
 
         private static int Dark(Bitmap image, Rectangle area)
@@ -178,118 +194,85 @@ namespace Weltezo.Tests.ShowSafe
             return count;
         }
 
-        private static bool Same(Bitmap a, Bitmap b, Rectangle area)
+        private static bool Shown(Bitmap image, Rectangle area)
         {
-            for (int x = area.Left; x < area.Right; x++)
-                for (int y = area.Top; y < area.Bottom; y++)
-                    if (a.GetPixel(x, y) != b.GetPixel(x, y))
-                        return false;
-            return true;
+            return Dark(image, area) > area.Width * area.Height / 2;
         }
 
-        private static readonly Rectangle StatusText = new Rectangle(3, 3, 200, 16);
-        private static readonly Rectangle MenuStrip = new Rectangle(236, 0, 20, 64);
-        private static readonly Rectangle DialogTitle = new Rectangle(30, 4, 180, 14);
-
-        private void RunController(Action<ScreenManager> body)
+        private void Unlock()
         {
-            Ui.Run(() =>
-            {
-                var manager = new ScreenManager();
-                manager.Start();
-                try
-                {
-                    body(manager);
-                }
-                finally
-                {
-                    manager.Stop();
-                }
-            });
+            rig.Hold('A', true);
+            rig.Press('C');
+            rig.Hold('A', false);
         }
 
         [Fact]
         public void Start_DrawsStatusAndSideMenuOnScreen113_AndStrobesForTheTrackingState()
         {
-            rig.SetRegistry("ConnectionState", 1);
+            StartController();                  // Connecting: SlowBlink
 
-            RunController(manager =>
-            {
-                Assert.True(ShowSafeRig.WaitFor(rig.ServiceLines, SlowBlink));
-
-                Bitmap screen = rig.Screen();
-                Assert.True(Dark(screen, StatusText) > 30, "status text drawn");
-                Assert.True(Dark(screen, MenuStrip) > 200, "menu strip drawn");
-            });
+            Bitmap screen = rig.Screen(s => Dark(s, StatusLine) > 100 && Shown(s, ClosedMenu));
+            Assert.True(Dark(screen, StatusLine) > 100, "status line drawn");
+            Assert.True(Shown(screen, ClosedMenu), "side menu drawn");
         }
 
         [Fact]
         public void TrackingStateChangeInTheRegistry_ChangesStatusTextAndBacklight()
         {
-            rig.SetRegistry("ConnectionState", 1);
+            StartController();
+            int connecting = Dark(rig.Screen(s => Dark(s, StatusLine) > 100), StatusLine);
+            int mark = rig.Service.LineCount;
 
-            RunController(manager =>
-            {
-                Bitmap before = rig.Screen();
-                int strobes = rig.ServiceLines.Count(l => l.Contains("strobe"));
+            rig.SetRegistry("ConnectionState", 2);
 
-                rig.SetRegistry("ConnectionState", 2);
+            rig.Service.WaitFor(VerySlowBlink, mark);
+            Assert.NotEqual(connecting, Dark(rig.Screen(s => Dark(s, StatusLine) != connecting), StatusLine));
 
-                Assert.True(ShowSafeRig.WaitFor(rig.ServiceLines, VerySlowBlink));
-                Assert.False(Same(before, rig.Screen(), StatusText), "status text changed");
-
-                rig.SetRegistry("ConnectionState", 3);
-                Assert.True(ShowSafeRig.WaitFor(rig.ServiceLines, Steady));
-            });
+            rig.SetRegistry("ConnectionState", 3);
+            rig.Service.WaitFor(Steady, mark);
         }
 
         [Fact]
         public void PanelKeys_UnlockAndDriveTheMenu_DialogsShowAndHide_ModeSetsSlaveMode()
         {
-            RunController(manager =>
-            {
-                Bitmap locked = rig.Screen();
+            rig.SetRegistry("SlaveMode", 0);
+            StartController();
 
-                // Key lock: hold A, press C.
-                rig.Hold('A', true);
-                rig.Press('C');
-                rig.Hold('A', false);
-                Bitmap open = rig.Screen();
-                Assert.True(Dark(open, new Rectangle(160, 0, 70, 64)) > Dark(locked, new Rectangle(160, 0, 70, 64)), "menu opened");
+            rig.Press('B');                     // locked: the menu stays closed
+            Assert.False(Shown(rig.Screen(s => true), OpenMenu), "locked menu opened");
 
-                rig.Press('B');                     // Network: dialog shows, Network menu
-                Assert.True(Dark(rig.Screen(), DialogTitle) > 1000, "network dialog shown");
-                rig.Press('C');                     // Back: dialog hides
-                Assert.True(Dark(rig.Screen(), DialogTitle) < 1000, "network dialog hidden");
+            Unlock();
+            Assert.True(Shown(rig.Screen(s => Shown(s, OpenMenu)), OpenMenu), "menu opened");
 
-                rig.Press('A');                     // Restart: dialog shows, Restart menu
-                Assert.True(Dark(rig.Screen(), DialogTitle) > 1000, "restart dialog shown");
-                rig.Press('C');                     // Cancel: dialog hides
-                Assert.True(Dark(rig.Screen(), DialogTitle) < 1000, "restart dialog hidden");
+            rig.Press('B');                     // Network: dialog and Network menu
+            Assert.True(Shown(rig.Screen(s => Shown(s, DialogTitle)), DialogTitle), "network dialog shown");
+            rig.Press('C');                     // Back: dialog hides, Main menu
+            Assert.False(Shown(rig.Screen(s => !Shown(s, DialogTitle)), DialogTitle), "network dialog hidden");
 
-                rig.Press('C');                     // Mode
-                rig.Press('B');                     // Slave
-                Assert.Equal(1, rig.GetRegistry("SlaveMode"));
-                rig.Press('C');                     // Mode
-                rig.Press('A');                     // Master
-                Assert.Equal(0, rig.GetRegistry("SlaveMode"));
-            });
+            rig.Press('A');                     // Restart: dialog and Restart menu
+            Assert.True(Shown(rig.Screen(s => Shown(s, DialogTitle)), DialogTitle), "restart dialog shown");
+            rig.Press('C');                     // Cancel: dialog hides, Main menu
+            Assert.False(Shown(rig.Screen(s => !Shown(s, DialogTitle)), DialogTitle), "restart dialog hidden");
+
+            rig.Press('C');                     // Mode
+            rig.Press('B');                     // Slave
+            UsbServiceRig.WaitUntil(() => rig.GetRegistry("SlaveMode") == 1, 10, "SlaveMode 1");
+            rig.Press('C');                     // Mode
+            rig.Press('A');                     // Master
+            UsbServiceRig.WaitUntil(() => rig.GetRegistry("SlaveMode") == 0, 10, "SlaveMode 0");
         }
 
         [Fact]
         public void RestartFromTheMenu_ReachesTheAcwShell()
         {
-            RunController(manager =>
-            {
-                rig.Hold('A', true);
-                rig.Press('C');
-                rig.Hold('A', false);
+            StartController();
+            int mark = rig.ShellLines.Items.Count;
 
-                rig.Press('A');                     // Restart: dialog and Restart menu
-                rig.Press('A');                     // Restart
+            Unlock();
+            rig.Press('A');                     // Restart: dialog and Restart menu
+            rig.Press('A');                     // Restart
 
-                Assert.True(ShowSafeRig.WaitFor(rig.ShellLines, "RestartApplications requested"));
-            });
+            rig.ShellLines.WaitFor(l => l.Contains("RestartApplications requested"), 10, mark);
         }
     }
 }

@@ -992,8 +992,8 @@ namespace Weltezo.UsbExpert.Panels
                 {
                     // A successful reset or suspend disposes this panel, so it cannot be used
                     // afterwards.
-                    this.Dispose();
                     OnStatusChanged(new StatusChangedEventArgs(PanelState.Normal, "Usb Device Successfully Reset", null));
+                    this.Dispose();
                 }
                 else
                 {
@@ -1008,8 +1008,8 @@ namespace Weltezo.UsbExpert.Panels
             {
                 if (Device.Suspend())
                 {
-                    this.Dispose();
                     OnStatusChanged(new StatusChangedEventArgs(PanelState.Normal, "Usb Device Entering Power Suspend", null));
+                    this.Dispose();
                 }
                 else
                 {

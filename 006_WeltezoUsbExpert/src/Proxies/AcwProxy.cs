@@ -12,8 +12,8 @@ namespace Weltezo.UsbExpert.Proxies
     #endregion
 
     /// <summary>
-    /// Shared WCF setup for the hub, panel and LED proxies: an unsecured net.tcp binding on the
-    /// port and path chosen by each contract.
+    /// Shared WCF setup for the hub, panel and LED proxies: an unsecured net.tcp binding on a fixed
+    /// port, with the path chosen by each contract.
     /// </summary>
     internal class AcwProxy<TChannel> : AcwSubscriberBase<TChannel>
                                                  where TChannel : class, IAcwSubscription
@@ -34,7 +34,7 @@ namespace Weltezo.UsbExpert.Proxies
 
             this.endpoint = new EndpointAddress(string.Format("net.tcp://{0}:{1}/{2}",
                                                               hostname,
-                                                              Constants.TcpPortOf(endpointSuffix),
+                                                              818,
                                                               endpointSuffix));
 
 

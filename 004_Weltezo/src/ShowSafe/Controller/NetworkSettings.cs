@@ -85,7 +85,7 @@ namespace Weltezo.ShowSafe.Controller
             this.titleLabel.Size = new System.Drawing.Size(251, 20);
             this.titleLabel.TabIndex = 0;
             this.titleLabel.Text = "Network Settings";
-            this.titleLabel.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.titleLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             // 
             // nameLabel
             // 

@@ -50,7 +50,7 @@ namespace Weltezo.ShowSafe.Controller
             this.titleLabel.Size = new System.Drawing.Size(251, 20);
             this.titleLabel.TabIndex = 0;
             this.titleLabel.Text = "Restart Software";
-            this.titleLabel.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.titleLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             // 
             // questionLabel
             // 
@@ -60,8 +60,8 @@ namespace Weltezo.ShowSafe.Controller
             this.questionLabel.Name = "questionLabel";
             this.questionLabel.Size = new System.Drawing.Size(251, 45);
             this.questionLabel.TabIndex = 1;
-            this.questionLabel.Text = "Restart the console applications?";
-            this.questionLabel.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+            this.questionLabel.Text = "Restart all applications?";
+            this.questionLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
             // 
             // RestartDisplay
             // 

@@ -400,13 +400,14 @@ namespace Weltezo.Screens.Framework
         }
 
         /// <summary>
-        /// Paints each visible child at its place in the parent's client area, the lowest first,
-        /// and then that child's own children.
+        /// Paints each visible child at its place in the parent's client area, and then that
+        /// child's own children. As DrawToBitmap on Windows, it goes in Controls order, so the
+        /// last child of the collection comes out on top.
         /// </summary>
         private void DrawChildren(Control parent, Graphics g)
         {
             int border = (parent.Width - parent.ClientSize.Width) / 2;
-            for (int i = parent.Controls.Count - 1; i >= 0; i--)
+            for (int i = 0; i < parent.Controls.Count; i++)
             {
                 Control child = parent.Controls[i];
                 if (child.Visible)

@@ -1,0 +1,341 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
+using UsbExpertConsole;
+using Weltezo.Tests.Common;
+using Xunit;
+
+namespace Weltezo.Tests.UsbConsole
+{
+    /// <summary>
+    /// The xunit collection of every test that drives the USB test console's window: they share
+    /// one <see cref="ConsoleWindow"/> (the console allows one window per process) and run one
+    /// after another. Use: <c>[Collection(ConsoleWindow.Collection)]</c> on the test class and a
+    /// constructor parameter <c>ConsoleWindow console</c>.
+    /// </summary>
+    [CollectionDefinition(ConsoleWindow.Collection)]
+    public class ConsoleCollection : ICollectionFixture<ConsoleWindow>
+    {
+    }
+
+    /// <summary>
+    /// 010's window (UsbConsoleMain) running on a WinForms thread of its own, connected to the USB
+    /// service (<see cref="UsbServiceRig"/>, a child process) with the simulated panels of
+    /// data/UsbPanels.txt. The window is made while the service is still absent, as when the
+    /// console starts first: it retries every 6 s and connects once the service is up
+    /// (<see cref="StatusAtStart"/> keeps what it said before). Controls are found by their names
+    /// (the designer names each after its field), clicked with PerformClick on the window's
+    /// thread; modal dialogs are answered with <see cref="Answer"/>. All panels but wing and
+    /// dmx are unplugged once the window is up (a test plugs in the one it uses).
+    /// </summary>
+    public sealed class ConsoleWindow : IDisposable
+    {
+        public const string Collection = "USB test console";
+
+        private readonly Thread thread;
+
+        public ConsoleWindow()
+        {
+            Exception error = null;
+            using (var created = new ManualResetEventSlim())
+            {
+                thread = new Thread(() =>
+                {
+                    try
+                    {
+                        Window = new UsbConsoleMain();
+                        Window.Shown += (sender, e) => created.Set();
+                        Application.Run(Window);
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                        created.Set();
+                    }
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.IsBackground = true;
+                thread.Start();
+                Assert.True(created.Wait(60000), "The console window did not open");
+            }
+            if (error != null)
+                throw new InvalidOperationException("The console window did not open", error);
+
+            StatusAtStart = Ui(() => Status);
+            Service = new UsbServiceRig(File.ReadAllText(Data("UsbPanels.txt")));
+            WaitUntil(() => Status == "Acw Usb Service Connected...", 20, "the console to connect");
+
+            // The constructor read the software catalogue from "Panel Software" next to the
+            // program, which here is the test runner: the same catalogue also reads the test data.
+            Ui(() => ((Weltezo.UsbExpert.PanelSoftwareCatalogue)Field("_panelSoftware")).Find(Data("Panel Software")));
+            foreach (string panel in new[] { "old1", "old2", "old3", "old4", "spare" })
+                Service.Input(panel + " unplug");
+            WaitUntil(() => PanelNames().Length == 2, 20, "all but wing and dmx to leave the panel list");
+        }
+
+        /// <summary>The window; touch it only through <see cref="Ui"/>.</summary>
+        public UsbConsoleMain Window { get; private set; }
+
+        public UsbServiceRig Service { get; private set; }
+
+        /// <summary>The status bar's text before the service was started.</summary>
+        public string StatusAtStart { get; private set; }
+
+        /// <summary>The status bar's text (on the window's thread).</summary>
+        public string Status
+        {
+            get { return Find<ToolStripItem>("StatusLbl").Text; }
+        }
+
+        /// <summary>A file of tests/Console/data.</summary>
+        public static string Data(string name, [CallerFilePath] string here = "")
+        {
+            return Path.Combine(Path.GetDirectoryName(here), "data", name);
+        }
+
+        /// <summary>Runs code on the window's thread.</summary>
+        public void Ui(Action action)
+        {
+            Window.Invoke(action);
+        }
+
+        public T Ui<T>(Func<T> function)
+        {
+            return (T)Window.Invoke(function);
+        }
+
+        /// <summary>
+        /// A control or menu item of the window by name (on the window's thread). Controls on a
+        /// tab page that is not shown are found too.
+        /// </summary>
+        public T Find<T>(string name) where T : class
+        {
+            object found = Window.Controls.Find(name, true).FirstOrDefault();
+            if (found == null)
+                found = Window.MainMenuStrip.Items.Find(name, true).FirstOrDefault();
+            if (found == null)
+                found = Field(name);
+            Assert.True(found is T, name + " is no " + typeof(T).Name);
+            return (T)found;
+        }
+
+        /// <summary>A field of the window (its state, dialogs and components), by name.</summary>
+        public object Field(string name)
+        {
+            FieldInfo field = typeof(UsbConsoleMain).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            Assert.True(field != null, "UsbConsoleMain has no field " + name);
+            return field.GetValue(Window);
+        }
+
+        /// <summary>
+        /// Clicks a button or menu item as a person would: it must be enabled and shown (a
+        /// button's tab page selected first, see <see cref="ShowTab"/>).
+        /// </summary>
+        public void Click(string name)
+        {
+            Ui(() => ClickNow(name));
+        }
+
+        private void ClickNow(string name)
+        {
+            var item = Find<Component>(name);
+            if (item is ToolStripItem)
+            {
+                Assert.True(((ToolStripItem)item).Enabled, name + " is disabled");
+                ((ToolStripItem)item).PerformClick();
+            }
+            else
+            {
+                var button = (Button)item;
+                Assert.True(button.CanSelect, name + " is disabled or not shown");
+                button.PerformClick();
+            }
+        }
+
+        /// <summary>Selects a tab page of the panel tabs; it must be shown.</summary>
+        public void ShowTab(string name)
+        {
+            Ui(() =>
+            {
+                var tabs = Find<TabControl>("panelTabs");
+                var page = Find<TabPage>(name);
+                Assert.Contains(page, tabs.TabPages.Cast<TabPage>());
+                tabs.SelectedTab = page;
+            });
+        }
+
+        /// <summary>Selects a panel of the connected panel list, as a click on it does.</summary>
+        public void SelectPanel(int panelId)
+        {
+            Ui(() =>
+            {
+                var list = Find<ListView>("connectedPanelList");
+                var item = list.Items.Cast<ListViewItem>().FirstOrDefault(i => ((Weltezo.Branolia.UsbExpert.PanelInformation)i.Tag).PanelId == panelId);
+                Assert.True(item != null, "No panel " + panelId + " in " + string.Join(", ", PanelNames()));
+                list.SelectedItems.Clear();
+                item.Selected = true;
+            });
+        }
+
+        /// <summary>The information of a listed panel (null when not listed).</summary>
+        public Weltezo.Branolia.UsbExpert.PanelInformation Panel(int panelId)
+        {
+            return Ui(() => Find<ListView>("connectedPanelList").Items.Cast<ListViewItem>().Select(i => (Weltezo.Branolia.UsbExpert.PanelInformation)i.Tag).FirstOrDefault(p => p.PanelId == panelId));
+        }
+
+        /// <summary>The texts of the connected panel list.</summary>
+        public string[] PanelNames()
+        {
+            return Ui(() => Find<ListView>("connectedPanelList").Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
+        }
+
+        /// <summary>The items of a list box, as text.</summary>
+        public string[] Lines(string listBox)
+        {
+            return Ui(() => Find<ListBox>(listBox).Items.Cast<object>().Select(i => i.ToString()).ToArray());
+        }
+
+        /// <summary>Waits for a condition checked on the window's thread; fails the test on timeout.</summary>
+        public void WaitUntil(Func<bool> condition, int seconds, string what)
+        {
+            UsbServiceRig.WaitUntil(() => Ui(condition), seconds, what);
+        }
+
+        /// <summary>
+        /// Runs an action on the window's thread that opens a modal dialog and answers it as a
+        /// person would: a file dialog by typing the file name into it and pressing Open/Save, a
+        /// message box by closing it with the given result. Returns the message box's text (a file
+        /// dialog's: the file name).
+        /// </summary>
+        public string Answer(Action opens, string fileName = null, DialogResult result = DialogResult.OK)
+        {
+            Window.BeginInvoke(opens);
+            Form dialog = null;
+            UsbServiceRig.WaitUntil(() => (dialog = Ui(OpenDialog)) != null, 20, "a dialog to open");
+            string answer = Ui(() =>
+            {
+                if (dialog.GetType().Name == "MessageBoxForm")
+                {
+                    string text = (string)Private(dialog, "msgbox_text");
+                    dialog.DialogResult = result;
+                    return text;
+                }
+                object fileDialog = Private(dialog, "owner");
+                ((ComboBox)Private(fileDialog, "fileNameComboBox")).Text = fileName;
+                ((Button)Private(fileDialog, "openSaveButton")).PerformClick();
+                return fileName;
+            });
+            // Once the dialog is gone, a call on the window's thread waits for the rest of the
+            // code that opened it.
+            UsbServiceRig.WaitUntil(() => Ui(() => !dialog.Visible), 20, "the dialog to close");
+            Ui(() => { });
+            return answer;
+        }
+
+        /// <summary>Clicks a button or menu item that opens a modal dialog and answers it (<see cref="Answer"/>).</summary>
+        public string ClickAndAnswer(string name, string fileName = null, DialogResult result = DialogResult.OK)
+        {
+            return Answer(() => ClickNow(name), fileName, result);
+        }
+
+        private static Form OpenDialog()
+        {
+            return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && (f.GetType().Name == "MessageBoxForm" || f.GetType().Name == "DialogForm"));
+        }
+
+        private static object Private(object owner, string name)
+        {
+            for (Type type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+                if (field != null)
+                    return field.GetValue(owner);
+            }
+            throw new MissingFieldException(owner.GetType().Name, name);
+        }
+
+        /// <summary>
+        /// Starts UsbExpertConsole.exe as a program of its own (same display and network) with a
+        /// command line; with a "Panel Software" folder given, from a copy of the program's folder
+        /// that holds it (the program reads it next to itself). Dispose ends it.
+        /// </summary>
+        public static ConsoleProgram StartProgram(string arguments, string panelSoftware = null, params (string name, string value)[] environment)
+        {
+            return new ConsoleProgram(arguments, panelSoftware, environment);
+        }
+
+        public sealed class ConsoleProgram : IDisposable
+        {
+            private readonly Process process;
+            private readonly string copy;
+
+            internal ConsoleProgram(string arguments, string panelSoftware, (string name, string value)[] environment)
+            {
+                string folder = Path.GetDirectoryName(typeof(UsbConsoleMain).Assembly.Location);
+                if (panelSoftware != null)
+                {
+                    copy = Path.Combine(Path.GetTempPath(), "UsbConsole-" + Guid.NewGuid().ToString("N"));
+                    Directory.CreateDirectory(Path.Combine(copy, "Panel Software"));
+                    foreach (string file in Directory.GetFiles(folder).Where(f => f.EndsWith(".dll") || f.Contains(".exe")))
+                        File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+                    foreach (string file in Directory.GetFiles(panelSoftware))
+                        File.Copy(file, Path.Combine(copy, "Panel Software", Path.GetFileName(file)));
+                    folder = copy;
+                }
+                var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "UsbExpertConsole.exe") + "\" " + arguments)
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
+                    WorkingDirectory = folder,
+                };
+                foreach (var variable in environment)
+                    start.EnvironmentVariables[variable.name] = variable.value;
+                process = Process.Start(start);
+                process.OutputDataReceived += (sender, e) => { };
+                process.ErrorDataReceived += (sender, e) => { };
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+            }
+
+            public bool HasExited
+            {
+                get { return process.HasExited; }
+            }
+
+            public void Dispose()
+            {
+                if (!process.HasExited)
+                    process.Kill();
+                process.WaitForExit();
+                process.Dispose();
+                if (copy != null)
+                    Directory.Delete(copy, true);
+            }
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (Window != null && thread.IsAlive)
+                {
+                    Window.BeginInvoke(new Action(Window.Close));
+                    thread.Join(20000);
+                }
+            }
+            finally
+            {
+                if (Environment.GetEnvironmentVariable("H57_DUMP") != null) File.WriteAllLines(Environment.GetEnvironmentVariable("H57_DUMP"), Service.Lines()); // TEMP
+                if (Service != null)
+                    Service.Dispose();
+            }
+        }
+    }
+}
