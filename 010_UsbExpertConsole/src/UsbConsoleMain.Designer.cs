@@ -75,7 +75,7 @@ namespace UsbExpertConsole
             SaveTestFileDlg = new SaveFileDialog { DefaultExt = "csv", Filter = "Test Results (*.csv)|*.csv" };
             openHexFileDlg = new OpenFileDialog { FileName = "", Filter = "Panel Software (*.hex;*.enc)|*.hex;*.enc" };
             openHexFileDlg.FileOk += openHexFileDlg_FileOk;
-            OpenLogDialog = new OpenFileDialog { FileName = "", Filter = "Log Files (*.log)|*.log|All Files (*.*)|*.*" };
+            OpenLogDialog = new OpenFileDialog { FileName = "", Filter = "Log Files (*.dlg)|*.dlg|All Files (*.*)|*.*" };
             UsbExpertService = new ServiceController("UsbExpertService");
             panelIcons = new ImageList(components) { ColorDepth = ColorDepth.Depth32Bit };
             panelIcons.Images.Add((Image)resources.GetObject("PanelOk"));

@@ -536,6 +536,10 @@ namespace Weltezo.Tests.UsbConsole
             finally
             {
                 panels.Disconnect();
+                // Playing empties the panel list (CloseLog); going offline and online lists them anew.
+                console.Click("OnlineMnu");
+                console.Click("OnlineMnu");
+                console.WaitUntil(() => console.PanelNames().Length == 2, 20, "the panels listed again");
             }
         }
 

@@ -68,14 +68,19 @@ namespace Weltezo.Tests.UsbConsole
                 throw new InvalidOperationException("The console window did not open", error);
 
             StatusAtStart = Ui(() => Status);
-            Service = new UsbServiceRig(File.ReadAllText(Data("UsbPanels.txt")));
+            string panels = File.ReadAllText(Data("UsbPanels.txt"));
+            Service = new UsbServiceRig(panels);
             WaitUntil(() => Status == "Acw Usb Service Connected...", 20, "the console to connect");
 
             // The constructor read the software catalogue from "Panel Software" next to the
             // program, which here is the test runner: the same catalogue also reads the test data.
             Ui(() => ((Weltezo.UsbExpert.PanelSoftwareCatalogue)Field("_panelSoftware")).Find(Data("Panel Software")));
-            foreach (string panel in new[] { "old1", "old2", "old3", "old4", "spare" })
-                Service.Input(panel + " unplug");
+            foreach (string line in panels.Split('\n').Where(l => l.Trim().Length > 0 && !l.StartsWith("#")))
+            {
+                string name = line.Split(' ')[0];
+                if (name != "wing" && name != "dmx")
+                    Service.Input(name + " unplug");
+            }
             WaitUntil(() => PanelNames().Length == 2, 20, "all but wing and dmx to leave the panel list");
         }
 
@@ -332,7 +337,6 @@ namespace Weltezo.Tests.UsbConsole
             }
             finally
             {
-                if (Environment.GetEnvironmentVariable("H57_DUMP") != null) File.WriteAllLines(Environment.GetEnvironmentVariable("H57_DUMP"), Service.Lines()); // TEMP
                 if (Service != null)
                     Service.Dispose();
             }

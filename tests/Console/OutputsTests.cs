@@ -350,6 +350,8 @@ namespace Weltezo.Tests.UsbConsole
                 console.Service.WaitFor("dmx: DMX out port 1: 10=255 11=255 12=255", mark);
                 console.Service.WaitFor("dmx: DMX out port 1: 10=0 11=0 12=0", mark);
                 console.Click("DmxOnOffBut");
+                // At 1 ms a pass takes longer to send than the interval: the next follows at once.
+                Set("DmxTestSpeedUD", 1);
                 mark = console.Service.LineCount;
                 console.Click("DmxFadeBut");
                 console.Service.WaitFor("dmx: DMX out port 1: 10=1 11=1 12=1", mark);

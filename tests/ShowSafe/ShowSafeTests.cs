@@ -80,17 +80,6 @@ namespace Weltezo.Tests.ShowSafe
         }
 
         /// <summary>
-        /// The panel's screen (layer 0) once the WinForms thread this runs on has pumped its
-        /// messages for a second, so that a Screen made on it has sent its latest drawing.
-        /// </summary>
-        public Bitmap Screen()
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(1);
-            Weltezo.Tests.Screens.Ui.PumpUntil(() => DateTime.UtcNow >= until);
-            return Screen(image => true);
-        }
-
-        /// <summary>
         /// The panel's screen (layer 0) as the service holds it, saved again until it shows what
         /// the test waits for (or the time is up).
         /// </summary>
@@ -163,15 +152,17 @@ namespace Weltezo.Tests.ShowSafe
         private Process controller;
 
         /// <summary>
-        /// Starts the controller with the tracking state Connecting, and waits for the strobe that
-        /// state gives: ScreenManager.Start sends it once the panel keys are subscribed.
+        /// Starts the controller with the tracking state Connecting, waits for the strobe that state
+        /// gives, then for the status line on the (blank) panel: the screen is drawn once Start has
+        /// returned and the message loop runs.
         /// </summary>
-        private void StartController()
+        private Bitmap StartController()
         {
             rig.SetRegistry("ConnectionState", 1);
             int mark = rig.Service.LineCount;
             controller = rig.Start("Weltezo.ShowSafe.Controller.exe", controllerLines);
             rig.Service.WaitFor(SlowBlink, mark, 60);
+            return rig.Screen(s => Dark(s, StatusLine) > 100 && Shown(s, ClosedMenu), 30);
         }
 
         public void Dispose()
@@ -209,9 +200,8 @@ namespace Weltezo.Tests.ShowSafe
         [Fact]
         public void Start_DrawsStatusAndSideMenuOnScreen113_AndStrobesForTheTrackingState()
         {
-            StartController();                  // Connecting: SlowBlink
+            Bitmap screen = StartController();  // Connecting: SlowBlink
 
-            Bitmap screen = rig.Screen(s => Dark(s, StatusLine) > 100 && Shown(s, ClosedMenu));
             Assert.True(Dark(screen, StatusLine) > 100, "status line drawn");
             Assert.True(Shown(screen, ClosedMenu), "side menu drawn");
         }
@@ -219,8 +209,7 @@ namespace Weltezo.Tests.ShowSafe
         [Fact]
         public void TrackingStateChangeInTheRegistry_ChangesStatusTextAndBacklight()
         {
-            StartController();
-            int connecting = Dark(rig.Screen(s => Dark(s, StatusLine) > 100), StatusLine);
+            int connecting = Dark(StartController(), StatusLine);
             int mark = rig.Service.LineCount;
 
             rig.SetRegistry("ConnectionState", 2);

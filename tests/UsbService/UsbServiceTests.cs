@@ -100,7 +100,7 @@ namespace Weltezo.Tests.UsbService
             byte[] pieces = { 0x04, 0x10, 0x23, 0x30, 0x42, 0x50, 0x61, 0x72 };
             var reader = new MidiTimecodeReader();
 
-            foreach (byte b in pieces.Reverse().Concat(new[] { pieces[7] }))
+            foreach (byte b in Enumerable.Reverse(pieces).Concat(new[] { pieces[7] }))
                 reader.ReadQuarterFrame(b);
 
             Assert.True(reader.Reverse);
@@ -341,7 +341,7 @@ namespace Weltezo.Tests.UsbService
                 var disconnected = new Received<PanelInformation>();
                 var status = new Received<PanelStatus>();
                 // As the console does, the handler calls the service back.
-                hub.OnPanelConnected += p => { try { hub.RefreshPanel(p); } catch (Exception e) { File.WriteAllText("/tmp/h4/exc.txt", e.ToString()); } connected.Add(p); };
+                hub.OnPanelConnected += p => { hub.RefreshPanel(new UsbPanelItem(p.PanelId, 0)); connected.Add(p); };
                 hub.OnPanelDisconnected += disconnected.Add;
                 hub.OnPanelStatus += status.Add;
                 hub.Connect();

@@ -162,6 +162,7 @@ namespace Weltezo.ShowSafe.Controller
                 if (key != null)
                 {
                     key.SetValue("SlaveMode", value ? 1 : 0);
+                    key.Close();
                 }
             }
         }
