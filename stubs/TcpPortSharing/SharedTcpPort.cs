@@ -87,6 +87,9 @@ namespace Weltezo.Stubs.TcpPortSharing
                 if (!listeners.ContainsKey(sharedPort))
                 {
                     TcpListener listener = new TcpListener(IPAddress.Any, sharedPort);
+                    // A restarted service listens again at once, while the connections of the last
+                    // one are still closing (as on Windows).
+                    listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     listener.Start();
                     listeners[sharedPort] = listener;
                     new Thread(() => Accept(listener)) { IsBackground = true, Name = "Shared TCP port " + sharedPort }.Start();

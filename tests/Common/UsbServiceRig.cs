@@ -94,7 +94,7 @@ namespace Weltezo.Tests.Common
         /// <summary>Where this service's activity log (Log_yyMMdd.dlg) is written.</summary>
         public string LogFolder { get; private set; }
 
-        /// <summary>The service's process id (in its own network namespace, that namespace's).</summary>
+        /// <summary>The service's process id (e.g. for "ip link set … netns <id>" when it has a network of its own).</summary>
         public int ProcessId
         {
             get { return process.Id; }
@@ -160,11 +160,13 @@ namespace Weltezo.Tests.Common
             }
         }
 
+        /// <summary>Whether a service could listen on port 818 (as the service does: connections still closing do not count).</summary>
         private static bool PortIsFree()
         {
             var listener = new TcpListener(IPAddress.Any, Port);
             try
             {
+                listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 listener.Start();
                 return true;
             }

@@ -31,7 +31,9 @@ namespace Weltezo.Tests.UsbConsole
         public void StartsBeforeTheServiceConnectsWhenItAppearsAndFollowsPanelsAttaching()
         {
             Assert.Equal("Acw Usb Service Not Running!", console.StatusAtStart);
+            Assert.True(console.RetryingAtStart);
             Assert.Equal("Acw Usb Service Connected...", console.Ui(() => console.Status));
+            Assert.False(console.Ui(() => ((System.Windows.Forms.Timer)console.Field("connectionPoll")).Enabled));
 
             console.Service.Input("spare plug");
             console.WaitUntil(() => console.PanelNames().Length == 3, 20, "spare to be listed");
@@ -39,6 +41,7 @@ namespace Weltezo.Tests.UsbConsole
             var icons = console.Ui(() => console.Find<ListView>("connectedPanelList").Items.Cast<ListViewItem>().ToDictionary(i => ((PanelInformation)i.Tag).PanelId, i => i.ImageIndex));
             Assert.Equal(0, icons[0xB5]);
             Assert.Equal(3, icons[0x99]);
+            Assert.Contains("TitanMobile Wing 1", console.PanelNames());
             console.Service.Input("spare unplug");
             console.WaitUntil(() => console.PanelNames().Length == 2, 20, "spare to leave the list");
         }
@@ -157,6 +160,7 @@ namespace Weltezo.Tests.UsbConsole
             console.SelectPanel(0xA5);
             console.ShowTab("wheelsTab");
             console.Click("button9");
+            console.Click("ClearKeysBut");
             console.Ui(() => console.Find<CheckBox>("wheelVelChk").Checked = true);
             try
             {
@@ -182,8 +186,8 @@ namespace Weltezo.Tests.UsbConsole
                 console.Ui(() => console.Find<CheckBox>("KeysFilterChk").Checked = false);
                 console.Service.Input("wing key 6 down");
                 console.Service.Input("wing key 6 up");
-                console.Service.Input("wing fader 3 50");
-                console.WaitUntil(() => console.Lines("KeyList").Any(l => l.StartsWith("PanelId: 165 FaderId: 3 Value: 50")), 20, "the fader");
+                console.Service.Input("wing fader 3 61");
+                console.WaitUntil(() => console.Lines("KeyList").Any(l => l.StartsWith("PanelId: 165 FaderId: 3 Value: 61")), 20, "the fader");
                 Assert.DoesNotContain("PanelId: 165 KeyCode: 6 KeyState: 1", console.Lines("KeyList"));
             }
             finally

@@ -68,6 +68,7 @@ namespace Weltezo.Tests.UsbConsole
                 throw new InvalidOperationException("The console window did not open", error);
 
             StatusAtStart = Ui(() => Status);
+            RetryingAtStart = Ui(() => ((System.Windows.Forms.Timer)Field("connectionPoll")).Enabled);
             string panels = File.ReadAllText(Data("UsbPanels.txt"));
             Service = new UsbServiceRig(panels);
             WaitUntil(() => Status == "Acw Usb Service Connected...", 20, "the console to connect");
@@ -91,6 +92,9 @@ namespace Weltezo.Tests.UsbConsole
 
         /// <summary>The status bar's text before the service was started.</summary>
         public string StatusAtStart { get; private set; }
+
+        /// <summary>Whether the window's reconnect timer ran before the service was started.</summary>
+        public bool RetryingAtStart { get; private set; }
 
         /// <summary>The status bar's text (on the window's thread).</summary>
         public string Status

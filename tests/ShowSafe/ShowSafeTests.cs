@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using Microsoft.Win32;
 using Weltezo.Tests.Common;
@@ -15,7 +14,7 @@ namespace Weltezo.Tests.ShowSafe
     /// The USB panel service (006's program, through UsbServiceRig) with the USB bus stand-in
     /// holding one simulated ShowSafe screen panel, id 113, and the AcwShell stand-in, each run as
     /// its program. Keys go in through the stand-in's input file; the panel's screen comes back as
-    /// a PNG it saves. The tracking-backup registry values are put back afterwards.
+    /// a PNG it saves. The tracking-backup registry key is put back as it was.
     /// </summary>
     public sealed class ShowSafeRig : IDisposable
     {
@@ -28,10 +27,11 @@ namespace Weltezo.Tests.ShowSafe
 
         public ShowSafeRig()
         {
-            using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Key))
+            using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(Key))
             {
-                foreach (string name in key.GetValueNames())
-                    savedValues[name] = key.GetValue(name);
+                if (key != null)
+                    foreach (string name in key.GetValueNames())
+                        savedValues[name] = key.GetValue(name);
             }
 
             Service = new UsbServiceRig("showsafe pid=0x0220 id=0x71 version=5.0.3 bootversion=1.4 chip=3 serial=00056789 mac=00-50-C2-11-22-77 screen=256x65x1 reverse=yes\n");
@@ -118,12 +118,14 @@ namespace Weltezo.Tests.ShowSafe
             shell.Kill();
             shell.WaitForExit();
             Service.Dispose();
-            using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Key))
+            Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(Key, false);
+            if (savedValues.Count > 0)
             {
-                foreach (string name in key.GetValueNames())
-                    key.DeleteValue(name);
-                foreach (var value in savedValues)
-                    key.SetValue(value.Key, value.Value);
+                using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(Key))
+                {
+                    foreach (var value in savedValues)
+                        key.SetValue(value.Key, value.Value);
+                }
             }
         }
     }
@@ -249,6 +251,11 @@ namespace Weltezo.Tests.ShowSafe
             rig.Press('C');                     // Mode
             rig.Press('A');                     // Master
             UsbServiceRig.WaitUntil(() => rig.GetRegistry("SlaveMode") == 0, 10, "SlaveMode 0");
+
+            // After the mode was written, another program's tracking change still arrives.
+            int mark = rig.Service.LineCount;
+            rig.SetRegistry("ConnectionState", 2);
+            rig.Service.WaitFor(VerySlowBlink, mark);
         }
 
         [Fact]
