@@ -38,7 +38,9 @@ namespace Weltezo.Tests.UsbConsole
     {
         public const string Collection = "USB test console";
 
+        private static readonly FieldInfo invokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
         private readonly Thread thread;
+        private readonly ManualResetEventSlim closed = new ManualResetEventSlim();
 
         public ConsoleWindow()
         {
@@ -47,8 +49,10 @@ namespace Weltezo.Tests.UsbConsole
             {
                 thread = new Thread(() =>
                 {
+                    Control previous = null;
                     try
                     {
+                        previous = ReportHere();
                         Window = new UsbConsoleMain();
                         Window.Shown += (sender, e) => created.Set();
                         Application.Run(Window);
@@ -58,6 +62,11 @@ namespace Weltezo.Tests.UsbConsole
                         error = e;
                         created.Set();
                     }
+                    closed.Set();
+                    if (previous != null)
+                        invokeControl.SetValue(null, previous);
+                    else
+                        Application.Run(new ApplicationContext());
                 });
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.IsBackground = true;
@@ -83,6 +92,25 @@ namespace Weltezo.Tests.UsbConsole
                     Service.Input(name + " unplug");
             }
             WaitUntil(() => PanelNames().Length == 2, 20, "all but wing and dmx to leave the panel list");
+        }
+
+        /// <summary>
+        /// Mono's WindowsFormsSynchronizationContext passes every Post and Send of the process
+        /// through one static control, made on the first thread that needs it (the window's
+        /// BackgroundWorker, the log replay, reports through it). While the window runs, that is a
+        /// control of the window's thread: returns the one it replaces (another UI thread's), or
+        /// null when it was made here; then this thread goes on serving it after the window has
+        /// closed, for the tests that come later.
+        /// </summary>
+        private static Control ReportHere()
+        {
+            var current = (Control)invokeControl.GetValue(null);
+            if (!current.InvokeRequired)
+                return null;
+            var mine = new Control();
+            mine.CreateControl();
+            invokeControl.SetValue(null, mine);
+            return current;
         }
 
         /// <summary>The window; touch it only through <see cref="Ui"/>.</summary>
@@ -333,10 +361,10 @@ namespace Weltezo.Tests.UsbConsole
         {
             try
             {
-                if (Window != null && thread.IsAlive)
+                if (Window != null && !closed.IsSet)
                 {
                     Window.BeginInvoke(new Action(Window.Close));
-                    thread.Join(20000);
+                    closed.Wait(20000);
                 }
             }
             finally

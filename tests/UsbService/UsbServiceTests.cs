@@ -598,8 +598,8 @@ namespace Weltezo.Tests.UsbService
             using (var panelsHost = new UsbServiceRig(TwoPanels.Split('\n')[0], ownNetwork: true))
             using (var desk = new UsbServiceRig(""))
             {
-                Run("ip link del h4relay0 2>/dev/null; ip link add h4relay0 type veth peer name h4relay1 netns " + panelsHost.ProcessId +
-                    " && ip addr add 10.81.0.1/24 dev h4relay0 && ip link set h4relay0 up");
+                Run("ip link del relay0 2>/dev/null; ip link add relay0 type veth peer name relay1 netns " + panelsHost.ProcessId +
+                    " && ip addr add 10.81.0.1/24 dev relay0 && ip link set relay0 up");
                 var deskHub = new Hub();
                 var deskPanels = new Weltezo.Branolia.UsbExpert.Panels();
                 var deskLeds = new Leds();
@@ -607,7 +607,7 @@ namespace Weltezo.Tests.UsbService
                 var remotePanels = new RemotePanels("10.81.0.2");
                 try
                 {
-                    Run("nsenter -t " + panelsHost.ProcessId + " -n sh -c 'ip addr add 10.81.0.2/24 dev h4relay1 && ip link set h4relay1 up'");
+                    Run("nsenter -t " + panelsHost.ProcessId + " -n sh -c 'ip addr add 10.81.0.2/24 dev relay1 && ip link set relay1 up'");
                     var virtualPanels = new Received<PanelInformation>();
                     var keys = new Received<KeyValue>();
                     var faders = new Received<FaderValue>();
@@ -648,7 +648,7 @@ namespace Weltezo.Tests.UsbService
                     deskHub.Disconnect();
                     deskPanels.Disconnect();
                     deskLeds.Disconnect();
-                    Run("ip link del h4relay0 2>/dev/null || true");
+                    Run("ip link del relay0 2>/dev/null || true");
                 }
             }
         }

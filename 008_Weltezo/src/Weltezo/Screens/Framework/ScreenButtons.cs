@@ -181,7 +181,7 @@ namespace Weltezo.Screens.Framework
 		/// </summary>
 		public void DisconnectAcw()
 		{
-			AcwPanel.Disconnect();
+			AcwPanel?.Disconnect();
 			AcwPanel = null;
 		}
 
