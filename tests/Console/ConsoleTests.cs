@@ -145,10 +145,11 @@ namespace Weltezo.Tests.UsbConsole
 
             // The list keeps the newest 500 (shown filtered, to spare redrawing it 500 times).
             console.Ui(() => console.Find<TextBox>("statusFilterTxt").Text = "no such text");
-            File.AppendAllText(console.Service.InputFile, string.Concat(Enumerable.Repeat("wing raw A5 21 00 00\n", 505)));
-            console.WaitUntil(() => ((List<PanelEventData>)console.Field("statusMessages")).Count(m => m.Message.EndsWith("21 Received Unexpectedly")) == 500, 60, "500 status messages");
+            File.AppendAllText(console.Service.InputFile, string.Concat(Enumerable.Repeat("wing raw A5 21 00 00\n", 505)) + "wing raw A5 22 00 00\n");
+            console.WaitUntil(() => ((List<PanelEventData>)console.Field("statusMessages")).Any(m => m.Message.EndsWith("22 Received Unexpectedly")), 90, "the last of 506 status messages");
             console.Click("button11");
             Assert.Equal(500, console.Lines("MsgList").Length);
+            Assert.DoesNotContain(console.Lines("MsgList"), l => l.EndsWith("20 Received Unexpectedly"));
 
             console.Click("ClearMsgBut");
             Assert.Empty(console.Lines("MsgList"));
@@ -454,6 +455,12 @@ namespace Weltezo.Tests.UsbConsole
             this.console = console;
         }
 
+        /// <summary>The replay's progress window closes when the whole log has been read.</summary>
+        private void WaitForTheReplayToEnd()
+        {
+            console.WaitUntil(() => !Application.OpenForms.OfType<LoadLogDialog>().Any(), 20, "the replay to end");
+        }
+
         /// <summary>Logs the wing's key 9 and fader 6 through the service.</summary>
         private string WriteLog()
         {
@@ -486,11 +493,12 @@ namespace Weltezo.Tests.UsbConsole
             {
                 console.ClickAndAnswer("OpenMnu", file);
                 Assert.False(console.Ui(() => console.Find<ToolStripMenuItem>("OnlineMnu").Checked));
-                console.WaitUntil(() => console.Lines("MsgList").Any(l => l.EndsWith(" Stop Logging.")), 20, "the log's last record");
+                WaitForTheReplayToEnd();
                 string[] events = console.Lines("KeyList");
                 Assert.Contains(events, l => l.EndsWith(" PanelId: 165 KeyCode: 9 KeyState: 1"));
                 Assert.Contains(events, l => l.EndsWith(" PanelId: 165 Fader: 6 Value: 77"));
                 Assert.Contains(console.Lines("MsgList"), l => l.EndsWith(" Start Logging..."));
+                Assert.Contains(console.Lines("MsgList"), l => l.EndsWith(" Stop Logging."));
             }
             finally
             {
@@ -534,6 +542,7 @@ namespace Weltezo.Tests.UsbConsole
             try
             {
                 console.ClickAndAnswer("playMenu", file);
+                WaitForTheReplayToEnd();
                 faders.WaitFor(f => f.PanelId == 165 && f.ItemId == 6 && f.Value == 77);
                 console.WaitUntil(() => console.Lines("KeyList").Contains("PanelId: 165 KeyCode: 9 KeyState: 1"), 20, "the played key in the list");
             }

@@ -76,22 +76,30 @@ namespace Weltezo.Tests.UsbConsole
             if (error != null)
                 throw new InvalidOperationException("The console window did not open", error);
 
-            StatusAtStart = Ui(() => Status);
-            RetryingAtStart = Ui(() => ((System.Windows.Forms.Timer)Field("connectionPoll")).Enabled);
-            string panels = File.ReadAllText(Data("UsbPanels.txt"));
-            Service = new UsbServiceRig(panels);
-            WaitUntil(() => Status == "Acw Usb Service Connected...", 20, "the console to connect");
-
-            // The constructor read the software catalogue from "Panel Software" next to the
-            // program, which here is the test runner: the same catalogue also reads the test data.
-            Ui(() => ((Weltezo.UsbExpert.PanelSoftwareCatalogue)Field("_panelSoftware")).Find(Data("Panel Software")));
-            foreach (string line in panels.Split('\n').Where(l => l.Trim().Length > 0 && !l.StartsWith("#")))
+            try
             {
-                string name = line.Split(' ')[0];
-                if (name != "wing" && name != "dmx")
-                    Service.Input(name + " unplug");
+                StatusAtStart = Ui(() => Status);
+                RetryingAtStart = Ui(() => ((System.Windows.Forms.Timer)Field("connectionPoll")).Enabled);
+                string panels = File.ReadAllText(Data("UsbPanels.txt"));
+                Service = new UsbServiceRig(panels);
+                WaitUntil(() => Status == "Acw Usb Service Connected...", 20, "the console to connect");
+
+                // The constructor read the software catalogue from "Panel Software" next to the
+                // program, which here is the test runner: the same catalogue also reads the test data.
+                Ui(() => ((Weltezo.UsbExpert.PanelSoftwareCatalogue)Field("_panelSoftware")).Find(Data("Panel Software")));
+                foreach (string line in panels.Split('\n').Where(l => l.Trim().Length > 0 && !l.StartsWith("#")))
+                {
+                    string name = line.Split(' ')[0];
+                    if (name != "wing" && name != "dmx")
+                        Service.Input(name + " unplug");
+                }
+                WaitUntil(() => PanelNames().Length == 2, 20, "all but wing and dmx to leave the panel list");
             }
-            WaitUntil(() => PanelNames().Length == 2, 20, "all but wing and dmx to leave the panel list");
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         /// <summary>
