@@ -1,5 +1,8 @@
 using System;
 using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using Weltezo.Branolia.UsbExpert.Contracts;
@@ -22,6 +25,7 @@ namespace Weltezo.Branolia.UsbExpert
         private readonly InvokeQueue events = new InvokeQueue();
         private TChannel openChannel;
         private TChannel connectedChannel;
+        private TChannel connectedCalls;
 
         /// <summary>
         /// Raised when Connect has opened the channel and subscribed.
@@ -37,11 +41,11 @@ namespace Weltezo.Branolia.UsbExpert
         }
 
         /// <summary>
-        /// The channel once connected; null while not connected.
+        /// The channel once connected, taking one call at a time; null while not connected.
         /// </summary>
         protected TChannel ConnectedChannel
         {
-            get { return connectedChannel; }
+            get { return connectedChannel == null ? null : connectedCalls; }
         }
 
         public bool Connected
@@ -113,6 +117,7 @@ namespace Weltezo.Branolia.UsbExpert
                 Subscribe();
                 communication.Faulted += OnChannelFaulted;
                 communication.Closed += OnChannelFaulted;
+                connectedCalls = (TChannel)new OneCallAtATime(channel).GetTransparentProxy();
                 connectedChannel = channel;
             }
             catch (Exception e) when (e is CommunicationException || e is TimeoutException || e is SocketException)
@@ -159,6 +164,38 @@ namespace Weltezo.Branolia.UsbExpert
             if (ReferenceEquals(sender, connectedChannel))
             {
                 connectedChannel = null;
+            }
+        }
+
+        /// <summary>
+        /// Mono's WCF client hands the replies of calls made at once on one channel to the wrong
+        /// callers: each call on the channel waits for the one before it.
+        /// </summary>
+        private sealed class OneCallAtATime : RealProxy
+        {
+            private readonly TChannel channel;
+
+            public OneCallAtATime(TChannel channel) : base(typeof(TChannel))
+            {
+                this.channel = channel;
+            }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                var call = (IMethodCallMessage)message;
+                object[] arguments = call.Args;
+                lock (this)
+                {
+                    try
+                    {
+                        object result = call.MethodBase.Invoke(channel, arguments);
+                        return new ReturnMessage(result, arguments, arguments.Length, call.LogicalCallContext, call);
+                    }
+                    catch (TargetInvocationException e)
+                    {
+                        return new ReturnMessage(e.InnerException, call);
+                    }
+                }
             }
         }
     }

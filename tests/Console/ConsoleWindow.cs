@@ -25,7 +25,7 @@ namespace Weltezo.Tests.UsbConsole
     }
 
     /// <summary>
-    /// 010's window (UsbConsoleMain) running on a WinForms thread of its own, connected to the USB
+    /// 010's window (UsbConsoleMain) on the tests' WinForms thread (Common.Ui), connected to the USB
     /// service (<see cref="UsbServiceRig"/>, a child process) with the simulated panels of
     /// data/UsbPanels.txt. The window is made while the service is still absent, as when the
     /// console starts first: it retries every 6 s and connects once the service is up
@@ -38,43 +38,23 @@ namespace Weltezo.Tests.UsbConsole
     {
         public const string Collection = "USB test console";
 
-        private static readonly FieldInfo invokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
-        private readonly Thread thread;
         private readonly ManualResetEventSlim closed = new ManualResetEventSlim();
 
         public ConsoleWindow()
         {
-            Exception error = null;
-            using (var created = new ManualResetEventSlim())
+            try
             {
-                thread = new Thread(() =>
+                Common.Ui.Run(() =>
                 {
-                    Control previous = null;
-                    try
-                    {
-                        previous = ReportHere();
-                        Window = new UsbConsoleMain();
-                        Window.Shown += (sender, e) => created.Set();
-                        Application.Run(Window);
-                    }
-                    catch (Exception e)
-                    {
-                        error = e;
-                        created.Set();
-                    }
-                    closed.Set();
-                    if (previous != null)
-                        invokeControl.SetValue(null, previous);
-                    else
-                        Application.Run(new ApplicationContext());
+                    Window = new UsbConsoleMain();
+                    Window.FormClosed += (sender, e) => closed.Set();
+                    Window.Show();
                 });
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.IsBackground = true;
-                thread.Start();
-                Assert.True(created.Wait(60000), "The console window did not open");
             }
-            if (error != null)
-                throw new InvalidOperationException("The console window did not open", error);
+            catch (Exception e)
+            {
+                throw new InvalidOperationException("The console window did not open", e);
+            }
 
             try
             {
@@ -100,25 +80,6 @@ namespace Weltezo.Tests.UsbConsole
                 Dispose();
                 throw;
             }
-        }
-
-        /// <summary>
-        /// Mono's WindowsFormsSynchronizationContext passes every Post and Send of the process
-        /// through one static control, made on the first thread that needs it (the window's
-        /// BackgroundWorker, the log replay, reports through it). While the window runs, that is a
-        /// control of the window's thread: returns the one it replaces (another UI thread's), or
-        /// null when it was made here; then this thread goes on serving it after the window has
-        /// closed, for the tests that come later.
-        /// </summary>
-        private static Control ReportHere()
-        {
-            var current = (Control)invokeControl.GetValue(null);
-            if (!current.InvokeRequired)
-                return null;
-            var mine = new Control();
-            mine.CreateControl();
-            invokeControl.SetValue(null, mine);
-            return current;
         }
 
         /// <summary>The window; touch it only through <see cref="Ui"/>.</summary>

@@ -4,9 +4,9 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Windows.Forms;
 using Weltezo.AvoTalk;
 using Weltezo.HippoPlugin;
+using Weltezo.Tests.Common;
 using Xunit;
 using AT = Weltezo.AvoTalk.AvoTalkLib.AvoTalk;
 
@@ -168,26 +168,26 @@ namespace Weltezo.Tests.HippoPlugin
                 // The personalities are read from the current directory, as when started from its folder
                 Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
-                form = new MainForm();
-                form.Show();
+                form = Ui.Run(() =>
+                {
+                    var window = new MainForm();
+                    window.Show();
+                    return window;
+                });
             }
 
             public string Status(string label)
             {
-                return form.Controls.Find(label, true)[0].Text;
+                return Ui.Run(() => form.Controls.Find(label, true)[0].Text);
             }
 
-            // Keeps the window's messages flowing while waiting
+            // The window runs on the tests' WinForms thread meanwhile
             public T Wait<T>(Func<T> value, int milliseconds = 20000) where T : class
             {
                 DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
                 T result;
                 while ((result = value()) == null && DateTime.Now < end)
-                {
-                    Application.DoEvents();
                     Thread.Sleep(50);
-                }
-                Application.DoEvents();
                 return result;
             }
 
@@ -198,8 +198,11 @@ namespace Weltezo.Tests.HippoPlugin
 
             public void Dispose()
             {
-                form.Close();
-                form.Dispose();
+                Ui.Run(() =>
+                {
+                    form.Close();
+                    form.Dispose();
+                });
                 Environment.CurrentDirectory = directory;
                 Directory.Delete(maps.Folder, true);
             }

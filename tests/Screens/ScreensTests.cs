@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using CustomControl.HungryTextBox;
@@ -16,72 +14,6 @@ using Xunit;
 
 namespace Weltezo.Tests.Screens
 {
-    /// <summary>
-    /// Runs WinForms code on one thread kept for all tests: Mono's WindowsFormsSynchronizationContext
-    /// posts to the thread that first used it. Its messages are pumped while waiting for posted
-    /// updates, and an exception thrown in a posted update fails the test.
-    /// </summary>
-    internal static class Ui
-    {
-        private static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
-        private static Exception posted;
-
-        static Ui()
-        {
-            var thread = new Thread(() =>
-            {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                Application.ThreadException += (s, e) => posted = posted ?? e.Exception;
-                foreach (Action next in work.GetConsumingEnumerable())
-                    next();
-            });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-        }
-
-        public static void Run(Action body)
-        {
-            Exception error = null;
-            using (var done = new ManualResetEventSlim())
-            {
-                work.Add(() =>
-                {
-                    posted = null;
-                    try { body(); }
-                    catch (Exception e) { error = e; }
-                    error = error ?? posted;
-                    done.Set();
-                });
-                done.Wait();
-            }
-            if (error != null)
-                ExceptionDispatchInfo.Capture(error).Throw();
-        }
-
-        public static void PumpUntil(Func<bool> done, int seconds = 5)
-        {
-            DateTime until = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < until)
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-        }
-
-        public static Bitmap Render(Control control)
-        {
-            var image = new Bitmap(control.Width, control.Height);
-            control.DrawToBitmap(image, new Rectangle(0, 0, control.Width, control.Height));
-            return image;
-        }
-
-        public static bool Dark(Color c)
-        {
-            return c.A > 0 && c.GetBrightness() < 0.5f;
-        }
-    }
-
     public class MenuTests
     {
         private static DirectoryInfo MenuFolder([CallerFilePath] string here = "")
