@@ -16,9 +16,4 @@ namespace Weltezo.Branolia.UsbExpert
     /// Handler for one panel item, with the panel that raised it.
     /// </summary>
     public delegate void PanelItemWithSenderEventHandler<T>(object sender, T value);
-
-    /// <summary>
-    /// Handler for several panel items, with the panel that raised them.
-    /// </summary>
-    public delegate void PanelItemsWithSenderEventHandler<T>(object sender, IEnumerable<T> values);
 }

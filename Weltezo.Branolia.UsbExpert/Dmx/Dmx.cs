@@ -16,7 +16,6 @@ namespace Weltezo.Branolia.UsbExpert.Dmx
 
         public event PanelItemEventHandler<DmxData> NewDmxInput;
         public event PanelItemEventHandler<DmxData> NewDmxOutput;
-        public event PanelItemEventHandler<DmxData> NewRdmData;
         public event PanelItemsEventHandler<RdmDeviceValue> NewRdmDeviceFound;
 
         public List<DmxPortInformation> DmxPorts
@@ -98,7 +97,6 @@ namespace Weltezo.Branolia.UsbExpert.Dmx
 
         void IDmxEvents.NewRdmData(DmxData data)
         {
-            Raise(NewRdmData, data);
         }
 
         void IDmxEvents.NewRdmDeviceFound(List<RdmDeviceValue> devices)

@@ -224,15 +224,5 @@ namespace Weltezo.Branolia.UsbExpert.Midi
         {
             return Compare(a, b) < 0;
         }
-
-        public static bool operator >=(MidiTime a, MidiTime b)
-        {
-            return Compare(a, b) >= 0;
-        }
-
-        public static bool operator <=(MidiTime a, MidiTime b)
-        {
-            return Compare(a, b) <= 0;
-        }
     }
 }

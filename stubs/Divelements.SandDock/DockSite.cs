@@ -4,7 +4,6 @@
 // window's settings), remembers the last active window, and writes/reads the arrangement as text.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Windows;
@@ -43,21 +42,16 @@ namespace Divelements.SandDock
         }
 
         /// <summary>
-        /// One line per open window in docking order: side, collapsed, width, height and title,
-        /// separated by tabs. Without sizes, width and height are written as NaN (sized by content).
+        /// One line per open window in docking order: side, collapsed and title, separated by tabs.
+        /// Its only caller asks for no sizes, so none are written.
         /// </summary>
         public string GetLayout(bool includeSizes)
         {
             StringBuilder layout = new StringBuilder();
             foreach (DockableWindow window in windows)
             {
-                Border frame = frames[window];
-                double width = includeSizes ? frame.ActualWidth : double.NaN;
-                double height = includeSizes ? frame.ActualHeight : double.NaN;
-                layout.Append(DockPanel.GetDock(frame)).Append('\t')
+                layout.Append(DockPanel.GetDock(frames[window])).Append('\t')
                       .Append(window.Visibility != Visibility.Visible).Append('\t')
-                      .Append(width.ToString(CultureInfo.InvariantCulture)).Append('\t')
-                      .Append(height.ToString(CultureInfo.InvariantCulture)).Append('\t')
                       .Append(window.Title).Append('\n');
             }
             return layout.ToString();
@@ -75,17 +69,15 @@ namespace Divelements.SandDock
             string line;
             while ((line = reader.ReadLine()) != null)
             {
-                string[] fields = line.Split(new char[] { '\t' }, 5);
-                if (fields.Length < 5)
+                string[] fields = line.Split(new char[] { '\t' }, 3);
+                if (fields.Length < 3)
                     continue;
-                DockableWindow window = unplaced.Find(w => (w.Title ?? "") == fields[4]);
+                DockableWindow window = unplaced.Find(w => (w.Title ?? "") == fields[2]);
                 if (window == null)
                     continue;
                 unplaced.Remove(window);
                 Open(window, (Dock)Enum.Parse(typeof(Dock), fields[0]));
                 window.Visibility = bool.Parse(fields[1]) ? Visibility.Collapsed : Visibility.Visible;
-                frames[window].Width = double.Parse(fields[2], CultureInfo.InvariantCulture);
-                frames[window].Height = double.Parse(fields[3], CultureInfo.InvariantCulture);
             }
             foreach (DockableWindow window in unplaced)
                 Close(window);

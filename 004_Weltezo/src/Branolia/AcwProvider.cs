@@ -15,13 +15,7 @@ namespace Weltezo.Branolia
         private static object channelLock = new object();
         private static IpcClientChannel clientChannel;
 
-        private string networkName;
-
-        public string NetworkName
-        {
-            get { return networkName; }
-            set { networkName = value; }
-        }
+        public string NetworkName { get; set; }
 
         /// <summary>
         /// The IPC channel only reaches this machine, so host is not part of the address. The

@@ -18,7 +18,6 @@ namespace Weltezo.Registry
         private RegistryHive registryHive;
         private string registrySubName;
         private ManualResetEvent eventTerminate = new ManualResetEvent(false);
-        private Thread thread;
 
         public event EventHandler RegChanged;
 
@@ -36,7 +35,7 @@ namespace Weltezo.Registry
         {
             string values = ReadValues();
 
-            thread = new Thread(delegate() { MonitorThread(values); });
+            Thread thread = new Thread(delegate() { MonitorThread(values); });
             thread.IsBackground = true;
             thread.Name = "Weltezo.Registry.RegistryMonitor";
             thread.Start();
@@ -104,7 +103,6 @@ namespace Weltezo.Registry
         public void Dispose()
         {
             eventTerminate.Set();
-            thread = null;
         }
     }
 }

@@ -29,7 +29,6 @@ namespace UsbExpertConsole.Test
         private PublishResultHandler publish;
         private VectorStep currentStep;
         private UsbPanelItem matchedEvent;
-        private bool stopping;
         private bool paused;
         private bool failed;
 
@@ -136,7 +135,6 @@ namespace UsbExpertConsole.Test
                 }
 
                 paused = false;
-                stopping = false;
                 publish = publishResult;
                 Status = TestBenchStatus.Running;
                 stepSignal.Reset();
@@ -169,7 +167,6 @@ namespace UsbExpertConsole.Test
                     return;
                 }
 
-                stopping = true;
                 paused = false;
                 runThread = null;
                 Status = failed ? TestBenchStatus.Failed : TestBenchStatus.Ready;
