@@ -88,5 +88,16 @@ namespace Weltezo.Tests.Common
         {
             return c.A > 0 && c.GetBrightness() < 0.5f;
         }
+
+        /// <summary>How many pixels of an area of the image are dark (<see cref="Dark(Color)"/>).</summary>
+        public static int Dark(Bitmap image, Rectangle area)
+        {
+            int count = 0;
+            for (int x = area.Left; x < area.Right; x++)
+                for (int y = area.Top; y < area.Bottom; y++)
+                    if (Dark(image.GetPixel(x, y)))
+                        count++;
+            return count;
+        }
     }
 }

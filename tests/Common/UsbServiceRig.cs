@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -106,13 +107,6 @@ namespace Weltezo.Tests.Common
             get { lock (lines) return lines.Count; }
         }
 
-        /// <summary>The lines printed from the given mark on.</summary>
-        public List<string> Lines(int from = 0)
-        {
-            lock (lines)
-                return lines.Skip(from).ToList();
-        }
-
         /// <summary>Whether a line holding text has been printed from the given mark on.</summary>
         public bool HasLine(string text, int from = 0)
         {
@@ -146,6 +140,20 @@ namespace Weltezo.Tests.Common
         public void Input(string line)
         {
             File.AppendAllText(InputFile, line + "\n");
+        }
+
+        /// <summary>
+        /// A screen layer of a simulated panel as it is now: the stand-in saves it as a PNG in
+        /// Folder (input "<panel> png <layer> <file>"), read back into a Bitmap of its own.
+        /// </summary>
+        public Bitmap Screen(string panel, int layer)
+        {
+            string png = Path.Combine(Folder, panel + "-" + layer + "-" + Guid.NewGuid().ToString("N") + ".png");
+            int mark = LineCount;
+            Input(panel + " png " + layer + " " + png);
+            WaitFor("saved to " + png, mark);
+            using (var file = new Bitmap(png))
+                return new Bitmap(file);
         }
 
         /// <summary>Waits for a condition, polling; fails the test with what was awaited.</summary>

@@ -247,22 +247,10 @@ namespace Weltezo.Tests.UsbConsole
             return panel != null && (panel.Status & PanelStatus.InBootMode) != 0;
         }
 
-        private void Plug(string name, int panelId)
-        {
-            console.Service.Input(name + " plug");
-            console.WaitUntil(() => console.Panel(panelId) != null, 20, name + " to be listed");
-        }
-
-        private void Unplug(string name)
-        {
-            console.Service.Input(name + " unplug");
-            console.WaitUntil(() => console.PanelNames().Length == 2, 30, name + " to leave the list");
-        }
-
         [Fact]
         public void CommandLineBootEntersBootModeIndexIsAssignedAndExitBootLeavesIt()
         {
-            Plug("old1", 0xB1);
+            console.Plug("old1", 0xB1);
             try
             {
                 using (ConsoleWindow.StartProgram("-boot"))
@@ -281,14 +269,14 @@ namespace Weltezo.Tests.UsbConsole
             }
             finally
             {
-                Unplug("old1");
+                console.Unplug("old1", 0xB1, 0xBD);   // 0xBD once given index 13
             }
         }
 
         [Fact]
         public void ProgramWritesTheHexFileAndReportsTheEnd()
         {
-            Plug("old2", 0xB2);
+            console.Plug("old2", 0xB2);
             var hub = new Hub();
             try
             {
@@ -309,14 +297,14 @@ namespace Weltezo.Tests.UsbConsole
             finally
             {
                 hub.Disconnect();
-                Unplug("old2");
+                console.Unplug("old2", 0xB2);
             }
         }
 
         [Fact]
         public void AutoUpdateProgramsEachOutOfDatePanelThenLeavesBootMode()
         {
-            Plug("old3", 0xB3);
+            console.Plug("old3", 0xB3);
             try
             {
                 console.WaitUntil(() => console.Find<CheckedListBox>("panelUpdateLst").CheckedItems.Cast<PanelInformation>().Any(p => p.PanelId == 0xB3), 20, "old3 to be offered for update");
@@ -328,14 +316,14 @@ namespace Weltezo.Tests.UsbConsole
             }
             finally
             {
-                Unplug("old3");
+                console.Unplug("old3", 0xB3);
             }
         }
 
         [Fact]
         public void CommandLineAutoUpdatesOutOfDatePanels()
         {
-            Plug("old4", 0xB4);
+            console.Plug("old4", 0xB4);
             try
             {
                 using (ConsoleWindow.StartProgram("-auto", ConsoleWindow.Data("Panel Software")))
@@ -345,7 +333,7 @@ namespace Weltezo.Tests.UsbConsole
             }
             finally
             {
-                Unplug("old4");
+                console.Unplug("old4", 0xB4);
             }
         }
     }
@@ -641,26 +629,6 @@ namespace Weltezo.Tests.UsbConsole
         }
     }
 
-    /// <summary>How the console's software catalogue (006's) dates a panel's software.</summary>
-    public class CatalogueVersionTests
-    {
-        [Fact]
-        public void OnlyTheDateIsComparedAndWhatCannotBeDatedIsUnknown()
-        {
-            var catalogue = new PanelSoftwareCatalogue();
-            catalogue.Find(ConsoleWindow.Data("Panel Software"));
-
-            // Fader.hex: panel type 0xB0, 2016-03-01.
-            Assert.Equal(PanelSoftwareCatalogue.Age.Newer, catalogue.CheckVersion(0x02A0, 0xB0, "2017-04-02"));
-            // A version text longer than 20 characters is compared by its first 11 (the date).
-            Assert.Equal(PanelSoftwareCatalogue.Age.Same, catalogue.CheckVersion(0x02A0, 0xB0, "2016-03-01 build 42 (fader)"));
-            Assert.Equal(PanelSoftwareCatalogue.Age.Invalid, catalogue.CheckVersion(0x02A0, 0xB0, "not a date"));
-            Assert.Equal(PanelSoftwareCatalogue.Age.Missing, catalogue.CheckVersion(0x02A0, 0xB0, ""));
-            // No software for the panel type: the console shows the Unknown icon.
-            Assert.Equal(PanelSoftwareCatalogue.Age.NotFound, catalogue.CheckVersion(0x0320, 0xA0, "2015-01-01"));
-        }
-    }
-
     /// <summary>Log records as the service's logger writes them and the console's replay reads them.</summary>
     public class LogRecordTests
     {
@@ -686,7 +654,9 @@ namespace Weltezo.Tests.UsbConsole
                 reader.KeyPressRead += keys.AddRange;
                 reader.FaderRead += faders.AddRange;
                 reader.StatusMessageRead += status => statuses.Add(status.Message);
-                reader.Open(Directory.GetFiles(folder, "*.dlg").Single());
+                string file = Directory.GetFiles(folder, "*.dlg").Single();
+                Assert.Matches(@"Log_\d{6}\.dlg$", file);
+                reader.Open(file);
                 while (reader.ReadItem())
                     Assert.InRange(reader.CurrentLogTime, written.AddSeconds(-1), DateTime.UtcNow);
                 Assert.Equal(1f, reader.Progress);

@@ -195,6 +195,23 @@ namespace Weltezo.Tests.UsbConsole
             return Ui(() => Find<ListView>("connectedPanelList").Items.Cast<ListViewItem>().Select(i => (Weltezo.Branolia.UsbExpert.PanelInformation)i.Tag).FirstOrDefault(p => p.PanelId == panelId));
         }
 
+        /// <summary>Plugs in a simulated panel of data/UsbPanels.txt and waits until the list holds it.</summary>
+        public void Plug(string name, int panelId)
+        {
+            Service.Input(name + " plug");
+            WaitUntil(() => Panel(panelId) != null, 30, name + " to be listed");
+        }
+
+        /// <summary>
+        /// Unplugs a simulated panel and waits until the list holds none of the given ids (a panel
+        /// given a new index comes back under another id).
+        /// </summary>
+        public void Unplug(string name, params int[] panelIds)
+        {
+            Service.Input(name + " unplug");
+            WaitUntil(() => panelIds.All(id => Panel(id) == null), 30, name + " to leave the list");
+        }
+
         /// <summary>The texts of the connected panel list.</summary>
         public string[] PanelNames()
         {
@@ -214,45 +231,39 @@ namespace Weltezo.Tests.UsbConsole
         }
 
         /// <summary>
-        /// Runs an action on the window's thread that opens a modal dialog and answers it as a
-        /// person would: a file dialog by typing the file name into it and pressing Open/Save, a
-        /// message box by closing it with the given result. Returns the message box's text (a file
-        /// dialog's: the file name).
+        /// Runs an action on the window's thread that opens a modal dialog, answers the dialog
+        /// with another (also on the window's thread) and waits until it has closed.
         /// </summary>
-        public string Answer(Action opens, string fileName = null, DialogResult result = DialogResult.OK)
+        public void Answer(Action opens, Action<Form> answer)
         {
             Window.BeginInvoke(opens);
             Form dialog = null;
             UsbServiceRig.WaitUntil(() => (dialog = Ui(OpenDialog)) != null, 20, "a dialog to open");
-            string answer = Ui(() =>
-            {
-                if (dialog.GetType().Name == "MessageBoxForm")
-                {
-                    string text = (string)Private(dialog, "msgbox_text");
-                    dialog.DialogResult = result;
-                    return text;
-                }
-                object fileDialog = Private(dialog, "owner");
-                ((ComboBox)Private(fileDialog, "fileNameComboBox")).Text = fileName;
-                ((Button)Private(fileDialog, "openSaveButton")).PerformClick();
-                return fileName;
-            });
+            Ui(() => answer(dialog));
             // Once the dialog is gone, a call on the window's thread waits for the rest of the
             // code that opened it.
             UsbServiceRig.WaitUntil(() => Ui(() => !dialog.Visible), 20, "the dialog to close");
             Ui(() => { });
-            return answer;
         }
 
-        /// <summary>Clicks a button or menu item that opens a modal dialog and answers it (<see cref="Answer"/>).</summary>
-        public string ClickAndAnswer(string name, string fileName = null, DialogResult result = DialogResult.OK)
+        /// <summary>
+        /// Clicks a button or menu item that opens a file dialog and answers it as a person would:
+        /// types the file name into it and presses Open/Save (<see cref="Answer"/>).
+        /// </summary>
+        public void ClickAndAnswer(string name, string fileName)
         {
-            return Answer(() => ClickNow(name), fileName, result);
+            Answer(() => ClickNow(name), dialog =>
+            {
+                object fileDialog = Private(dialog, "owner");
+                ((ComboBox)Private(fileDialog, "fileNameComboBox")).Text = fileName;
+                ((Button)Private(fileDialog, "openSaveButton")).PerformClick();
+            });
         }
 
+        /// <summary>The dialog (file or colour dialog) the window shows, if any.</summary>
         private static Form OpenDialog()
         {
-            return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && (f.GetType().Name == "MessageBoxForm" || f.GetType().Name == "DialogForm"));
+            return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "DialogForm");
         }
 
         private static object Private(object owner, string name)
@@ -271,9 +282,9 @@ namespace Weltezo.Tests.UsbConsole
         /// command line; with a "Panel Software" folder given, from a copy of the program's folder
         /// that holds it (the program reads it next to itself). Dispose ends it.
         /// </summary>
-        public static ConsoleProgram StartProgram(string arguments, string panelSoftware = null, params (string name, string value)[] environment)
+        public static ConsoleProgram StartProgram(string arguments, string panelSoftware = null)
         {
-            return new ConsoleProgram(arguments, panelSoftware, environment);
+            return new ConsoleProgram(arguments, panelSoftware);
         }
 
         public sealed class ConsoleProgram : IDisposable
@@ -281,7 +292,7 @@ namespace Weltezo.Tests.UsbConsole
             private readonly Process process;
             private readonly string copy;
 
-            internal ConsoleProgram(string arguments, string panelSoftware, (string name, string value)[] environment)
+            internal ConsoleProgram(string arguments, string panelSoftware)
             {
                 string folder = Path.GetDirectoryName(typeof(UsbConsoleMain).Assembly.Location);
                 if (panelSoftware != null)
@@ -301,18 +312,11 @@ namespace Weltezo.Tests.UsbConsole
                     RedirectStandardError = true,
                     WorkingDirectory = folder,
                 };
-                foreach (var variable in environment)
-                    start.EnvironmentVariables[variable.name] = variable.value;
                 process = Process.Start(start);
                 process.OutputDataReceived += (sender, e) => { };
                 process.ErrorDataReceived += (sender, e) => { };
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-            }
-
-            public bool HasExited
-            {
-                get { return process.HasExited; }
             }
 
             public void Dispose()

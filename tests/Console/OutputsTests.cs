@@ -29,23 +29,6 @@ namespace Weltezo.Tests.UsbConsole
             this.console = console;
         }
 
-        private bool Listed(int panelId)
-        {
-            return console.Ui(() => console.Find<ListView>("connectedPanelList").Items.Cast<ListViewItem>().Any(i => ((PanelInformation)i.Tag).PanelId == panelId));
-        }
-
-        private void Plug(string name, int panelId)
-        {
-            console.Service.Input(name + " plug");
-            UsbServiceRig.WaitUntil(() => Listed(panelId), 30, name + " to be listed");
-        }
-
-        private void Unplug(string name, int panelId)
-        {
-            console.Service.Input(name + " unplug");
-            UsbServiceRig.WaitUntil(() => !Listed(panelId), 30, name + " to leave the list");
-        }
-
         /// <summary>Does something and waits for the line it makes the service print.</summary>
         private void Sends(string line, Action action)
         {
@@ -132,18 +115,9 @@ namespace Weltezo.Tests.UsbConsole
             DateTime end = DateTime.UtcNow.AddSeconds(20);
             while (true)
             {
-                string file = Path.Combine(console.Service.Folder, screen + "-" + layer + "-" + Guid.NewGuid().ToString("N") + ".png");
-                int mark = console.Service.LineCount;
-                console.Service.Input(screen + " png " + layer + " " + file);
-                console.Service.WaitFor("saved to " + file, mark);
-                int dark = 0;
-                using (var image = new Bitmap(file))
-                {
-                    for (int y = 0; y < image.Height; y++)
-                        for (int x = 0; x < image.Width; x++)
-                            if (image.GetPixel(x, y).GetBrightness() < 0.5f)
-                                dark++;
-                }
+                int dark;
+                using (Bitmap image = console.Service.Screen(screen, layer))
+                    dark = Ui.Dark(image, new Rectangle(0, 0, image.Width, image.Height));
                 if (dark >= fewest && dark <= most)
                     return;
                 if (DateTime.UtcNow > end)
@@ -217,10 +191,7 @@ namespace Weltezo.Tests.UsbConsole
         /// <summary>Clicks the button that opens the colour dialog and picks one of its colours.</summary>
         private void PickColour(string button, Color colour)
         {
-            console.Window.BeginInvoke(new Action(() => console.Find<Button>(button).PerformClick()));
-            Form dialog = null;
-            UsbServiceRig.WaitUntil(() => (dialog = console.Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "DialogForm"))) != null, 20, "the colour dialog");
-            console.Ui(() =>
+            console.Answer(() => console.Find<Button>(button).PerformClick(), dialog =>
             {
                 var controls = new Stack<Control>(dialog.Controls.Cast<Control>());
                 while (controls.Count > 0)
@@ -237,14 +208,12 @@ namespace Weltezo.Tests.UsbConsole
                 }
                 dialog.Controls.Cast<Control>().OfType<Button>().Single(b => b.Text == "OK").PerformClick();
             });
-            UsbServiceRig.WaitUntil(() => console.Ui(() => !dialog.Visible), 20, "the colour dialog to close");
-            console.Ui(() => { });
         }
 
         [Fact]
         public void MotorFadersMoveWithSpeedLinkAndLockAndPanelMovesShowBack()
         {
-            Plug("motor", 0xB8);
+            console.Plug("motor", 0xB8);
             try
             {
                 console.SelectPanel(0xB8);
@@ -276,15 +245,15 @@ namespace Weltezo.Tests.UsbConsole
             finally
             {
                 Check("linkMotorFadersChk", false);
-                Unplug("motor", 0xB8);
+                console.Unplug("motor", 0xB8);
             }
         }
 
         [Fact]
         public void ScreenTabDrawsOnTheScreenAndSetsItsDisplay()
         {
-            Plug("showsafe", 0x71);
-            Plug("arena", 0xAF);
+            console.Plug("showsafe", 0x71);
+            console.Plug("arena", 0xAF);
             try
             {
                 console.SelectPanel(0x71);
@@ -324,8 +293,8 @@ namespace Weltezo.Tests.UsbConsole
             finally
             {
                 console.Ui(() => console.Find<Timer>("ScreenTimer").Enabled = false);
-                Unplug("showsafe", 0x71);
-                Unplug("arena", 0xAF);
+                console.Unplug("showsafe", 0x71);
+                console.Unplug("arena", 0xAF);
             }
         }
 
@@ -410,7 +379,7 @@ namespace Weltezo.Tests.UsbConsole
         [Fact]
         public void MidiCommandsGoOutAndIncomingOnesShowInTheWatcher()
         {
-            Plug("smpte", 0xE1);
+            console.Plug("smpte", 0xE1);
             try
             {
                 console.SelectPanel(0xE1);
@@ -432,7 +401,7 @@ namespace Weltezo.Tests.UsbConsole
             }
             finally
             {
-                Unplug("smpte", 0xE1);
+                console.Unplug("smpte", 0xE1);
             }
         }
 
@@ -445,7 +414,7 @@ namespace Weltezo.Tests.UsbConsole
         [Fact]
         public void TimecodeShowsAndTheGeneratorPlaysPersistentTriggers()
         {
-            Plug("smpte", 0xE1);
+            console.Plug("smpte", 0xE1);
             string before = (string)Settings["TimecodeTriggers"];
             string name = "Intro" + Guid.NewGuid().ToString("N").Substring(0, 6);
             try
@@ -510,14 +479,14 @@ namespace Weltezo.Tests.UsbConsole
             {
                 Settings["TimecodeTriggers"] = before;
                 Settings.Save();
-                Unplug("smpte", 0xE1);
+                console.Unplug("smpte", 0xE1);
             }
         }
 
         [Fact]
         public void UpsTabShowsTheBatteryAndRefreshes()
         {
-            Plug("ups", 0xC0);
+            console.Plug("ups", 0xC0);
             try
             {
                 console.SelectPanel(0xC0);
@@ -535,14 +504,14 @@ namespace Weltezo.Tests.UsbConsole
             }
             finally
             {
-                Unplug("ups", 0xC0);
+                console.Unplug("ups", 0xC0);
             }
         }
 
         [Fact]
         public void EdidUploadComesBackInTheDownloadAndIsSaved()
         {
-            Plug("edid", 0xAE);
+            console.Plug("edid", 0xAE);
             string upload = Path.Combine(Path.GetTempPath(), "Edid-" + Guid.NewGuid().ToString("N") + ".bin");
             string saved = Path.ChangeExtension(upload, ".saved.bin");
             byte[] edid = new byte[] { 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x00 }.Concat(Enumerable.Range(8, 120).Select(b => (byte)b)).ToArray();
@@ -571,14 +540,14 @@ namespace Weltezo.Tests.UsbConsole
             {
                 File.Delete(upload);
                 File.Delete(saved);
-                Unplug("edid", 0xAE);
+                console.Unplug("edid", 0xAE);
             }
         }
 
         [Fact]
         public void AudioLevelsAndTriggersStreamWhileTheAudioPanelIsSelected()
         {
-            Plug("arena", 0xAF);
+            console.Plug("arena", 0xAF);
             try
             {
                 int mark = console.Service.LineCount;
@@ -606,7 +575,7 @@ namespace Weltezo.Tests.UsbConsole
             }
             finally
             {
-                Unplug("arena", 0xAF);
+                console.Unplug("arena", 0xAF);
             }
         }
     }

@@ -74,12 +74,7 @@ namespace Weltezo.Tests.Screens
         /// </summary>
         private static int InnerDarkPixels(Bitmap image)
         {
-            int count = 0;
-            for (int x = 2; x < image.Width - 2; x++)
-                for (int y = 2; y < image.Height - 2; y++)
-                    if (Ui.Dark(image.GetPixel(x, y)))
-                        count++;
-            return count;
+            return Ui.Dark(image, new Rectangle(2, 2, image.Width - 4, image.Height - 4));
         }
 
         /// <summary>
@@ -268,16 +263,6 @@ namespace Weltezo.Tests.Screens
             }
         }
 
-        private static int Dark(Bitmap image, Rectangle area)
-        {
-            int count = 0;
-            for (int x = area.Left; x < area.Right; x++)
-                for (int y = area.Top; y < area.Bottom; y++)
-                    if (Ui.Dark(image.GetPixel(x, y)))
-                        count++;
-            return count;
-        }
-
         [Fact]
         public void Screen_SendsThePanelAnImageWithItsChildControlsInTheirPlaces()
         {
@@ -294,21 +279,16 @@ namespace Weltezo.Tests.Screens
                     Ui.PumpUntil(() => rig.HasLine("showsafe: screen layer 0 being written"), 20);
                     Ui.PumpUntil(() => false, 1);
 
-                    string png = Path.Combine(rig.Folder, "screen.png");
-                    rig.Input("showsafe png 0 " + png);
-                    rig.WaitFor("saved to " + png);
-                    Bitmap image;
-                    using (var file = new Bitmap(png))
-                        image = new Bitmap(file);
+                    Bitmap image = rig.Screen("showsafe", 0);
 
                     // The panel shows the image a row higher (006 packs the ShowSafe screen one
                     // row off), so the squares are checked a row inside their top and bottom.
                     // As DrawToBitmap on Windows draws them, the child added last comes out on top.
-                    Assert.Equal(180, Dark(image, new Rectangle(200, 21, 10, 18)));
-                    Assert.Equal(0, Dark(image, new Rectangle(210, 21, 10, 18)));
+                    Assert.Equal(180, Ui.Dark(image, new Rectangle(200, 21, 10, 18)));
+                    Assert.Equal(0, Ui.Dark(image, new Rectangle(210, 21, 10, 18)));
                     // The grandchild sits inside the frame's one-pixel border.
-                    Assert.Equal(80, Dark(image, new Rectangle(31, 22, 10, 8)));
-                    Assert.Equal(300, Dark(image, new Rectangle(0, 0, image.Width, image.Height)));
+                    Assert.Equal(80, Ui.Dark(image, new Rectangle(31, 22, 10, 8)));
+                    Assert.Equal(300, Ui.Dark(image, new Rectangle(0, 0, image.Width, image.Height)));
                 }
             });
         }

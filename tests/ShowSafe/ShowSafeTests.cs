@@ -23,7 +23,6 @@ namespace Weltezo.Tests.ShowSafe
         private readonly Dictionary<string, object> savedValues = new Dictionary<string, object>();
         private readonly string bin = Path.GetDirectoryName(typeof(ShowSafeRig).Assembly.Location);
         private readonly Process shell;
-        private int screens;
 
         public ShowSafeRig()
         {
@@ -88,13 +87,7 @@ namespace Weltezo.Tests.ShowSafe
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
             while (true)
             {
-                string png = Path.Combine(Service.Folder, "screen" + (++screens) + ".png");
-                int mark = Service.LineCount;
-                Service.Input("showsafe png 0 " + png);
-                Service.WaitFor("saved to " + png, mark);
-                Bitmap image;
-                using (var file = new Bitmap(png))
-                    image = new Bitmap(file);
+                Bitmap image = Service.Screen("showsafe", 0);
                 if (shows(image) || DateTime.UtcNow > end)
                     return image;
                 Thread.Sleep(300);
@@ -164,7 +157,7 @@ namespace Weltezo.Tests.ShowSafe
             int mark = rig.Service.LineCount;
             controller = rig.Start("Weltezo.ShowSafe.Controller.exe", controllerLines);
             rig.Service.WaitFor(SlowBlink, mark, 60);
-            return rig.Screen(s => Dark(s, StatusLine) > 100 && Shown(s, ClosedMenu), 30);
+            return rig.Screen(s => Ui.Dark(s, StatusLine) > 100 && Shown(s, ClosedMenu), 30);
         }
 
         public void Dispose()
@@ -177,19 +170,9 @@ namespace Weltezo.Tests.ShowSafe
             rig.Dispose();
         }
 
-        private static int Dark(Bitmap image, Rectangle area)
-        {
-            int count = 0;
-            for (int x = area.Left; x < area.Right; x++)
-                for (int y = area.Top; y < area.Bottom; y++)
-                    if (image.GetPixel(x, y).GetBrightness() < 0.5f)
-                        count++;
-            return count;
-        }
-
         private static bool Shown(Bitmap image, Rectangle area)
         {
-            return Dark(image, area) > area.Width * area.Height / 2;
+            return Ui.Dark(image, area) > area.Width * area.Height / 2;
         }
 
         private void Unlock()
@@ -204,20 +187,20 @@ namespace Weltezo.Tests.ShowSafe
         {
             Bitmap screen = StartController();  // Connecting: SlowBlink
 
-            Assert.True(Dark(screen, StatusLine) > 100, "status line drawn");
+            Assert.True(Ui.Dark(screen, StatusLine) > 100, "status line drawn");
             Assert.True(Shown(screen, ClosedMenu), "side menu drawn");
         }
 
         [Fact]
         public void TrackingStateChangeInTheRegistry_ChangesStatusTextAndBacklight()
         {
-            int connecting = Dark(StartController(), StatusLine);
+            int connecting = Ui.Dark(StartController(), StatusLine);
             int mark = rig.Service.LineCount;
 
             rig.SetRegistry("ConnectionState", 2);
 
             rig.Service.WaitFor(VerySlowBlink, mark);
-            Assert.NotEqual(connecting, Dark(rig.Screen(s => Dark(s, StatusLine) != connecting), StatusLine));
+            Assert.NotEqual(connecting, Ui.Dark(rig.Screen(s => Ui.Dark(s, StatusLine) != connecting), StatusLine));
 
             rig.SetRegistry("ConnectionState", 3);
             rig.Service.WaitFor(Steady, mark);

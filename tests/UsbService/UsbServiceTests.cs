@@ -131,42 +131,21 @@ namespace Weltezo.Tests.UsbService
             Assert.Equal("Wing.enc", Path.GetFileName(enc.Filename));
             Assert.Equal(PanelSoftwareCatalogue.Age.Same, catalogue.CheckVersion(0x0320, 0xA5, "2017-04-02"));
         }
-    }
 
-    public class BinaryLogTests
-    {
         [Fact]
-        public void ReaderReadsBackTheRecordsTheLogWrites()
+        public void OnlyTheDateIsComparedAndWhatCannotBeDatedIsUnknown()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "UsbServiceLog" + Guid.NewGuid().ToString("N"));
-            try
-            {
-                // No service runs here: the log's clients stay disconnected, the log still writes.
-                DateTime started = DateTime.UtcNow.AddSeconds(-1);
-                var log = new BinaryLog();
-                log.Start(folder);
-                log.Stop();
+            var catalogue = new PanelSoftwareCatalogue();
+            catalogue.Find(SoftwareFolder());
 
-                string file = Directory.GetFiles(folder, "*.dlg").Single();
-                Assert.Matches(@"Log_\d{6}\.dlg$", file);
-
-                var messages = new List<string>();
-                var reader = new BinaryLogReader();
-                reader.StatusMessageRead += status => messages.Add(status.Message);
-                reader.Open(file);
-                while (reader.ReadItem())
-                {
-                    Assert.InRange(reader.CurrentLogTime, started, DateTime.UtcNow);
-                }
-                reader.Close();
-
-                Assert.Equal(new[] { "Start Logging...", "Stop Logging." }, messages);
-            }
-            finally
-            {
-                if (Directory.Exists(folder))
-                    Directory.Delete(folder, true);
-            }
+            // Fader.hex: panel type 0x10, 2016-03-01.
+            Assert.Equal(PanelSoftwareCatalogue.Age.Newer, catalogue.CheckVersion(0x0999, 0x10, "2017-04-02"));
+            // A version text longer than 20 characters is compared by its first 11 (the date).
+            Assert.Equal(PanelSoftwareCatalogue.Age.Same, catalogue.CheckVersion(0x0999, 0x10, "2016-03-01 build 42 (fader)"));
+            Assert.Equal(PanelSoftwareCatalogue.Age.Invalid, catalogue.CheckVersion(0x0999, 0x10, "not a date"));
+            Assert.Equal(PanelSoftwareCatalogue.Age.Missing, catalogue.CheckVersion(0x0999, 0x10, ""));
+            // No software for the PID nor the panel type: the console shows the Unknown icon.
+            Assert.Equal(PanelSoftwareCatalogue.Age.NotFound, catalogue.CheckVersion(0x0330, 0xA0, "2015-01-01"));
         }
     }
 
