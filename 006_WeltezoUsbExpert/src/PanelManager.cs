@@ -172,7 +172,7 @@ namespace Weltezo.UsbExpert
 		}
 
 		//*****************************************************************
-		public void Start()
+		public void Start(Action publishersOpen = null)
 		{
 			try
 			{
@@ -253,7 +253,10 @@ namespace Weltezo.UsbExpert
 				ExceptionManager.Manager.RecordException(new AvoLifecycleLogEntry(ApplicationLifecycleEvents.Trace, "Starting to open ACW USB panels"));
 
 				// Publishers are started before the USB manager so that attach events coming from
-				// already-present devices have open endpoints to publish to.
+				// already-present devices have open endpoints to publish to (and the activity log,
+				// started here, has subscribed to them).
+				if (publishersOpen != null)
+					publishersOpen();
 				usbManager.Start(panelTable.Keys);
 
 				watchdogThread = new Thread(Watchdog);

@@ -11,11 +11,11 @@ using System.Threading;
 namespace Weltezo.Tests.Common
 {
     /// <summary>
-    /// The USB panel service (006's Weltezo.UsbExpert.exe, next to the test assembly) run under
-    /// mono as a child process, with the USB bus stand-in reading its own panel list and input
-    /// file (USBBUS_PANELS, USBBUS_INPUT) from a temporary folder. Input lines go to the stand-in;
-    /// what it and the service print is collected line by line. Stop (and Dispose) stops the
-    /// service as Enter does and waits until port 818 is free again; Start starts it again.
+    /// The USB panel service (006's Weltezo.UsbExpert.exe, next to the test assembly) run in
+    /// mono-service as a child process, with the USB bus stand-in reading its own panel list and
+    /// input file (USBBUS_PANELS, USBBUS_INPUT) from a temporary folder. Input lines go to the
+    /// stand-in; what it and the service print is collected line by line. Stop (and Dispose) stops
+    /// the service with SIGTERM and waits until port 818 is free again; Start starts it again.
     /// </summary>
     public sealed class UsbServiceRig : IDisposable
     {
@@ -56,10 +56,9 @@ namespace Weltezo.Tests.Common
             string program = Path.Combine(Path.GetDirectoryName(typeof(UsbServiceRig).Assembly.Location), "Weltezo.UsbExpert.exe");
             string logs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Weltezo", "UsbExpertService");
             var start = new ProcessStartInfo("unshare", string.Format(
-                "-m {0} sh -c 'mkdir -p \"$1\" && mount --bind \"$2\" \"$1\" {1}&& exec mono \"$0\"' \"{2}\" \"{3}\" \"{4}\"",
-                ownNetwork ? "-n" : "", ownNetwork ? "&& ip link set lo up " : "", program, logs, LogFolder));
+                "-m {0} sh -c 'mkdir -p \"$1\" && mount --bind \"$2\" \"$1\" {1}&& exec mono-service --no-daemon -d:\"$(dirname \"$0\")\" -l:\"$3\" \"$0\"' \"{2}\" \"{3}\" \"{4}\" \"{5}\"",
+                ownNetwork ? "-n" : "", ownNetwork ? "&& ip link set lo up " : "", program, logs, LogFolder, Path.Combine(Folder, "service.lock")));
             start.UseShellExecute = false;
-            start.RedirectStandardInput = true;
             start.RedirectStandardOutput = true;
             start.RedirectStandardError = true;
             start.WorkingDirectory = Folder;
@@ -188,12 +187,12 @@ namespace Weltezo.Tests.Common
             }
         }
 
-        /// <summary>Stops the service as Enter does (killed if it has not ended in 20 s) and waits until port 818 is free.</summary>
+        /// <summary>Stops the service with SIGTERM, as mono-service takes it (killed if it has not ended in 20 s) and waits until port 818 is free.</summary>
         public void Stop()
         {
             if (!process.HasExited)
             {
-                process.StandardInput.WriteLine();
+                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
                 if (!process.WaitForExit(20000))
                     process.Kill();
             }

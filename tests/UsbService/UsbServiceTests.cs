@@ -502,6 +502,7 @@ namespace Weltezo.Tests.UsbService
         {
             public readonly List<string> Messages = new List<string>();
             public readonly List<KeyValue> Keys = new List<KeyValue>();
+            public readonly List<PanelInformation> Found = new List<PanelInformation>();
             public readonly List<PanelInformation> Lost = new List<PanelInformation>();
         }
 
@@ -511,6 +512,7 @@ namespace Weltezo.Tests.UsbService
             var reader = new BinaryLogReader();
             reader.StatusMessageRead += s => records.Messages.Add(s.Message);
             reader.KeyPressRead += records.Keys.AddRange;
+            reader.PanelConnected += records.Found.Add;
             reader.PanelDisconnected += records.Lost.Add;
             reader.Open(Directory.GetFiles(folder, "Log_*.dlg").Single());
             while (reader.ReadItem())
@@ -534,6 +536,8 @@ namespace Weltezo.Tests.UsbService
                 var records = ReadLog(rig.LogFolder);
                 Assert.Equal("Start Logging...", records.Messages.First());
                 Assert.Equal("Stop Logging.", records.Messages.Last());
+                // The panels attached at start are logged as connected.
+                Assert.Equal(new[] { Wing, Fader }, records.Found.Select(p => p.PanelId).OrderBy(id => id));
                 var key = records.Keys.Single();
                 Assert.Equal(new[] { Wing, 12, 1 }, new[] { key.PanelId, key.ItemId, key.Value });
                 var lost = records.Lost.Single();

@@ -43,6 +43,7 @@ namespace Weltezo.UsbExpert.Publishers
         #region Subscriptions
 
         private List<TCallbackContract> subscriptions;
+        private readonly object delivery = new object();
 
         public void Subscribe()
         {
@@ -94,8 +95,13 @@ namespace Weltezo.UsbExpert.Publishers
             {
                 try
                 {
-                    // One failing client never stops delivery to the rest.
-                    targetEvent(subscriber);
+                    // One failing client never stops delivery to the rest. Events go out one at a
+                    // time: under Mono a callback channel opens on its first call, and a call made
+                    // meanwhile fails ("not at created state but at Opening state").
+                    lock (delivery)
+                    {
+                        targetEvent(subscriber);
+                    }
                 }
                 catch (TimeoutException)
                 {
