@@ -17,7 +17,7 @@ namespace Weltezo.ActiveFixture
             RegisterMessage(AvoTalk.RequestFixtureCount);
             RegisterMessage(AvoTalk.RequestFixtureInfo);
             RegisterMessage(AvoTalk.RequestSwatch);
-            RegisterMessage(AvoTalk.SetDmx);
+            RegisterMessage(AvoTalk.SetDmxAddress);
             RegisterMessage(AvoTalk.RequestFixtureIds);
 
             IFido Fido = (IFido)Manager.GetFido();
@@ -46,7 +46,7 @@ namespace Weltezo.ActiveFixture
                 case AvoTalk.RequestPersonality:
                     SendPersonality(Message);
                     break;
-                case AvoTalk.SetDmx:
+                case AvoTalk.SetDmxAddress:
                     SetDmx(Message);
                     break;
                 case AvoTalk.RequestSwatch:

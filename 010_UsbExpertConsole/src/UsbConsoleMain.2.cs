@@ -915,7 +915,16 @@ namespace UsbExpertConsole
         private void TestVectorFileBut_Click(object sender, EventArgs e)
         {
             OpenTestFileDlg.ShowDialog();
-            _TestBench.VectorFile = OpenTestFileDlg.FileName;
+            try
+            {
+                _TestBench.VectorFile = OpenTestFileDlg.FileName;
+            }
+            catch (FormatException badLine)
+            {
+                // The bench keeps no steps from a file with a malformed line.
+                _TestBench.VectorFile = null;
+                MessageBox.Show(badLine.Message, "USB Expert Console", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
             TestVectorFileTxt.Text = _TestBench.VectorFile;
             TestBenchUpdateStatus();
         }

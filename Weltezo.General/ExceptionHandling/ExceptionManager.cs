@@ -31,11 +31,6 @@ namespace Weltezo.General.ExceptionHandling
             Manager.RecordException(exception, eventType);
         }
 
-        public static void ReportException(Exception exception)
-        {
-            LogException(exception, TraceEventType.Error);
-        }
-
         public void RecordException(Exception exception, TraceEventType eventType = TraceEventType.Information)
         {
             Trace.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1}", DateTime.Now, exception), eventType.ToString());

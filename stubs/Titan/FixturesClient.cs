@@ -1,7 +1,7 @@
 // Stand-in for the Titan console's hub and fixture clients: the console they talk to is another
 // program that cannot be had here. FixturesClient reads the fixture library from the text file
-// fixtures.txt next to the program (one fixture a line: manufacturer;model); TitanHubClient holds
-// nothing, since 005 only creates it.
+// fixtures.txt next to the program (one fixture a line: manufacturer;model, of which only the
+// manufacturer is read); TitanHubClient holds nothing, since 005 only creates it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,22 +15,15 @@ namespace Weltezo.Branolia.Titan
     public class Fixture
     {
         private string manufacturer;
-        private string model;
 
-        public Fixture(string manufacturer, string model)
+        public Fixture(string manufacturer)
         {
             this.manufacturer = manufacturer;
-            this.model = model;
         }
 
         public string Manufacturer
         {
             get { return manufacturer; }
-        }
-
-        public string Model
-        {
-            get { return model; }
         }
     }
 
@@ -50,8 +43,7 @@ namespace Weltezo.Branolia.Titan
                 {
                     if (line.Trim() == "")
                         continue;
-                    string[] fields = line.Split(new char[] { ';' }, 2);
-                    fixtures.Add(new Fixture(fields[0].Trim(), fields.Length > 1 ? fields[1].Trim() : ""));
+                    fixtures.Add(new Fixture(line.Split(';')[0].Trim()));
                 }
                 return fixtures;
             }

@@ -29,7 +29,7 @@ namespace Weltezo.Tests.AvoTalk
         {
             AvoTalkMessage sent = new AvoTalkMessage();
             sent.DeviceId = new DeviceId("MV:1BF001");
-            sent.CreatePacket(AT.SetDmx, new byte[] { 1, 0, 101, 0 });
+            sent.CreatePacket(AT.SetDmxAddress, new byte[] { 1, 0, 101, 0 });
             sent.Index = 0x1234;
             sent.PacketIndex = 1;
 
@@ -37,7 +37,7 @@ namespace Weltezo.Tests.AvoTalk
             Assert.True(received.IsValid());
             Assert.True(received.IsComplete());
             Assert.Equal("MV:1BF001", received.DeviceId.ToString());
-            Assert.Equal(AT.SetDmx, received.PacketId);
+            Assert.Equal(AT.SetDmxAddress, received.PacketId);
             Assert.Equal((ushort)0x1234, received.Index);
             Assert.Equal((ushort)1, received.PacketIndex);
             Assert.Equal(new byte[] { 1, 0, 101, 0 }, received.PacketData);

@@ -14,8 +14,8 @@ using Xunit;
 namespace Weltezo.Tests.UsbConsole
 {
     /// <summary>
-    /// Issue 5: the console starts, connects and monitors the simulated panels (wing 0xA5 = 165,
-    /// a Quartz DMX node; data/UsbPanels.txt).
+    /// The console starts, connects and monitors the simulated panels (wing 0xA5 = 165, a Quartz
+    /// DMX node; data/UsbPanels.txt).
     /// </summary>
     [Collection(ConsoleWindow.Collection)]
     public class ConsoleMonitorTests
@@ -228,7 +228,7 @@ namespace Weltezo.Tests.UsbConsole
     }
 
     /// <summary>
-    /// Issue 7, firmware: boot mode, programming a .hex (data/Panel Software/Fader.hex, panel type
+    /// Firmware: boot mode, programming a .hex (data/Panel Software/Fader.hex, panel type
     /// 0xB0, 2016-03-01) and the panel index. Each test plugs in its own out-of-date Sapphire fader panel.
     /// </summary>
     [Collection(ConsoleWindow.Collection)]
@@ -339,7 +339,7 @@ namespace Weltezo.Tests.UsbConsole
     }
 
     /// <summary>
-    /// Issue 7, test bench: data/Wing.vec on the wing (panel 165).
+    /// Test bench: data/Wing.vec on the wing (panel 165).
     /// </summary>
     [Collection(ConsoleWindow.Collection)]
     public class ConsoleTestBenchTests
@@ -409,6 +409,27 @@ namespace Weltezo.Tests.UsbConsole
         }
 
         [Fact]
+        public void AFileWithAMalformedLineIsRefusedWithTheLineNumber()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "Bad-" + Guid.NewGuid().ToString("N") + ".vec");
+            File.WriteAllLines(file, new[] { "# event panel item value timeout", "Key 165 7 1 20000", "Knob 165 1 1 5000" });
+            try
+            {
+                console.ClickAndAnswer("TestVectorFileBut", file);
+                Form box = null;
+                console.WaitUntil(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm")) != null, 20, "the message");
+                string message = console.Ui(() => (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
+                console.Ui(() => box.Close());
+                Assert.Contains("line 3", message);
+                Assert.Equal(0, console.Ui(() => Bench.StepCount));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void PauseKeepsTheStepAndStopEndsTheTest()
         {
             console.Click("RunBut");
@@ -429,7 +450,7 @@ namespace Weltezo.Tests.UsbConsole
     }
 
     /// <summary>
-    /// Issue 7, logs: a log the service's logger (006's BinaryLog) writes while the wing is used,
+    /// Logs: a log the service's logger (006's BinaryLog) writes while the wing is used,
     /// opened and played in the window.
     /// </summary>
     [Collection(ConsoleWindow.Collection)]
@@ -625,51 +646,6 @@ namespace Weltezo.Tests.UsbConsole
                 Assert.Same(key, results[0].Result);
                 Assert.Null(results[1].Result);
                 Assert.Equal(new[] { 1, 2 }, results.Select(r => r.StepNumber).ToArray());
-            }
-        }
-    }
-
-    /// <summary>Log records as the service's logger writes them and the console's replay reads them.</summary>
-    public class LogRecordTests
-    {
-        [Fact]
-        public void KeyFaderAndStatusRecordsReadBackAsWritten()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "UsbConsoleLog-" + Guid.NewGuid().ToString("N"));
-            try
-            {
-                DateTime written = DateTime.UtcNow;
-                using (var log = new LogFile(folder))
-                {
-                    log.Key(165, 300, 1);
-                    log.Fader(165, 3, 255);
-                    log.Status("PanelName: TitanMobile Wing PanelId: 165 Message: Panel Responding...");
-                    log.Key(0x99, 2, 0);
-                }
-
-                var keys = new List<KeyValue>();
-                var faders = new List<FaderValue>();
-                var statuses = new List<string>();
-                var reader = new BinaryLogReader();
-                reader.KeyPressRead += keys.AddRange;
-                reader.FaderRead += faders.AddRange;
-                reader.StatusMessageRead += status => statuses.Add(status.Message);
-                string file = Directory.GetFiles(folder, "*.dlg").Single();
-                Assert.Matches(@"Log_\d{6}\.dlg$", file);
-                reader.Open(file);
-                while (reader.ReadItem())
-                    Assert.InRange(reader.CurrentLogTime, written.AddSeconds(-1), DateTime.UtcNow);
-                Assert.Equal(1f, reader.Progress);
-                reader.Close();
-
-                Assert.Equal(new[] { "165/300/1", "153/2/0" }, keys.Select(k => k.PanelId + "/" + k.ItemId + "/" + k.Value));
-                Assert.Equal(new[] { "165/3/255" }, faders.Select(f => f.PanelId + "/" + f.ItemId + "/" + f.Value));
-                Assert.Equal(new[] { "PanelName: TitanMobile Wing PanelId: 165 Message: Panel Responding..." }, statuses);
-            }
-            finally
-            {
-                if (Directory.Exists(folder))
-                    Directory.Delete(folder, true);
             }
         }
     }

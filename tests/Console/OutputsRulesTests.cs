@@ -10,7 +10,7 @@ using Xunit;
 namespace Weltezo.Tests.UsbConsole
 {
     /// <summary>
-    /// Issue 6, the rules under the console's MIDI, timecode and DMX tabs: MIDI time arithmetic
+    /// The rules under the console's MIDI, timecode and DMX tabs: MIDI time arithmetic
     /// and parsing, timecode triggers (as saved, and as the generator plays them), the DMX view's
     /// channel ranges.
     /// </summary>

@@ -13,7 +13,7 @@ using Xunit;
 namespace Weltezo.Tests.UsbConsole
 {
     /// <summary>
-    /// Issue 6: the console drives the panels' outputs through the service to the simulated panels
+    /// The console drives the panels' outputs through the service to the simulated panels
     /// of data/UsbPanels.txt and shows what they send back. wing (0xA5) and dmx (0x99) stay
     /// plugged in; each other test plugs in its own panel and unplugs it at the end (showsafe and
     /// arena carry the hardware lock and work until their first token, a minute or more after

@@ -59,7 +59,7 @@ namespace Weltezo.Tests.HippoPlugin
                 Assert.Equal(1, swatch.ReadUInt16());
                 Assert.Equal(Maps.Thumb("m1"), swatch.ReadBytes((int)swatch.ReadUInt32()));
 
-                console.Device.Send(hippo, AT.SetDmx, Console.U16(1, 101));
+                console.Device.Send(hippo, AT.SetDmxAddress, Console.U16(1, 101));
                 Assert.True(plugin.Until(() =>
                 {
                     BinaryReader after = Console.Reader(console.Device.Ask(hippo, AT.RequestFixtureInfo, Console.U16(1), AT.FixtureInfo));
@@ -82,8 +82,8 @@ namespace Weltezo.Tests.HippoPlugin
                 // The media server maps another layer, writing the file in place
                 File.WriteAllText(maps.DmxMap, File.ReadAllText(maps.DmxMap).Replace("mapped=\"false\"", "mapped=\"true\""));
 
-                // (one save raises several Changed events, so rebuilds may overlap and the order vary)
-                Assert.Equal(new ushort[] { 0, 1, 2, 3 }, plugin.Wait(() => Console.FixtureIds(console.Device.Next(AT.FixtureIds, 4))).OrderBy(id => id));
+                // One save raises several Changed events; one rebuild runs at a time, so the ids go out in order
+                Assert.Equal(new ushort[] { 0, 1, 2, 3 }, plugin.Wait(() => Console.FixtureIds(console.Device.Next(AT.FixtureIds, 4))));
                 Assert.True(plugin.Until(() => plugin.Status("ArkaosStatusLabel") == "Hippo V3 Connected: 4 layers detected."), plugin.Status("ArkaosStatusLabel"));
             }
         }

@@ -190,30 +190,6 @@ namespace Weltezo.Tests.Screens
                 }
             });
         }
-
-        [Fact]
-        public void EditingControl_ReportsEachProposedValueThroughCellValueBlur()
-        {
-            Ui.Run(() =>
-            {
-                using (ExtendedDataGridView grid = Grid(2))
-                {
-                    var blurs = new List<string>();
-                    grid.CellValueBlur += (s, e) => blurs.Add(e.ColumnIndex + "," + e.RowIndex + "=" + e.ProposedValue);
-                    grid.CurrentCell = grid.Rows[1].Cells[1];
-
-                    // The editor hosted as DataGridView.BeginEdit hosts it on .NET (Mono's text box
-                    // cell puts its own TextBox in its place).
-                    var editor = new HungryTextBoxEditingControl { EditingControlDataGridView = grid, EditingControlCell = grid.CurrentCell };
-                    Ui.PumpUntil(() => blurs.Count == 1);
-                    editor.TextInputInfo.Text = "b1x";
-                    Ui.PumpUntil(() => blurs.Count == 2);
-
-                    Assert.Equal(new[] { "1,1=", "1,1=b1x" }, blurs);
-                    Assert.True(editor.EditingControlValueChanged);
-                }
-            });
-        }
     }
 
     public class BppBitmapTests

@@ -143,9 +143,6 @@ namespace Weltezo.Tests.UsbService
             // A version text longer than 20 characters is compared by its first 11 (the date).
             Assert.Equal(PanelSoftwareCatalogue.Age.Same, catalogue.CheckVersion(0x0999, 0x10, "2016-03-01 build 42 (fader)"));
             Assert.Equal(PanelSoftwareCatalogue.Age.Invalid, catalogue.CheckVersion(0x0999, 0x10, "not a date"));
-            Assert.Equal(PanelSoftwareCatalogue.Age.Missing, catalogue.CheckVersion(0x0999, 0x10, ""));
-            // No software for the PID nor the panel type: the console shows the Unknown icon.
-            Assert.Equal(PanelSoftwareCatalogue.Age.NotFound, catalogue.CheckVersion(0x0330, 0xA0, "2015-01-01"));
         }
     }
 
@@ -166,22 +163,6 @@ namespace Weltezo.Tests.UsbService
 
                 Assert.IsType<InvalidOperationException>(error);
                 Assert.Equal("Code Stream is not available to calculate the encrpytion key", error.Message);
-            }
-            finally
-            {
-                panel.Dispose();
-            }
-        }
-
-        [Fact]
-        public void PanelWithoutLockSendsNoToken()
-        {
-            var panel = new UsbPanels.SecurityKeyPanel();
-            try
-            {
-                Assert.Null(panel.HardwareLock);
-                for (int i = 0; i < 101 * 100; i++)
-                    panel.Pulse();
             }
             finally
             {

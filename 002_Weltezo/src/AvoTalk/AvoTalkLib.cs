@@ -341,7 +341,6 @@ namespace Weltezo.AvoTalk
             PersonalityChanged,
             RequestFixtureIds,
             FixtureIds,
-            SetDmx,                  // ushort fixture index + ushort DMX address
 
             // Playbacks
             RequestPlaybacks = 201,

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 
 namespace UsbExpertConsole.Test
 {
@@ -57,7 +58,9 @@ namespace UsbExpertConsole.Test
 
                 string[] fields = text.Split(new char[] { ' ', '\t' }, 6, StringSplitOptions.RemoveEmptyEntries);
                 VectorEvent kind;
-                if (fields.Length < 5 || !Enum.TryParse(fields[0], true, out kind))
+                int[] numbers = new int[4];
+                if (fields.Length < 5 || !Enum.TryParse(fields[0], true, out kind)
+                    || !Enumerable.Range(0, 4).All(i => int.TryParse(fields[i + 1], NumberStyles.Integer, CultureInfo.InvariantCulture, out numbers[i])))
                 {
                     throw new FormatException(string.Format("{0} line {1}: expected 'event panel item value timeout [name]'", fileName, lineNumber));
                 }
@@ -65,10 +68,10 @@ namespace UsbExpertConsole.Test
                 steps.Add(new VectorStep
                 {
                     Event = kind,
-                    PanelId = int.Parse(fields[1], CultureInfo.InvariantCulture),
-                    ItemId = int.Parse(fields[2], CultureInfo.InvariantCulture),
-                    Value = int.Parse(fields[3], CultureInfo.InvariantCulture),
-                    Timeout = int.Parse(fields[4], CultureInfo.InvariantCulture),
+                    PanelId = numbers[0],
+                    ItemId = numbers[1],
+                    Value = numbers[2],
+                    Timeout = numbers[3],
                     ItemName = fields.Length > 5 ? fields[5].Trim() : string.Empty,
                 });
             }

@@ -10,6 +10,7 @@ namespace Weltezo.HippoPlugin
 	{
 		private FileSystemWatcher dmxMapWatch;
 		private FileSystemWatcher mediaMapWatch;
+		private readonly object rebuildLock = new object();
 
 		FileInfo mediaMapFile = new FileInfo(Properties.Settings.Default.Hippo3MediaMap);
 		FileInfo dmxMapFile = new FileInfo(Properties.Settings.Default.Hippo3DmxMap);
@@ -47,13 +48,17 @@ namespace Weltezo.HippoPlugin
 
 		/// <summary>
 		/// Fixtures are cleared before rebuilding so that the re-read layers are not added a second
-		/// time. This runs on the watcher's thread, and one save may raise several Changed events.
+		/// time. This runs on the watcher's thread, and one save may raise several Changed events:
+		/// the lock lets one rebuild run at a time.
 		/// </summary>
 		public void ReBuild()
 		{
-			_parent.SetHippoStatus("Re-detecting layers");
-			_parent.RemoveAllFixtures();
-			Build();
+			lock (rebuildLock)
+			{
+				_parent.SetHippoStatus("Re-detecting layers");
+				_parent.RemoveAllFixtures();
+				Build();
+			}
 		}
 
 		public void StartFileWatch()
