@@ -253,8 +253,8 @@ namespace Weltezo.UsbExpert
 				ExceptionManager.Manager.RecordException(new AvoLifecycleLogEntry(ApplicationLifecycleEvents.Trace, "Starting to open ACW USB panels"));
 
 				// Publishers are started before the USB manager so that attach events coming from
-				// already-present devices have open endpoints to publish to (and the activity log,
-				// started here, has subscribed to them).
+				// already-present devices have open endpoints to publish to; publishersOpen lets the
+				// caller subscribe first (the service's activity log).
 				if (publishersOpen != null)
 					publishersOpen();
 				usbManager.Start(panelTable.Keys);

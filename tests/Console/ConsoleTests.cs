@@ -418,7 +418,7 @@ namespace Weltezo.Tests.UsbConsole
                 console.ClickAndAnswer("TestVectorFileBut", file);
                 Form box = null;
                 console.WaitUntil(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm")) != null, 20, "the message");
-                string message = console.Ui(() => (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
+                string message = console.Ui(() => (string)ConsoleWindow.Private(box, "msgbox_text"));
                 console.Ui(() => box.Close());
                 Assert.Contains("line 3", message);
                 Assert.Equal(0, console.Ui(() => Bench.StepCount));

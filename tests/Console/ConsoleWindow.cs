@@ -266,7 +266,7 @@ namespace Weltezo.Tests.UsbConsole
             return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "DialogForm");
         }
 
-        private static object Private(object owner, string name)
+        internal static object Private(object owner, string name)
         {
             for (Type type = owner.GetType(); type != null; type = type.BaseType)
             {
