@@ -186,10 +186,13 @@ namespace Weltezo.ActiveFixture
                 }
                 Info.Id = new SAvoTString(Id.ToCharArray());
                 Info.SwatchType = 1;
-                FileStream fs = new FileStream(FileName, FileMode.Open, FileAccess.Read);
-                BinaryReader br = new BinaryReader(fs);
-                byte[] bytes = br.ReadBytes((int)fs.Length);
-                Info.Size = (uint)fs.Length;
+                byte[] bytes;
+                using (FileStream fs = new FileStream(FileName, FileMode.Open, FileAccess.Read))
+                using (BinaryReader br = new BinaryReader(fs))
+                {
+                    bytes = br.ReadBytes((int)fs.Length);
+                    Info.Size = (uint)fs.Length;
+                }
                 byte[] Pack = Info.ToByteArray();
                 Swatch.CreatePacket(AvoTalk.Swatch, Pack);
                 Swatch.ExtendPacket(bytes, bytes.Length, false);
