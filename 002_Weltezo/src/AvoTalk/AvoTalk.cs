@@ -70,8 +70,8 @@ class AvoTalkSocket
 	public void Close()
 	{
 		SocketOpen = false;
-        listenSocket.Close(); // Cheap, but more efficient than looping with select and a blocking time out...
-        listenThread.Join();
+        if (listenSocket != null) listenSocket.Close(); // Cheap, but more efficient than looping with select and a blocking time out...
+        if (listenThread != null) listenThread.Join();
 	}
 
 
@@ -114,7 +114,7 @@ class AvoTalkSocket
 			}
 		}
 
-		return false;
+		return true;
 	}
 
     public bool BroadcastMessage(AvoTalkMessageEx Message)
@@ -132,10 +132,11 @@ class AvoTalkSocket
 			EndPoint sender = (EndPoint)new IPEndPoint(IPAddress.Any, 4423);
 
             byte[] buffer = new byte[64500];
+            int received = 0;
 
             try
             {
-                listenSocket.ReceiveFrom(buffer, ref sender);
+                received = listenSocket.ReceiveFrom(buffer, ref sender);
             }
             catch (SocketException e)
             {
@@ -150,15 +151,15 @@ class AvoTalkSocket
             }
 
 
-			rawMessage = new AvoTalkMessageEx(new AvoTalkMessage(buffer,(uint)(buffer.Length)));	// Extract the data from this buffer
+			rawMessage = new AvoTalkMessageEx(new AvoTalkMessage(buffer,(uint)received));	// Extract the data from this buffer
 			
 			if(rawMessage.PacketIndex == 1) {									// Check we've been sent the first packet of this AvoTalk message
 				NewMessage = rawMessage;										// This is fresh message
 				NewMessage.IPAddress = ((IPEndPoint)sender).Address.ToString();	// Make sure the message knows who sent it
 			}																	// Extended packet
-			else if(LatestMessages.Contains(rawMessage.DeviceId)) {				// Check that we do have a previous message in this sequence
-				NewMessage = (AvoTalkMessageEx)LatestMessages[rawMessage.DeviceId];	// Get the previous message
-				LatestMessages.Remove(NewMessage.DeviceId);						// Get it off the list while we process it
+			else if(LatestMessages.Contains(rawMessage.DeviceId.ToString())) {				// Check that we do have a previous message in this sequence
+				NewMessage = (AvoTalkMessageEx)LatestMessages[rawMessage.DeviceId.ToString()];	// Get the previous message
+				LatestMessages.Remove(NewMessage.DeviceId.ToString());						// Get it off the list while we process it
 
 				if(rawMessage.Index == NewMessage.Index && rawMessage.PacketIndex == NewMessage.PacketIndex + 1) {	// Check that this is the next packet of the same sequence
 					NewMessage.ExtendPacket(rawMessage.PacketData, (int)rawMessage.PacketSize, true);		// Add our packet data to the message, but don't resize it
@@ -174,7 +175,7 @@ class AvoTalkSocket
 					}
 				}
 				else {
-					LatestMessages.Add( NewMessage.DeviceId, NewMessage );		// Wait for the remaining packets
+					LatestMessages[NewMessage.DeviceId.ToString()] = NewMessage;		// Wait for the remaining packets
 				}
 			}
 

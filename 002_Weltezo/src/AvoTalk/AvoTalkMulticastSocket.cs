@@ -153,12 +153,12 @@ namespace Weltezo.AvoTalk
             else
             {
                 //only 1 sender on the multicast sockets...
-                if (LatestMessages.Contains(TempMessage.DeviceId))
+                if (LatestMessages.Contains(TempMessage.DeviceId.ToString()))
                 {
-                    CompleteMessage = (AvoTalkMessageEx)LatestMessages[TempMessage.DeviceId];
+                    CompleteMessage = (AvoTalkMessageEx)LatestMessages[TempMessage.DeviceId.ToString()];
 
                     //Remove any older incomplete packets....
-                    LatestMessages.Remove(CompleteMessage.DeviceId);
+                    LatestMessages.Remove(CompleteMessage.DeviceId.ToString());
 
                     //Packet should follow the current last packet that has been received
                     if (TempMessage.Index == CompleteMessage.Index &&
@@ -183,7 +183,7 @@ namespace Weltezo.AvoTalk
                 }
                 else
                 {
-                    LatestMessages[CompleteMessage.DeviceId] = CompleteMessage;
+                    LatestMessages[CompleteMessage.DeviceId.ToString()] = CompleteMessage;
                 }
 
             }
