@@ -147,13 +147,13 @@ namespace Weltezo.AvoTalk
                 {
                     this.StartLog(logFile);
                 }
-
-                SetupManager(id, manufacturer, product, name, deviceType, useUdp, useMulticast, networkAdapter);
             }
             catch (Exception e)
             {
                 this.LogText(e.Message);
             }
+
+            SetupManager(id, manufacturer, product, name, deviceType, useUdp, useMulticast, networkAdapter);
         }
 
         internal void SetupManager(DeviceId id, string manufacturer, string product, string name, AvoTalkLib.AvoTalkType deviceType, bool useUdp, bool useMulticast, string networkAdapter)
