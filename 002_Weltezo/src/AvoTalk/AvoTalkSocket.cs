@@ -12,7 +12,7 @@ namespace Weltezo.AvoTalk
         //Variables
         private AvoTalkManager Manager;
         private bool SocketOpen = false;
-        private object SocketLock = "Locking Object";
+        private object SocketLock = new object();
 
         //TCP Client variables
 	    private System.Net.Sockets.TcpListener listener;
@@ -73,7 +73,22 @@ namespace Weltezo.AvoTalk
             {
                 try
                 {
-                    socket.EndReceive(Callback);
+                    int headerLength = socket.EndReceive(Callback);
+                    if (headerLength == 0)
+                    {
+                        SocketOpen = false;
+                        return;
+                    }
+                    while (headerLength < state.Buffer.Length)
+                    {
+                        int more = socket.Receive(state.Buffer, headerLength, state.Buffer.Length - headerLength, System.Net.Sockets.SocketFlags.None);
+                        if (more == 0)
+                        {
+                            SocketOpen = false;
+                            return;
+                        }
+                        headerLength += more;
+                    }
                 }
                 catch (System.Net.Sockets.SocketException)
                 {
