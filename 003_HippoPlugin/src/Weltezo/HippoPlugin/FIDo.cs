@@ -165,9 +165,6 @@ namespace Weltezo.HippoPlugin
 
 		public string GetMyPersonality(FixtureId Fixture)
 		{
-            StreamWriter file = File.CreateText("c:\\test.xml");
-            file.Write(MyFixtures.GetPersonality(Fixture));
-            file.Close();
 			return MyFixtures.GetPersonality(Fixture);
 		}
 
