@@ -47,8 +47,11 @@ namespace Weltezo.ShowSafe.Controller
 
         public void Disconnect()
         {
-            registryWatch.Dispose();
-            registryWatch = null;
+            if (registryWatch != null)
+            {
+                registryWatch.Dispose();
+                registryWatch = null;
+            }
         }
 
 
