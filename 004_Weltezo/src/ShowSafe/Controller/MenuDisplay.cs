@@ -68,6 +68,7 @@ namespace Weltezo.ShowSafe.Controller
 			// The panel locks itself after 30 s with no item selected; SelectItem restarts this
 			// countdown.
 			this.keyLockTimer.Interval = 30 * 1000;
+			this.keyLockTimer.SynchronizingObject = this;
 			this.keyLockTimer.Elapsed += new System.Timers.ElapsedEventHandler(keyLockTimer_Elapsed);
 			this.keyLockTimer.Start();
 
