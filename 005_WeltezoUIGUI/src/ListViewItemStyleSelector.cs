@@ -6,9 +6,9 @@ namespace Weltezo.UI.GUI
   class ListViewItemStyleSelector : StyleSelector
   {
     /// <summary>
-    /// Running row counter shared by all containers that use this selector. It restarts whenever
-    /// the first item's container is styled, so rows alternate even, odd, even and so on from the
-    /// top.
+    /// Row counter shared by all containers that use this selector. It is taken from the
+    /// container's index in the list when that is known, so rows alternate even, odd, even and so
+    /// on from the top.
     /// </summary>
     private int i = 0;
     public override Style SelectStyle(object item, DependencyObject container)
@@ -19,6 +19,9 @@ namespace Weltezo.UI.GUI
       // containers.
       if (item == control.Items[0])
         i = 0;
+      int index = control.ItemContainerGenerator.IndexFromContainer(container);
+      if (index >= 0)
+        i = index;
       if ((i % 2) == 0)
         styleResourceName = "listBoxRowEvenRow";
       else
