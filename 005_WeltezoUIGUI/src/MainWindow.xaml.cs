@@ -136,8 +136,10 @@ namespace Weltezo.UI.GUI
                             // Each file must deserialize as a PaneTemplate root. A malformed file
                             // throws out of the loop and leaves the list partly filled.
                             XmlSerializer serializer = new XmlSerializer(typeof(PaneTemplate));
-                            StreamReader reader = new StreamReader(file.FullName);
-                            loadedPaneTemplate = (PaneTemplate)serializer.Deserialize(reader);
+                            using (StreamReader reader = new StreamReader(file.FullName))
+                            {
+                                loadedPaneTemplate = (PaneTemplate)serializer.Deserialize(reader);
+                            }
                             // Replaces deserialized command stubs with the registered
                             // RoutedUICommand instances, which are matched by name.
                             loadedPaneTemplate = createCommandsInPane(loadedPaneTemplate);
@@ -241,7 +243,7 @@ namespace Weltezo.UI.GUI
                             dockSite.SetLayout(workspaceLayoutString[workspaceNumber]);
                             }
                         }
-                        else
+                        else if (File.Exists("workspace"+workspaceNumber.ToString()+".txt"))
                         {
                             loadWorkspaceFromFile(workspaceNumber);
                             dockSite.SetLayout(workspaceLayoutString[workspaceNumber]);
