@@ -123,7 +123,7 @@ namespace Weltezo.UI.GUI
                 if (paneTemplatePath != "")
                 {
                     DirectoryInfo info = new DirectoryInfo(paneTemplatePath);
-                    FileInfo[] xmlFiles = info.GetFiles("*.xml");
+                    FileInfo[] xmlFiles = info.Exists ? info.GetFiles("*.xml") : new FileInfo[0];
                     // Reuses the existing list when there is one, so earlier templates are dropped
                     // before the reload.
                     if(AvailablePanes == null) AvailablePanes = new List<PaneTemplate>(); else AvailablePanes.Clear();

@@ -93,7 +93,7 @@ namespace Weltezo.UI.GUI
         }
 
 
-        public static DependencyProperty ConfigurationPaneValueProperty = DependencyProperty.Register("ConfigurationPaneValue",
+        public static DependencyProperty ConfigurationPaneValueProperty = DependencyProperty.Register("configurePaneTemplate",
                                                                                                        typeof(PaneTemplate),
                                                                                                        typeof(PaneTemplateConfigurationPanel),
                                                                                                        new PropertyMetadata(OnPaneTemplateValueChanged));
@@ -101,7 +101,7 @@ namespace Weltezo.UI.GUI
         /// <summary>
         /// The XAML item templates bind through this CLR name
         /// (configurePaneTemplate.AvailableDisplayInformationItems and
-        /// AvailableFunctionItemsForPane), not through the registered name ConfigurationPaneValue.
+        /// AvailableFunctionItemsForPane), which is also the registered name.
         /// </summary>
         public PaneTemplate configurePaneTemplate
         {
@@ -369,9 +369,8 @@ namespace Weltezo.UI.GUI
 
         #region Miscellaneous Functions
         /// <summary>
-        /// The folder is resolved relative to the working directory and must exist, because
-        /// GetFiles throws DirectoryNotFoundException otherwise. The constructor calls this, so a
-        /// missing folder fails construction.
+        /// The folder is resolved relative to the working directory. A missing folder leaves
+        /// PaneList empty.
         /// </summary>
         private void getFileInDirectory(string pathname)
         {
@@ -386,6 +385,10 @@ namespace Weltezo.UI.GUI
            else
            {
                PaneList = new ObservableCollection<FileInfo>();
+           }
+           if (!dirInfo.Exists)
+           {
+               return;
            }
            // The order of the returned files is not guaranteed. A three-letter extension pattern
            // also matches longer extensions that begin with "xml".
@@ -1042,12 +1045,20 @@ namespace Weltezo.UI.GUI
                 {
 
                     XmlSerializer serializer = new XmlSerializer(typeof(PaneTemplate));
-                    StreamReader reader = new StreamReader(dataDialog.FileName);
-                    // The whole template instance is replaced. Deserialize throws
-                    // InvalidOperationException when the chosen XML is not a PaneTemplate
-                    // document.
-                    configurePaneTemplate = (PaneTemplate)serializer.Deserialize(reader);
-                    reader.Close();
+                    using (StreamReader reader = new StreamReader(dataDialog.FileName))
+                    {
+                        // The whole template instance is replaced. Deserialize throws
+                        // InvalidOperationException when the chosen XML is not a PaneTemplate
+                        // document.
+                        try
+                        {
+                            configurePaneTemplate = (PaneTemplate)serializer.Deserialize(reader);
+                        }
+                        catch (InvalidOperationException ex)
+                        {
+                            MessageBox.Show(ex.Message);
+                        }
+                    }
                 }
             }
         }
@@ -1080,11 +1091,19 @@ namespace Weltezo.UI.GUI
                     {
 
                         XmlSerializer serializer = new XmlSerializer(typeof(PaneTemplate));
-                        StreamReader reader = new StreamReader(fileInfo.FullName);
-                        // Selecting a file replaces the whole template being edited. Unsaved
-                        // changes to the previous one are not kept.
-                        configurePaneTemplate = (PaneTemplate)serializer.Deserialize(reader);
-                        reader.Close();
+                        using (StreamReader reader = new StreamReader(fileInfo.FullName))
+                        {
+                            // Selecting a file replaces the whole template being edited. Unsaved
+                            // changes to the previous one are not kept.
+                            try
+                            {
+                                configurePaneTemplate = (PaneTemplate)serializer.Deserialize(reader);
+                            }
+                            catch (InvalidOperationException ex)
+                            {
+                                MessageBox.Show(ex.Message);
+                            }
+                        }
 
                     }
                 }
