@@ -3,6 +3,7 @@ using System.IO;
 using Weltezo.General.ExceptionHandling;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
+using System.Text;
 
 namespace Weltezo.UsbExpert
 {
@@ -266,9 +267,15 @@ namespace Weltezo.UsbExpert
 					LogFile.Write(DateTime.Now.ToUniversalTime().ToBinary());
 					LogFile.Write(System.Environment.TickCount);
 					LogFile.Write(ItemType);
-					// BinaryWriter prefixes the string with its length, so the stored count is an
-					// estimate and only exact for short ASCII text.
-					LogFile.Write(Message.Length + 1);
+					// BinaryWriter prefixes the UTF-8 string with its 7-bit encoded byte length, so
+					// the stored count includes both the prefix and the encoded bytes.
+					int byteCount = new UTF8Encoding(false, true).GetByteCount(Message);
+					int prefixCount = 1;
+					for (uint n = (uint)byteCount; n >= 0x80; n >>= 7)
+					{
+						prefixCount++;
+					}
+					LogFile.Write(prefixCount + byteCount);
 					LogFile.Write(Message);
 					LogFile.Flush();
 				}
