@@ -183,7 +183,7 @@ namespace Weltezo.UsbExpert
                 for (int j = 0; j < Payload2[i].Length; j++)
                 {
                     if (Payload2[i][j] != Payload3[i][j]) return -1;
-                    if (Payload2[i][j] != Payload1[i][j]) return -1;
+                    if ((i * 16 + j < Start1 || i * 16 + j >= Start1 + Length1) && Payload2[i][j] != Payload1[i][j]) return -1;
                 }
 
             }
@@ -279,6 +279,8 @@ namespace Weltezo.UsbExpert
                 }
                 reader1.Close();
             }
+            else
+                error = 1;
 
             IsProgramming = false;
 

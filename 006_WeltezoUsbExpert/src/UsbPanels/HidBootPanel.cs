@@ -147,6 +147,11 @@ namespace Weltezo.UsbExpert.UsbPanels
 
                         Reader.Close();
                     }
+                    else
+                    {
+                        OnProgramFailed(new ProgramSoftwareProgress(PanelId, 1));
+                        return;
+                    }
 
                     // Waits before Verify so the panel can finish writing.
                     Thread.Sleep(TransferTimeout);
