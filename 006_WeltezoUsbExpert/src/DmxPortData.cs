@@ -38,8 +38,11 @@ namespace Weltezo.UsbExpert
             {
                 // Reading Data clears the changed flag, so the next AddData starts a fresh range
                 // instead of widening the old one.
-                m_changed = false;
-                return m_dmxData;
+                lock (m_dmxData)
+                {
+                    m_changed = false;
+                    return m_dmxData;
+                }
             }
         }
 
