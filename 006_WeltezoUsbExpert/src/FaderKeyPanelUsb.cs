@@ -269,7 +269,7 @@ namespace Weltezo.UsbExpert
                     ConstructPacketHeader(data, PanelDefs.IdPidPidLedLevels, (ushort)Size);
                     foreach (KeyValuePair<int, byte> kvp in _PendingLedLevels)
                     {
-                        if (packet.Length >= 64)
+                        if (packet.Position % 64 == 0)
                         {
                             Size = Rem > 60 ? 60 : Rem;
                             packet.SetLength(packet.Length + 64);
@@ -307,11 +307,11 @@ namespace Weltezo.UsbExpert
                     // Same 64-byte packet layout as SendPendingLedLevels.
                     foreach (KeyValuePair<int, byte> kvp in _PendingLedOnOffs)
                     {
-                        if (packet.Length >= 64)
+                        if (packet.Position % 64 == 0)
                         {
                             Size = Rem > 60 ? 60 : Rem;
                             packet.SetLength(packet.Length + 64);
-                            ConstructPacketHeader(data, PanelDefs.IdPidPidLedLevels, (ushort)Size);
+                            ConstructPacketHeader(data, PanelDefs.PidLedOnOffs, (ushort)Size);
                         }
                         data.Write((byte)kvp.Key);
                         data.Write(kvp.Value);

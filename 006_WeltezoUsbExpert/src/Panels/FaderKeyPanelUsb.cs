@@ -534,7 +534,7 @@ namespace Weltezo.UsbExpert.Panels
 
 					foreach (var LoopVariable in m_LedLevelDirtyCache)
 					{
-						if (m.Length >= 64)
+						if (m.Position % 64 == 0)
 						{
 							thisWrite = write > 60 ? 60 : write;
 							m.SetLength(m.Length + 64);
@@ -578,7 +578,7 @@ namespace Weltezo.UsbExpert.Panels
 
                     foreach (var LoopVariable in m_BinaryStateDirtyCache)
                     {
-                        if (m.Length >= 64)
+                        if (m.Position % 64 == 0)
                         {
                             thisWrite = write > 60 ? 60 : write;
                             m.SetLength(m.Length + 64);
@@ -593,7 +593,7 @@ namespace Weltezo.UsbExpert.Panels
 							m_BinaryBrightnessCache.TryGetValue(LoopVariable.Key, out value);
                             br.Write(value);
                         }
-                        write -= 2;
+                        write -= TriStateLedsEnabled ? 3 : 2;
                     }
 
                     m_BinaryStateDirtyCache.Clear();
@@ -625,7 +625,7 @@ namespace Weltezo.UsbExpert.Panels
 
                     foreach (var LoopVariable in m_LedColourStateDirtyCache)
                     {
-                        if (m.Length >= 64)
+                        if (m.Position % 64 == 0)
                         {
                             thisWrite = write > 60 ? 60 : write;
                             m.SetLength(m.Length + 64);
