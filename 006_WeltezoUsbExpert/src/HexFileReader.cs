@@ -87,7 +87,7 @@ namespace Weltezo.UsbExpert
 
 			// The shortest valid record is 11 characters: colon, length, address, type and
 			// checksum.
-			if(str.Substring(0,1) == ":" && str.Length > 11)
+			if(str.Length > 11 && str.Substring(0,1) == ":")
 			{
 				int dataLength = Int32.Parse(str.Substring(1,2), NumberStyles.AllowHexSpecifier);
 				address = Int32.Parse(str.Substring(3,4), NumberStyles.AllowHexSpecifier);
