@@ -26,7 +26,7 @@ namespace Weltezo.UsbExpert
 				// line endings.
 				Position += line.Length + 1;
 
-				if (line.Substring(0, 1) == ":" && line.Length > 11)
+				if (line.Length > 11 && line.Substring(0, 1) == ":")
 				{
 					int num = int.Parse(line.Substring(1, 2), NumberStyles.AllowHexSpecifier);
 					address = int.Parse(line.Substring(3, 4), NumberStyles.AllowHexSpecifier);
