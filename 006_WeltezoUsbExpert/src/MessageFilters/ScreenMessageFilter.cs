@@ -57,6 +57,7 @@ namespace Weltezo.UsbExpert.MessageFilters
         /// </summary>
         public void StartDraw(int screenCount)
         {
+            screenImageBuffers.Clear();
             for (int i = 0; i < screenCount; i++)
             {
                 // One byte per pixel, matching the 8bpp buffers that DrawScreen supplies.
@@ -259,8 +260,7 @@ namespace Weltezo.UsbExpert.MessageFilters
         {
             if (screenImage.PixelFormat != PixelFormat.Format8bppIndexed)
             {
-                var TempImage = new Bitmap(screenImage.Width, screenImage.Height, PixelFormat.Format8bppIndexed);
-                Graphics.FromImage(screenImage).DrawImageUnscaled(screenImage, new Point(0, 0));
+                var TempImage = screenImage.Clone(new Rectangle(0, 0, screenImage.Width, screenImage.Height), PixelFormat.Format8bppIndexed);
                 screenImage = TempImage;
             }
             // The image is flipped in place, so the caller's Bitmap is changed.
@@ -270,6 +270,7 @@ namespace Weltezo.UsbExpert.MessageFilters
             // the width.
             var ImageBuffer = new Byte[bmpdata.Height * bmpdata.Width];
             Marshal.Copy(bmpdata.Scan0, ImageBuffer, 0, ImageBuffer.Length);
+            screenImage.UnlockBits(bmpdata);
             this.DrawScreen(screenId, layerId, ImageBuffer);
         }
 
