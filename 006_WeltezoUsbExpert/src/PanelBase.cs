@@ -138,7 +138,7 @@ namespace Weltezo.UsbExpert
         public UsbPipe OutPipe
         {
             get { return _OutPipe; }
-            set { _OutPipe = value; }
+            set { _OutPipe = value; _signalClosingPipes.Reset(); }
         }
         public UsbPipe InPipeBulk
         {
@@ -493,19 +493,18 @@ namespace Weltezo.UsbExpert
                 case PanelDefs.IdPidPanelReply:
                     _SoftwareVersion = ProcessVersionString(Data.ReadBytes(Header.PacketSize));
                     SetPanelId(Header.PanelId);
-                    // InfoChanged is raised without a null check, so a subscriber is needed before
-                    // version replies arrive.
-                    InfoChanged(this);
+                    // InfoChanged is raised only when a subscriber is attached.
+                    if (InfoChanged != null) InfoChanged(this);
                     SendSimpleCommand(PanelDefs.PanelCommands.BootVersion);
                     break;
                 case PanelDefs.IdPidPanelBootReply:
                     _BootVersion = ProcessVersionString(Data.ReadBytes(Header.PacketSize));
                     SendSimpleCommand(PanelDefs.PanelCommands.ChipRevision);
-                    InfoChanged(this);
+                    if (InfoChanged != null) InfoChanged(this);
                     break;
                 case PanelDefs.IdPidPanelChipReply:
                     _ChipRevision = Data.ReadByte();
-                    InfoChanged(this);
+                    if (InfoChanged != null) InfoChanged(this);
                     break;
                 case PanelDefs.IdPidPanelPollReply:
                     SetPanelId(Header.PanelId);
