@@ -451,8 +451,14 @@ namespace Weltezo.UsbExpert.Panels
 
                                     // TIME_OUT is 0, which the comment on its declaration calls
                                     // wait forever.
-                                    e.Write(sendData, TIME_OUT, (uint)i.Length);
-                                    _TransferCompleted.Set();
+                                    try
+                                    {
+                                        e.Write(sendData, TIME_OUT, (uint)i.Length);
+                                    }
+                                    finally
+                                    {
+                                        _TransferCompleted.Set();
+                                    }
                                 }
                                 else
                                 {
@@ -1166,6 +1172,9 @@ namespace Weltezo.UsbExpert.Panels
             time = time.AddYears(1999);
             time = time.AddYears(data.ReadByte());
             time = time.AddMonths(data.ReadByte());
+            // Month arrives 1-based and was added to 1 January, so one is taken back before the
+            // day is added.
+            time = time.AddMonths(-1);
             time = time.AddDays(data.ReadByte());
             // WritePanelTime writes the weekday here; it is skipped because the date already fixes
             // it.
@@ -1174,9 +1183,7 @@ namespace Weltezo.UsbExpert.Panels
             time = time.AddMinutes(data.ReadByte());
             time = time.AddSeconds(data.ReadByte());
             data.ReadByte();
-            // Month and day arrive 1-based and were added to 1 January, so one of each is taken
-            // back.
-            time = time.AddMonths(-1);
+            // Day arrives 1-based and was added to the first of the month, so one is taken back.
             time = time.AddDays(-1);
             return time;
         }
