@@ -335,7 +335,7 @@ namespace Weltezo.UsbExpert.Panels
                     LastOverlayVisability = b2;
                     this.ScreenShowScreen(LastOverlayVisability);
                     this.ScreenSetCursor((ushort)num);
-                    this.SendScreenBuffer(0);
+                    this.SendScreenBuffer(num / 9600);
                 }
             }
         }
