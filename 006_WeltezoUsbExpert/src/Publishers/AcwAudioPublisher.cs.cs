@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Weltezo.Branolia.UsbExpert.Audio;
 using Weltezo.Branolia.UsbExpert;
@@ -9,7 +10,7 @@ namespace Weltezo.UsbExpert.Publishers
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession,
     ConcurrencyMode = ConcurrencyMode.Multiple,
     UseSynchronizationContext = false)]
-    public class AcwAudioPublisher : AcwPublisher<IAudioEvents>, IAudioPublisher
+    public class AcwAudioPublisher : AcwPublisher<IAudioEvents>, IAudioPublisher, IDisposable
     {
         /// <summary>
         /// Static, so the last manager passed to the constructor serves every session; calls before
@@ -24,6 +25,15 @@ namespace Weltezo.UsbExpert.Publishers
             // session publishes each event it gets.
             OnNewAudioLevel += new PanelItemsEventHandler<AudioLevel>(AcwUpsPublisher_OnNewAudioLevel);
             OnNewAudioTrigger += new PanelItemsEventHandler<AudioLevel>(AcwUpsPublisher_OnNewAudioTrigger);
+        }
+
+        /// <summary>
+        /// Removes this instance's handlers from the static events when the session ends
+        /// </summary>
+        public void Dispose()
+        {
+            OnNewAudioLevel -= AcwUpsPublisher_OnNewAudioLevel;
+            OnNewAudioTrigger -= AcwUpsPublisher_OnNewAudioTrigger;
         }
 
         /// <summary>
