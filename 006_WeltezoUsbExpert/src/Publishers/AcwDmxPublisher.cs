@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 using Weltezo.WinUSB;
@@ -14,7 +15,7 @@ namespace Weltezo.UsbExpert.Publishers
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession,
     ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-    internal class AcwDmxPublisher : AcwPublisher<IDmxEvents>, IDmxPublisher
+    internal class AcwDmxPublisher : AcwPublisher<IDmxEvents>, IDmxPublisher, IDisposable
     {
         /// <summary>
         /// Static, so every session instance shares the panel manager set by the constructor that
@@ -25,8 +26,8 @@ namespace Weltezo.UsbExpert.Publishers
 
         /// <summary>
         /// Each new instance adds its handlers to static events, so one raised event is published
-        /// once by every live instance, each to its own subscribers; nothing here removes them
-        /// again.
+        /// once by every live instance, each to its own subscribers; they are removed again in
+        /// Dispose, when the session ends.
         /// </summary>
         public AcwDmxPublisher()
             : base()
@@ -35,6 +36,17 @@ namespace Weltezo.UsbExpert.Publishers
             OnNewDmxOutput += AcwDmxPublisher_OnNewDmxOutput;
             OnNewRdmData += AcwDmxPublisher_OnNewRdmData;
             OnNewRdmDeviceFound += AcwDmxPublisher_OnNewRdmDeviceFound;
+        }
+
+        /// <summary>
+        /// Removes this instance's handlers from the static events when the session ends
+        /// </summary>
+        public void Dispose()
+        {
+            OnNewDmxInput -= AcwDmxPublisher_OnNewDmxInput;
+            OnNewDmxOutput -= AcwDmxPublisher_OnNewDmxOutput;
+            OnNewRdmData -= AcwDmxPublisher_OnNewRdmData;
+            OnNewRdmDeviceFound -= AcwDmxPublisher_OnNewRdmDeviceFound;
         }
 
         public AcwDmxPublisher(PanelManager panelManager)
