@@ -1,3 +1,4 @@
+using System;
 namespace Weltezo.UsbExpert.Publishers
 {
     using Weltezo.Branolia.UsbExpert;
@@ -6,7 +7,7 @@ namespace Weltezo.UsbExpert.Publishers
     using System.ServiceModel;
 
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-    public class AcwHubPublisher : AcwPublisher<IHubEvents>, IHub
+    public class AcwHubPublisher : AcwPublisher<IHubEvents>, IHub, IDisposable
     {
         private static PanelManager panelManager;
         private static string windriverStatus = string.Empty;
@@ -20,6 +21,19 @@ namespace Weltezo.UsbExpert.Publishers
             OnPanelStatus += this.AcwHubPublisher_OnPanelStatus;
             OnInformationChanged += this.AcwHubPublisher_OnInformationChanged;
             OnControlResponse += this.AcwHubPublisher_OnControlResponse;
+        }
+
+        /// <summary>
+        /// Removes this instance's handlers from the static events when the session ends
+        /// </summary>
+        public void Dispose()
+        {
+            OnPanelConnected -= this.AcwHubPublisher_OnPanelConnected;
+            OnPanelDisconnected -= this.AcwHubPublisher_OnPanelDisconnected;
+            OnPanelRefresh -= this.AcwHubPublisher_OnPanelRefresh;
+            OnPanelStatus -= this.AcwHubPublisher_OnPanelStatus;
+            OnInformationChanged -= this.AcwHubPublisher_OnInformationChanged;
+            OnControlResponse -= this.AcwHubPublisher_OnControlResponse;
         }
 
         public AcwHubPublisher(PanelManager panelManager)
