@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using Weltezo.Branolia.UsbExpert;
@@ -15,7 +16,7 @@ namespace Weltezo.UsbExpert.Publishers
         ConcurrencyMode = ConcurrencyMode.Multiple, 
         UseSynchronizationContext = false
     )]
-    public class AcwLedPublisher : AcwPublisher<ILeds>, ILedPublisher
+    public class AcwLedPublisher : AcwPublisher<ILeds>, ILedPublisher, IDisposable
     {
         #region Events
 
@@ -62,6 +63,16 @@ namespace Weltezo.UsbExpert.Publishers
             OnLedLevel += new PanelItemsEventHandler<LedValue>(AcwLedPublisher_OnLedLevel);
             OnLedOnOff += new PanelItemsEventHandler<LedValue>(AcwLedPublisher_OnLedOnOff);
             OnLedColour += new PanelItemsEventHandler<LedColour>(AcwLedPublisher_OnLedColour);
+        }
+
+        /// <summary>
+        /// Removes this instance's handlers from the static events when the session ends
+        /// </summary>
+        public void Dispose()
+        {
+            OnLedLevel -= new PanelItemsEventHandler<LedValue>(AcwLedPublisher_OnLedLevel);
+            OnLedOnOff -= new PanelItemsEventHandler<LedValue>(AcwLedPublisher_OnLedOnOff);
+            OnLedColour -= new PanelItemsEventHandler<LedColour>(AcwLedPublisher_OnLedColour);
         }
 
         void AcwLedPublisher_OnLedOnOff(List<LedValue> values)
