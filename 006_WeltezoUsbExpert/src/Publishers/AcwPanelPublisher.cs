@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 
@@ -11,7 +12,7 @@ namespace Weltezo.UsbExpert.Publishers
     /// assume a single caller at a time.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-    public class AcwPanelPublisher : AcwPublisher<IPanelsEvents>, IPanelPublisher
+    public class AcwPanelPublisher : AcwPublisher<IPanelsEvents>, IPanelPublisher, IDisposable
     {
         public AcwPanelPublisher():
             base()
@@ -24,6 +25,19 @@ namespace Weltezo.UsbExpert.Publishers
             OnWheelVelocity += AcwPanelPublisher_OnWheelVelocity;
             OnRollerMoved += AcwPanelPublisher_OnRollerMoved;
             OnMoveFader += AcwPanelPublisher_OnMoveFader;
+        }
+
+        /// <summary>
+        /// Removes this instance's handlers from the static events when the session ends
+        /// </summary>
+        public void Dispose()
+        {
+            OnKeyPress -= AcwPanelPublisher_OnKeyPress;
+            OnFaderMoved -= AcwPanelPublisher_OnFaderMoved;
+            OnWheelMoved -= AcwPanelPublisher_OnWheelMoved;
+            OnWheelVelocity -= AcwPanelPublisher_OnWheelVelocity;
+            OnRollerMoved -= AcwPanelPublisher_OnRollerMoved;
+            OnMoveFader -= AcwPanelPublisher_OnMoveFader;
         }
 
         /// <summary>
