@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using Weltezo.Branolia.UsbExpert.Contracts;
@@ -11,7 +12,7 @@ namespace Weltezo.UsbExpert.Publishers
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession,
         ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-    public class AcwScreenPublisher : AcwPublisher<IScreens>, IScreenPublisher
+    public class AcwScreenPublisher : AcwPublisher<IScreens>, IScreenPublisher, IDisposable
     {
         /// <summary>
         /// Subscribes this instance to the static events shared by all sessions. This is how a call
@@ -19,7 +20,7 @@ namespace Weltezo.UsbExpert.Publishers
         /// </summary>
         public AcwScreenPublisher()
         {
-            // With N instances constructed, one incoming call runs N handlers. For example, 3
+            // With N open sessions, one incoming call runs N handlers. For example, 3
             // sessions means 3 handler runs, each calling Publish once.
             OnRequestProperties += new PanelItemEventHandler<UsbPanelItem>(AcwScreenPublisher_OnRequestProperties);
             OnNewProperties += new PanelItemsEventHandler<ScreenProperties>(AcwScreenPublisher_OnNewProperties);
@@ -28,6 +29,20 @@ namespace Weltezo.UsbExpert.Publishers
             OnBrightness += new PanelItemEventHandler<PanelItemLevel>(AcwScreenPublisher_OnBrightness);
             OnContrast += new PanelItemEventHandler<PanelItemLevel>(AcwScreenPublisher_OnContrast);
             OnLampIntensity += new PanelItemEventHandler<PanelItemLevel>(AcwScreenPublisher_OnLampIntensity);
+        }
+
+        /// <summary>
+        /// Removes this instance's handlers from the static events when the session ends
+        /// </summary>
+        public void Dispose()
+        {
+            OnRequestProperties -= new PanelItemEventHandler<UsbPanelItem>(AcwScreenPublisher_OnRequestProperties);
+            OnNewProperties -= new PanelItemsEventHandler<ScreenProperties>(AcwScreenPublisher_OnNewProperties);
+            OnDrawScreen -= new PanelItemEventHandler<ScreenImage>(AcwScreenPublisher_OnDrawScreen);
+            OnLayerVisibility -= new PanelItemEventHandler<PanelItemValue>(AcwScreenPublisher_OnLayerVisibility);
+            OnBrightness -= new PanelItemEventHandler<PanelItemLevel>(AcwScreenPublisher_OnBrightness);
+            OnContrast -= new PanelItemEventHandler<PanelItemLevel>(AcwScreenPublisher_OnContrast);
+            OnLampIntensity -= new PanelItemEventHandler<PanelItemLevel>(AcwScreenPublisher_OnLampIntensity);
         }
 
         void AcwScreenPublisher_OnRequestProperties(UsbPanelItem value)
