@@ -1,3 +1,4 @@
+using System;
 using System.ServiceModel;
 using Weltezo.Branolia.UsbExpert;
 using Weltezo.Branolia.UsbExpert.Contracts;
@@ -13,7 +14,7 @@ namespace Weltezo.UsbExpert.Publishers
     /// without waiting to retreive or provide data.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-    internal class AcwMidiPublisher : AcwPublisher<IMidiEvents>, IMidiPublisher, IMidiEvents
+    internal class AcwMidiPublisher : AcwPublisher<IMidiEvents>, IMidiPublisher, IMidiEvents, IDisposable
     {
         /// <summary>
         /// A local copy of the PanelManager
@@ -48,11 +49,21 @@ namespace Weltezo.UsbExpert.Publishers
             // subscribe to the events
             OnNewMidiData += new PanelItemEventHandler<MidiData>(AcwMidiPublisher_OnNewMidiData);
             // Each instance adds its handlers to these static events, so one raise reaches every
-            // live session. Handlers are never removed here, so each instance stays referenced by
-            // the events for the life of the process.
+            // live session. Handlers are removed in Dispose when the session ends.
             OnNewMidiCommand += new PanelItemEventHandler<MidiCommand>(AcwMidiPublisher_OnNewMidiCommand);
             OnNewMidiTimecode += new PanelItemEventHandler<MidiTimeInformation>(AcwMidiPublisher_OnNewMidiTimecode);
             OnNewGeneratorTimecode += new PanelItemEventHandler<MidiTimeInformation>(AcwMidiPublisher_OnNewGeneratorTimecode);
+        }
+
+        /// <summary>
+        /// Removes this instance's handlers from the static events when the session ends
+        /// </summary>
+        public void Dispose()
+        {
+            OnNewMidiData -= new PanelItemEventHandler<MidiData>(AcwMidiPublisher_OnNewMidiData);
+            OnNewMidiCommand -= new PanelItemEventHandler<MidiCommand>(AcwMidiPublisher_OnNewMidiCommand);
+            OnNewMidiTimecode -= new PanelItemEventHandler<MidiTimeInformation>(AcwMidiPublisher_OnNewMidiTimecode);
+            OnNewGeneratorTimecode -= new PanelItemEventHandler<MidiTimeInformation>(AcwMidiPublisher_OnNewGeneratorTimecode);
         }
 
         /// <summary>
