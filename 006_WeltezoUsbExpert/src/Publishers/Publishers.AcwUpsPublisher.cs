@@ -1,3 +1,4 @@
+using System;
 using System.ServiceModel;
 using Weltezo.Branolia.UsbExpert;
 using Weltezo.Branolia.UsbExpert.Contracts;
@@ -13,7 +14,7 @@ namespace Weltezo.UsbExpert.Publishers
     /// without waiting to retrieve or provide data.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
-    public class AcwUpsPublisher : AcwPublisher<IUpsEvents>, IUpsPublisher, IUpsEvents
+    public class AcwUpsPublisher : AcwPublisher<IUpsEvents>, IUpsPublisher, IUpsEvents, IDisposable
     {
         /// <summary>
         /// A local copy of the PanelManager
@@ -55,6 +56,14 @@ namespace Weltezo.UsbExpert.Publishers
             // Every live instance holds this handler, so one status change is published to the
             // subscribers of all sessions.
             this.Publish((subscriber) => subscriber.BatteryStatusChanged(value));
+        }
+
+        /// <summary>
+        /// Removes this instance's handler from the shared event when the session ends
+        /// </summary>
+        public void Dispose()
+        {
+            OnBatteryStatusChanged -= new PanelItemEventHandler<UpsBatteryInformation>(AcwUpsPublisher_OnBatteryStatusChanged);
         }
 
         /// <summary>
