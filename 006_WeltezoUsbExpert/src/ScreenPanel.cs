@@ -919,8 +919,8 @@ namespace Weltezo.UsbExpert
                     _VisibleLayerMask = LayerMask;
                     ScreenShowScreen(_VisibleLayerMask);
                     ScreenSetCursor((ushort)Cursor);
-                    // Layer 0's buffer is sent after the cursor, whichever layer changed.
-                    SendScreenBuffer(0);
+                    // The changed layer's buffer is sent after the cursor, or layer 0's when only the mask changed.
+                    SendScreenBuffer(Cursor == -1 ? 0 : Cursor / 9600);
                 }
             }
         }
