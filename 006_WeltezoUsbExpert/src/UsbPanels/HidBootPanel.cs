@@ -73,7 +73,7 @@ namespace Weltezo.UsbExpert.UsbPanels
 
         /// <summary>
         /// Every packet is 64 bytes: command, 4-byte address, length, 2 skipped bytes, then up to
-        /// 59 data bytes, zero-padded.
+        /// 56 data bytes, zero-padded.
         /// </summary>
         protected override void SendCommand(PanelDefs.BootCommands Cmd, int Address, byte Length, byte[] Data)
         {
@@ -82,8 +82,8 @@ namespace Weltezo.UsbExpert.UsbPanels
                 MemoryStream packetData = new MemoryStream(64);
                 BinaryWriter Packet = new BinaryWriter(packetData);
 
-                // 59 is the space left after the 5-byte header and the 2 skipped bytes.
-                if ((Data != null) && (Data.Length > 59))
+                // 56 is the space left after the 6-byte header and the 2 skipped bytes.
+                if ((Data != null) && (Data.Length > 56))
                     throw new ApplicationException(376.AGT7PZUW());
 
                 // BitConverter uses host byte order, which is little-endian on the .NET Framework.
