@@ -46,6 +46,8 @@ namespace CustomControl.OrientAbleTextControls
 			//default
 			rotationAngle = 0;
 			
+			text = String.Empty;
+			
 			// textDirection is left at Clockwise, the first Direction value.
 			textOrientation = Orientation.Rotate;
 			
