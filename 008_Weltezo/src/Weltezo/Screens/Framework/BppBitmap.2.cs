@@ -154,11 +154,11 @@ namespace Weltezo.Screens.Framework
 			BitmapData bitmapData = bmp.LockBits(new Rectangle(Point.Empty, bmp.Size), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
 
 			// len is positive only when Stride is negative, meaning rows are stored bottom-up. The
-			// copy then starts len bytes below Scan0.
+			// copy then starts at the bottom row, the lowest address of the buffer.
 			int len = -bitmapData.Stride * bitmapData.Height;
 
 			bytes = new byte[len];
-			Marshal.Copy(new IntPtr(bitmapData.Scan0.ToInt32() - len), bytes, 0, len);
+			Marshal.Copy(new IntPtr(bitmapData.Scan0.ToInt64() - len - bitmapData.Stride), bytes, 0, len);
 
 			bmp.UnlockBits(bitmapData);
 
