@@ -163,11 +163,12 @@ namespace Weltezo.Screens.Framework
                 PixelFormat.Format1bppIndexed);
 
             // Expects a negative Stride (rows stored bottom-up), which makes this size positive. A
-            // stride of −16 with 128 rows gives 2048 bytes.
+            // stride of −16 with 128 rows gives 2048 bytes. The bottom row, at the lowest address,
+            // is copied first.
             bufferSize = -bmpData.Stride * bmpData.Height;
             bmpBytes = new byte[bufferSize];
 
-            Marshal.Copy(new IntPtr(bmpData.Scan0.ToInt32() - bufferSize),
+            Marshal.Copy(new IntPtr(bmpData.Scan0.ToInt64() + (long)bmpData.Stride * (bmpData.Height - 1)),
                 bmpBytes,
                 0,
                 bufferSize);
