@@ -58,13 +58,16 @@ namespace Weltezo.Screens.Framework
 			colMatrix.Matrix42 = 0.04f; 
 			squashColourAttributes.SetColorMatrix(colMatrix);
 
-			// R, G and B are negated with no offset. This matrix is applied only to the squashed
+			// R, G and B are negated and then 1 is added. This matrix is applied only to the squashed
 			// icon, and only while Highlight is set.
 			invertColourAttributes = new ImageAttributes();
 			colMatrix = new ColorMatrix();
 			colMatrix.Matrix00 = -1f;
 			colMatrix.Matrix11 = -1f;
 			colMatrix.Matrix22 = -1f;
+			colMatrix.Matrix40 = 1f;
+			colMatrix.Matrix41 = 1f;
+			colMatrix.Matrix42 = 1f;
 			invertColourAttributes.SetColorMatrix(colMatrix);
 			
 			// Repaints of the child label are forwarded so that the border and icon painted by
@@ -459,7 +462,8 @@ namespace Weltezo.Screens.Framework
 			}
 			else
 			{
-				textBox.Visible = false;
+				if (textBox != null)
+					textBox.Visible = false;
 				label.Top = 1;
 				label.Left = 1;
 				label.Height = ClientSize.Height - 2;
@@ -468,6 +472,8 @@ namespace Weltezo.Screens.Framework
 				switch (displayStyle)
 				{
 					case DisplayStyles.DISPLAY_UNIT:
+						if (textBox == null)
+							break;
 						textBox.Visible = true;
 						label.Top = 1;
 						// The label takes whatever height is left above the text box.
