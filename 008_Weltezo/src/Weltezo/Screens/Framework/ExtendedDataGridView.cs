@@ -79,7 +79,7 @@ namespace Weltezo.Screens.Framework
 				if (rowIndex >= RowCount || rowIndex < 0)
 				{
 					// State of hitting the end of the grid: reverse direction
-					rowIndex = rowOrigin;
+					rowIndex = System.Math.Max(rowOrigin, 0);
 					delta *= -1;
 				}
 				++attempts;
