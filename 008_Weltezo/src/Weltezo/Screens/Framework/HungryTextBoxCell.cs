@@ -21,16 +21,20 @@ namespace Weltezo.Screens.Framework
 			HungryTextBoxEditingControl editingControl = 
 				DataGridView.EditingControl as HungryTextBoxEditingControl;
 			editingControl.EditingControlCell = this;
-			editingControl.TextInputInfo.Text = Value.ToString();
+			editingControl.TextInputInfo.Text = Convert.ToString(Value);
 			Focusable.SetFocus(editingControl);
 			// The editor's repaints are forwarded so that the grid redraws beneath it.
 			editingControl.Invalidated += new InvalidateEventHandler(editingControl_Invalidated);
 		}
 		public override void DetachEditingControl()
 		{
+			// Taken before the base call, which may clear the grid's EditingControl.
+			HungryTextBoxEditingControl editingControl = DataGridView.EditingControl as HungryTextBoxEditingControl;
 			base.DetachEditingControl ();
 			// Gives up the keyboard focus that was taken when editing began.
-			Focusable.RemoveFocus(DataGridView.EditingControl as HungryTextBoxEditingControl);
+			Focusable.RemoveFocus(editingControl);
+			if (editingControl != null)
+				editingControl.Invalidated -= new InvalidateEventHandler(editingControl_Invalidated);
 		}
  
 		private void editingControl_Invalidated(object sender, System.Windows.Forms.InvalidateEventArgs e)
