@@ -384,7 +384,7 @@ namespace UsbExpertConsole
                     PanelList.SetItemChecked(index, true);  
 
                     // Create an index to panel ID index
-                    _ListIndexToPanelId[index] = panel.DeviceId;
+                    _ListIndexToPanelId[index] = panel.Id;
 
                     // Update the selected panel list
                     _SelectedPanels[panel.Id] = true;
@@ -605,7 +605,7 @@ namespace UsbExpertConsole
 
             List<PanelItemArgs> ledValues    = new List<PanelItemArgs>();
 
-            if (_UsbPanelEndpoint != null)
+            if (_UsbPanelEndpoint != null && _PanelHubEndpoint != null)
             {
                 _PanelHubEndpoint.GetPanels(out panels);
 
@@ -704,7 +704,7 @@ namespace UsbExpertConsole
 
                 foreach (PanelInfo panel in panels)
                 {
-                    if ( _SelectedPanels[panel.Id] )
+                    if ( _SelectedPanels.ContainsKey(panel.Id) && _SelectedPanels[panel.Id] )
                     {
                         if (TestOldLedIndex > 0)
                         {
@@ -734,7 +734,7 @@ namespace UsbExpertConsole
 
         private void button1_Click_2(object sender, System.EventArgs e)
         {
-            if (_UsbPanelEndpoint != null)
+            if (_UsbPanelEndpoint != null && _PanelHubEndpoint != null)
             {
                 List<PanelInfo> panels;
 
@@ -742,7 +742,7 @@ namespace UsbExpertConsole
 
                 foreach ( PanelInfo panel in panels )
                 {
-                    if (_SelectedPanels[panel.Id])
+                    if (_SelectedPanels.ContainsKey(panel.Id) && _SelectedPanels[panel.Id])
                     {
                         for (int led = (int)LedTestStart.Value; led < (int)LedTestEnd.Value; led++)
                         {
@@ -755,7 +755,7 @@ namespace UsbExpertConsole
 
         private void button2_Click(object sender, System.EventArgs e)
         {
-            if (_UsbPanelEndpoint != null)
+            if (_UsbPanelEndpoint != null && _PanelHubEndpoint != null)
             {
                 List<PanelInfo> panels;
 
@@ -763,7 +763,7 @@ namespace UsbExpertConsole
 
                 foreach (PanelInfo panel in panels)
                 {
-                    if (_SelectedPanels[panel.Id])
+                    if (_SelectedPanels.ContainsKey(panel.Id) && _SelectedPanels[panel.Id])
                     {
                         for (int led = (int)LedTestStart.Value; led < (int)LedTestEnd.Value; led++)
                         {
