@@ -158,6 +158,9 @@ namespace UsbExpertConsole
 
         private void ResetBut_Click(object sender, EventArgs e)
         {
+            if (_PanelHubEndpoint == null)
+                return;
+
             List<PanelInfo> panels;
 
             _PanelHubEndpoint.GetPanels(out panels);              

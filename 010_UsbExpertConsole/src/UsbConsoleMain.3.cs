@@ -350,6 +350,9 @@ namespace UsbExpertConsole
 
         private void ResetBut_Click(object sender, EventArgs e)
         {
+            if (!hubService.Connected)
+                return;
+
             foreach (PanelInformation panel in hubService.GetPanels())
                 hubService.ResetPanel(panel.DeviceId);
         }

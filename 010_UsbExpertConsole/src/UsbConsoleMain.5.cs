@@ -1089,6 +1089,9 @@ namespace UsbExpertConsole
         {
             // Every panel is reset, not just the selected ones, and by DeviceId rather than
             // PanelId.
+            if (!this.hubService.Connected)
+                return;
+
             foreach (PanelInformation panel in this.hubService.GetPanels())
             {
                 this.hubService.ResetPanel(panel.DeviceId);
