@@ -226,7 +226,7 @@ namespace UsbExpertConsole
         }
         private void DmxTestSpeedUD_ValueChanged(object sender, EventArgs e)
         {
-            dmxTestTimer.Change((int)DmxTestSpeedUD.Value, (int)DmxTestSpeedUD.Value);
+            dmxTestTimer.Change(Timeout.Infinite, Timeout.Infinite);
         }
         /// <summary>
         /// The button toggles. Clicking it while its test runs sets None, and the running test
@@ -267,6 +267,8 @@ namespace UsbExpertConsole
             StartDmxTest();
         }
 
+        private volatile Thread dmxTestThread;
+
         /// <summary>
         /// The ports and interval are captured once here. Changing the checked ports or the speed
         /// control later does not affect a test that is already running.
@@ -278,7 +280,8 @@ namespace UsbExpertConsole
 
             // The test runs on its own highest-priority thread so its timing is not held up by UI
             // work.
-            new Thread(new ThreadStart(DmxTestTimer_Tick)) { Priority = ThreadPriority.Highest }.Start();
+            dmxTestThread = new Thread(new ThreadStart(DmxTestTimer_Tick)) { Priority = ThreadPriority.Highest, IsBackground = true };
+            dmxTestThread.Start();
         }
 
         void DmxTestTimer_Tick(object state)
@@ -287,11 +290,11 @@ namespace UsbExpertConsole
         }
         /// <summary>
         /// Loops until CurrentDmxTest is neither OnOff nor Fade, then stops the threading timer and
-        /// returns.
+        /// returns. A thread that is no longer the current test thread also returns.
         /// </summary>
         void DmxTestTimer_Tick()
         {
-            while (true)
+            while (Thread.CurrentThread == dmxTestThread)
             {
                 this.processingDelay.Restart();
 

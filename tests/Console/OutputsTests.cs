@@ -313,9 +313,7 @@ namespace Weltezo.Tests.UsbConsole
                 Set("DmxEndUD", 12);
                 Sends("dmx: DMX out port 1: 10=100 11=100 12=100", () => Slide(Get<TrackBar>("DmxLevelFdr"), 100));
 
-                // A speed change runs the console's test timer once: with no test running it stops.
                 Set("DmxTestSpeedUD", 20);
-                System.Threading.Thread.Sleep(500);
                 int mark = console.Service.LineCount;
                 console.Click("DmxOnOffBut");
                 console.Service.WaitFor("dmx: DMX out port 1: 10=255 11=255 12=255", mark);
@@ -323,7 +321,6 @@ namespace Weltezo.Tests.UsbConsole
                 console.Click("DmxOnOffBut");
                 // At 1 ms a pass takes longer to send than the interval: the next follows at once.
                 Set("DmxTestSpeedUD", 1);
-                System.Threading.Thread.Sleep(500);
                 mark = console.Service.LineCount;
                 console.Click("DmxFadeBut");
                 console.Service.WaitFor("dmx: DMX out port 1: 10=1 11=1 12=1", mark);
