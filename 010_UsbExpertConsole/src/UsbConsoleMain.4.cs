@@ -67,8 +67,8 @@ namespace UsbExpertConsole
                 var softwareNeeded = _panelSoftware.CheckVersion(AutoUpdatePanel.ProductId, (AutoUpdatePanel.PanelId & 0xF0), AutoUpdatePanel.SoftwareVersion);
 
                 // If the panel is current, or no update file is found, nothing is programmed and
-                // no status change follows. Without a new Complete or Failed, RunAutoUpdate is not
-                // called again, and the rest of the queue waits.
+                // no status change follows. RunAutoUpdate then calls itself to move on to the
+                // next panel in the queue.
                 if (softwareNeeded == PanelSoftwareCatalogue.Age.Old || softwareNeeded == PanelSoftwareCatalogue.Age.Invalid)
                 {
                     var application = _panelSoftware.GetSoftwareUpdate(AutoUpdatePanel.ProductId, (AutoUpdatePanel.PanelId & 0xF0));
@@ -79,8 +79,11 @@ namespace UsbExpertConsole
                         // control. UpdateSoftware blocks there for up to 38 seconds while the
                         // panel enters boot mode.
                         worker.Invoke(new UpdateSoftwareHandler(UpdateSoftware), AutoUpdatePanel, application.Filename);
+                        return;
                     }
                 }
+
+                RunAutoUpdate();
             }
             else
             {
@@ -452,9 +455,8 @@ namespace UsbExpertConsole
         {
             DmxView view = new DmxView();
             
-            // SelectedDmxPanel is read before any null check, so a DMX panel must be selected
-            // before this runs.
-            if (dmxInput.ContainsKey(SelectedDmxPanel.PanelId))
+            // The message below is shown when no DMX panel is selected or it has no DMX data.
+            if (SelectedDmxPanel != null && dmxInput.ContainsKey(SelectedDmxPanel.PanelId))
             {
                 view.UniverseData = dmxInput[SelectedDmxPanel.PanelId];
                 view.PanelName = SelectedDmxPanel.ToString();
