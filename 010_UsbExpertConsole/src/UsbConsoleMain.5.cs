@@ -1109,7 +1109,10 @@ namespace UsbExpertConsole
         /// </param>
         private void suspendSelect_Click(object sender, EventArgs e)
         {
-            this.hubService.SuspendPanel(this.SelectedPanel.DeviceId);
+            if (this.SelectedPanel != null)
+            {
+                this.hubService.SuspendPanel(this.SelectedPanel.DeviceId);
+            }
         }
 
         /// <summary>
@@ -1217,7 +1220,10 @@ namespace UsbExpertConsole
         /// </param>
         private void viewRDM_Click(object sender, EventArgs e)
         {
-            new RDMWatcher() { DmxEndpoint = this.dmxService, PanelId = this.SelectedDmxPanel.PanelId, PanelName = this.SelectedDmxPanel.ToString(), PortCount = this.selectedDmxPanel.DmxPorts }.Show();
+            if (this.SelectedDmxPanel != null)
+            {
+                new RDMWatcher() { DmxEndpoint = this.dmxService, PanelId = this.SelectedDmxPanel.PanelId, PanelName = this.SelectedDmxPanel.ToString(), PortCount = this.selectedDmxPanel.DmxPorts }.Show();
+            }
         }
 
         /// <summary>
