@@ -1,3 +1,4 @@
+using System;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using Weltezo.WinUSB;
@@ -17,7 +18,8 @@ namespace Weltezo.UsbExpert.Publishers
          UseSynchronizationContext = false)]
     public class AcwBootPublisher : 
         AcwPublisher<IBootEvents>, 
-        IBootPublisher
+        IBootPublisher,
+        IDisposable
     {
         #region Fields
         /// <summary>
@@ -35,6 +37,15 @@ namespace Weltezo.UsbExpert.Publishers
             // instance and so every session's subscriber.
             OnProgramSoftwareProgress += new PanelItemEventHandler<ProgramSoftwareProgress>(AcwBootPublisher_OnProgramSoftwareProgress);
             OnProgramSoftwareComplete += new PanelItemEventHandler<ProgramSoftwareProgress>(AcwBootPublisher_OnProgramSoftwareComplete);
+        }
+
+        /// <summary>
+        /// Removes this instance's handlers from the static events when the session ends
+        /// </summary>
+        public void Dispose()
+        {
+            OnProgramSoftwareProgress -= new PanelItemEventHandler<ProgramSoftwareProgress>(AcwBootPublisher_OnProgramSoftwareProgress);
+            OnProgramSoftwareComplete -= new PanelItemEventHandler<ProgramSoftwareProgress>(AcwBootPublisher_OnProgramSoftwareComplete);
         }
 
         public AcwBootPublisher(PanelManager panelManager)
