@@ -259,6 +259,25 @@ namespace Weltezo.Tests.UsbService
         }
     }
 
+    public class PanelTimeTests
+    {
+        [Fact]
+        public void PanelTimesOnTheLastDaysOfAMonthReadBackAsWritten()
+        {
+            var panel = new Panels.UpsPanelUsb();
+            try
+            {
+                // Year after 2000, month, day, weekday, hour, minute, second, spare.
+                Assert.Equal(new DateTime(2024, 1, 31, 13, 14, 15), panel.ReadPanelTime(new BinaryReader(new MemoryStream(new byte[] { 24, 1, 31, 3, 13, 14, 15, 0 }))));
+                Assert.Equal(new DateTime(2023, 2, 28), panel.ReadPanelTime(new BinaryReader(new MemoryStream(new byte[] { 23, 2, 28, 2, 0, 0, 0, 0 }))));
+            }
+            finally
+            {
+                panel.Dispose();
+            }
+        }
+    }
+
     public class ScreenBitmapTests
     {
         [Fact]
@@ -407,6 +426,9 @@ namespace Weltezo.Tests.UsbService
                     rig.WaitFor("Panel connected: 12740");
                     leds.LedLevel(new List<LedValue> { new LedValue(Wing, 4, 200) });
                     rig.WaitFor("[usbbus] wing: LED levels 4=200");
+                    // More levels than one 64-byte packet holds: the last ten come in a second one.
+                    leds.LedLevel(Enumerable.Range(1, 40).Select(i => new LedValue(Wing, i, 100)).ToList());
+                    rig.WaitFor("[usbbus] wing: LED levels " + string.Join(" ", Enumerable.Range(31, 10).Select(i => i + "=100")));
                     leds.LedOnOff(new List<LedValue> { new LedValue(Wing, 10, 1) });
                     Assert.Contains(" 10=on", rig.WaitFor("[usbbus] wing: LEDs "));
                     leds.LedColour(new List<LedColour> { new LedColour(Wing, 5, 255, 10, 20, 30) });
@@ -501,6 +523,58 @@ namespace Weltezo.Tests.UsbService
             }
             reader.Close();
             return records;
+        }
+
+        private class MessageLog : BinaryLogFile
+        {
+            public void Write(string folder, params string[] messages)
+            {
+                Open(folder);
+                foreach (string message in messages)
+                    AddItem((byte)LogItemTypes.StatusMessage, message);
+                Close();
+            }
+        }
+
+        [Fact]
+        public void TheReaderReadsBackLongAndNonAsciiMessagesAndWhatFollowsThem()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            try
+            {
+                var messages = new[] { new string('x', 200), "Fader ½ níveau", "next" };
+                new MessageLog().Write(folder, messages);
+                Assert.Equal(messages, ReadLog(folder).Messages);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
+
+        [Fact]
+        public void AnImageDrawnOnAShowSafeLayerIsWrittenToThatLayer()
+        {
+            using (var rig = new UsbServiceRig("showsafe pid=0x0220 id=0x71 version=5.0.3 screen=256x65x1 reverse=yes\n"))
+            using (var black = new Bitmap(256, 65))
+            {
+                var screens = new Weltezo.Branolia.UsbExpert.Screens();
+                screens.Connect();
+                try
+                {
+                    rig.WaitFor("Panel connected: ");
+                    using (Graphics graphics = Graphics.FromImage(black))
+                        graphics.Clear(Color.Black);
+                    int mark = rig.LineCount;
+                    screens.DrawScreen(new ScreenImage(0x71, 2, new AcwBitmap(black)));
+                    rig.WaitFor("showsafe: screen layer 2 being written", mark);
+                    Assert.True(Ui.Dark(rig.Screen("showsafe", 2), new Rectangle(0, 0, 256, 64)) > 256 * 60);
+                }
+                finally
+                {
+                    screens.Disconnect();
+                }
+            }
         }
 
         [Fact]
