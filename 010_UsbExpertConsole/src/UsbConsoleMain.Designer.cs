@@ -489,7 +489,7 @@ namespace UsbExpertConsole
             Controls.Add(menuStrip1);
             MainMenuStrip = menuStrip1;
             Text = "USB Expert Console";
-            Load += Form1_Load;
+            Load += UsbConsoleMain_Load;
             FormClosing += Form_Close;
 
             // Every control and menu item is named after its field, so it can be found by name.

@@ -151,7 +151,7 @@ namespace UsbExpertConsole
             PauseBut.Enabled = false;
             StopBut.Enabled = false;
         }
-        private void Form1_Load(object sender, EventArgs e)
+        private void UsbConsoleMain_Load(object sender, EventArgs e)
         {
             bool createdAsFirst;
 
