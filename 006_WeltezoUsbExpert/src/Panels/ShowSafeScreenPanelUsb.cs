@@ -139,15 +139,15 @@ namespace Weltezo.UsbExpert.Panels
         /// </summary>
         protected override void ProcessPacket(PanelDefs.PanelPacketHeader Header, BinaryReader Data)
         {
-            byte b = Header.CommandType;
-            switch (b)
+            byte command = Header.CommandType;
+            switch (command)
             {
                 case 79:
-                    b = Data.ReadByte();
-                    if (b == 70)
+                    command = Data.ReadByte();
+                    if (command == 70)
                     {
-                        int num = Data.ReadByte() + (Data.ReadByte() << 8);
-                        this.SendScreenBuffer(num / 9600);
+                        int position = Data.ReadByte() + (Data.ReadByte() << 8);
+                        this.SendScreenBuffer(position / 9600);
                     }
                     break;
                 // Contrast is one byte scaled to 0 to 1, so 128 gives about 0.50. Brightness and
@@ -156,12 +156,12 @@ namespace Weltezo.UsbExpert.Panels
                 case 91:
                     lock (this._ScreenProperties)
                     {
-                        int num = Data.ReadByte();
-                        this._ScreenProperties.Contrast = (float)num / 255f;
-                        num = (Data.ReadByte() << 8) + Data.ReadByte();
-                        this._ScreenProperties.Brightness = (float)num / 1023f;
-                        num = (Data.ReadByte() << 8) + Data.ReadByte();
-                        this._ScreenProperties.LampIntensity = (float)num / 1023f;
+                        int value = Data.ReadByte();
+                        this._ScreenProperties.Contrast = (float)value / 255f;
+                        value = (Data.ReadByte() << 8) + Data.ReadByte();
+                        this._ScreenProperties.Brightness = (float)value / 1023f;
+                        value = (Data.ReadByte() << 8) + Data.ReadByte();
+                        this._ScreenProperties.LampIntensity = (float)value / 1023f;
                     }
                     break;
                 default:
@@ -280,10 +280,10 @@ namespace Weltezo.UsbExpert.Panels
         /// </summary>
         protected void UpdateScreen()
         {
-            int num = -1;
-            byte b = 0;
-            byte b2 = 0;
-            byte b3 = 0;
+            int newCursorPosition = -1;
+            byte layerId = 0;
+            byte mask = 0;
+            byte pattern = 0;
             if (this.Dirty)
             {
                 this.Dirty = false;
@@ -292,18 +292,18 @@ namespace Weltezo.UsbExpert.Panels
                 {
                     if (overlayInterface.Changed)
                     {
-                        if (num == -1)
+                        if (newCursorPosition == -1)
                         {
-                            switch (b)
+                            switch (layerId)
                             {
                                 case 0:
-                                    num = 0;
+                                    newCursorPosition = 0;
                                     break;
                                 case 1:
-                                    num = 9600;
+                                    newCursorPosition = 9600;
                                     break;
                                 case 2:
-                                    num = 19200;
+                                    newCursorPosition = 19200;
                                     break;
                             }
                         }
@@ -312,30 +312,30 @@ namespace Weltezo.UsbExpert.Panels
                             this.Dirty = true;
                         }
                     }
-                    b3 = 0;
+                    pattern = 0;
                     switch (overlayInterface.Visability)
                     {
                         case LayerVisability.Halftone:
-                            b3 = 3;
+                            pattern = 3;
                             break;
                         case LayerVisability.Full:
-                            b3 = 1;
+                            pattern = 1;
                             break;
                     }
                     // Packs two bits per layer into one visibility byte. For example, layer 0 Full
                     // gives 1<<2 = 4 and layer 1 Halftone gives (3<<2)<<2 = 48, so the byte is 52.
-                    b3 <<= 2;
-                    b2 |= (byte)(b3 << b*2);
-                    b++;
+                    pattern <<= 2;
+                    mask |= (byte)(pattern << layerId*2);
+                    layerId++;
                 }
                 // The panel is updated only when the visibility byte changed or a layer needs
                 // uploading. The order is show mode, then cursor, then buffer.
-                if (b2 != LastOverlayVisability || num != -1)
+                if (mask != LastOverlayVisability || newCursorPosition != -1)
                 {
-                    LastOverlayVisability = b2;
+                    LastOverlayVisability = mask;
                     this.ScreenShowScreen(LastOverlayVisability);
-                    this.ScreenSetCursor((ushort)num);
-                    this.SendScreenBuffer(num / 9600);
+                    this.ScreenSetCursor((ushort)newCursorPosition);
+                    this.SendScreenBuffer(newCursorPosition / 9600);
                 }
             }
         }
@@ -414,9 +414,9 @@ namespace Weltezo.UsbExpert.Panels
                 MemoryStream memoryStream = new MemoryStream(64);
                 BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
                 this._ScreenProperties.Contrast = level;
-                int num = (int)(level * 255f);
+                int raw = (int)(level * 255f);
                 this.ConstructPacketHeader(binaryWriter, 80, 1);
-                binaryWriter.Write((byte)num);
+                binaryWriter.Write((byte)raw);
                 this.WriteToPipe(memoryStream);
             }
         }
@@ -431,10 +431,10 @@ namespace Weltezo.UsbExpert.Panels
                 MemoryStream memoryStream = new MemoryStream(64);
                 BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
                 this._ScreenProperties.Brightness = level;
-                int num = (int)(level * 1023f);
+                int raw = (int)(level * 1023f);
                 this.ConstructPacketHeader(binaryWriter, 82, 2);
-                binaryWriter.Write((byte)(num >> 8));
-                binaryWriter.Write((byte)num);
+                binaryWriter.Write((byte)(raw >> 8));
+                binaryWriter.Write((byte)raw);
                 this.WriteToPipe(memoryStream);
             }
         }
