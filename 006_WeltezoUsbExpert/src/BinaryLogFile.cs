@@ -59,9 +59,9 @@ namespace Weltezo.UsbExpert
 					if (this.StartNewLogEachDay == true && m_logFile != null)
 					{
 						// The day check runs at most once per minute to keep per-record cost low.
-						int num = System.Environment.TickCount;
+						int tickCount = System.Environment.TickCount;
 
-						if (num - m_tickCount > 60000)
+						if (tickCount - m_tickCount > 60000)
 						{
 							if (m_directoryInfo == null)
 							{
@@ -76,7 +76,7 @@ namespace Weltezo.UsbExpert
 								this.Open(m_directoryInfo.FullName);
 							}
 
-							m_tickCount = num;
+							m_tickCount = tickCount;
 						}
 					}
 					return m_logFile;
@@ -158,12 +158,12 @@ namespace Weltezo.UsbExpert
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void TrimLog()
 		{
-			long num = 0L;
+			long excess = 0L;
 
 			if (this.FileSizeLimit > 0L && this.m_directoryInfo != null)
 			{
-				num = this.FolderSize() - this.FileSizeLimit;
-				if (num > 0L)
+				excess = this.FolderSize() - this.FileSizeLimit;
+				if (excess > 0L)
 				{
 					FileInfo[] files = this.m_directoryInfo.GetFiles("*.dlg");
 					Array.Sort<FileInfo>(files, delegate(FileInfo f1, FileInfo f2)
@@ -175,9 +175,9 @@ namespace Weltezo.UsbExpert
 					foreach (FileInfo fileInfo in files)
 					{
 						// Deletes whole files until the folder total no longer exceeds the limit.
-						num -= fileInfo.Length;
+						excess -= fileInfo.Length;
 						fileInfo.Delete();
-						if (num <= 0L)
+						if (excess <= 0L)
 						{
 							break;
 						}
@@ -189,16 +189,16 @@ namespace Weltezo.UsbExpert
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private long FolderSize()
 		{
-			long num = 0L;
+			long size = 0L;
 			if (this.m_directoryInfo != null)
 			{
 				FileInfo[] files = this.m_directoryInfo.GetFiles("*.dlg");
 				foreach (FileInfo fileInfo in files)
 				{
-					num += fileInfo.Length;
+					size += fileInfo.Length;
 				}
 			}
-			return num;
+			return size;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]

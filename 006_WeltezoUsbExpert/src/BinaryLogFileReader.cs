@@ -66,14 +66,14 @@ namespace Weltezo.UsbExpert
 			{
 				throw new LogReadException("Bad log file item type");
 			}
-			long num = this.m_reader.ReadInt64();
+			long time = this.m_reader.ReadInt64();
 			// The tick count is read only to advance past it.
 			this.m_reader.ReadInt32();
 			itemType = this.m_reader.ReadByte();
 			int count = this.m_reader.ReadInt32();
 			// ReadBytes may return fewer bytes than count at end of file.
 			data = this.m_reader.ReadBytes(count);
-			m_currentLogTime = DateTime.FromBinary(num);
+			m_currentLogTime = DateTime.FromBinary(time);
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

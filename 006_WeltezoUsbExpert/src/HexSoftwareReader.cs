@@ -28,13 +28,13 @@ namespace Weltezo.UsbExpert
 
 				if (line.Length > 11 && line.Substring(0, 1) == ":")
 				{
-					int num = int.Parse(line.Substring(1, 2), NumberStyles.AllowHexSpecifier);
+					int dataLength = int.Parse(line.Substring(1, 2), NumberStyles.AllowHexSpecifier);
 					address = int.Parse(line.Substring(3, 4), NumberStyles.AllowHexSpecifier);
 					recordCode = int.Parse(line.Substring(7, 2), NumberStyles.AllowHexSpecifier);
 					address += this.addressOffset;
 					// A record needs colon, count, address, type, data and checksum: 11 characters
 					// plus two per data byte.
-					if (line.Length < num * 2 + 11)
+					if (line.Length < dataLength * 2 + 11)
 					{
 						return false;
 					}
@@ -47,7 +47,7 @@ namespace Weltezo.UsbExpert
 					}
 					else
 					{
-						data = HexStringToByteArray(line.Substring(9, num * 2));
+						data = HexStringToByteArray(line.Substring(9, dataLength * 2));
 					}
 				}
 				else
