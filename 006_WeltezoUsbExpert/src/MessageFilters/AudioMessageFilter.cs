@@ -142,15 +142,15 @@ namespace Weltezo.UsbExpert.MessageFilters
             return false;
         }
 
-        private void ProcessLevels(PanelDefs.PanelPacketHeader e, BinaryReader i)
+        private void ProcessLevels(PanelDefs.PanelPacketHeader header, BinaryReader data)
         {
             var _levels = new List<AudioLevel>();
 
             // Starting at 1 skips the sub-command byte counted in PacketSize, so one level is read
             // per remaining byte and bands are numbered from 1.
-            for (int ix = 1; ix < e.PacketSize; ix++)
+            for (int ix = 1; ix < header.PacketSize; ix++)
             {
-                var level = new AudioLevel(parent.PanelId, ix, i.ReadByte() / 255.0f);
+                var level = new AudioLevel(parent.PanelId, ix, data.ReadByte() / 255.0f);
                 _levels.Add(level);
             }
 
@@ -160,15 +160,15 @@ namespace Weltezo.UsbExpert.MessageFilters
             }
         }
 
-        private void ProcessTrigger(PanelDefs.PanelPacketHeader e, BinaryReader i)
+        private void ProcessTrigger(PanelDefs.PanelPacketHeader header, BinaryReader data)
         {
             var _triggers = new List<AudioLevel>();
 
-            byte band = i.ReadByte();
-            byte level = i.ReadByte();
+            byte band = data.ReadByte();
+            byte level = data.ReadByte();
             // The type byte is read only to keep the reader positioned; the level is passed on
             // raw, 0 to 255, not scaled to 0.0 to 1.0 as in ProcessLevels.
-            byte type = i.ReadByte();
+            byte type = data.ReadByte();
 
             AudioLevel t = new AudioLevel(parent.PanelId, band, level);
             _triggers.Add(t);

@@ -413,7 +413,7 @@ namespace Weltezo.UsbExpert.Panels
         }
 
         //writes happen on a background process
-        private void DoWrite(IUsbPipe e, MemoryStream i)
+        private void DoWrite(IUsbPipe pipe, MemoryStream data)
         {
             if (_Disabled)
                 return;
@@ -422,7 +422,7 @@ namespace Weltezo.UsbExpert.Panels
             handles[0] = _signalClosingPipes;
             handles[1] = _TransferCompleted;
 
-            if (i.Length > 0)
+            if (data.Length > 0)
             {
                 //lock the thread during write operations
                 lock (pipeLock)
@@ -441,10 +441,10 @@ namespace Weltezo.UsbExpert.Panels
                                     OnStatusChanged(new StatusChangedEventArgs(PanelState.Error, "Cannot read response as pipe is not ready", null));
                                 }
                                 //if the pipe is not a control pipe
-                                if (e != null && !e.IsControlPipe())
+                                if (pipe != null && !pipe.IsControlPipe())
                                 {
                                     //write the data on the usb bus
-                                    byte[] sendData = i.ToArray();
+                                    byte[] sendData = data.ToArray();
                                     // Reset before the blocking write so a concurrent writer waits
                                     // on index 1 until this write returns and Set is called.
                                     _TransferCompleted.Reset();
@@ -453,7 +453,7 @@ namespace Weltezo.UsbExpert.Panels
                                     // wait forever.
                                     try
                                     {
-                                        e.Write(sendData, TIME_OUT, (uint)i.Length);
+                                        pipe.Write(sendData, TIME_OUT, (uint)data.Length);
                                     }
                                     finally
                                     {
@@ -497,11 +497,11 @@ namespace Weltezo.UsbExpert.Panels
         
 
         //write the data packet on the background thread
-        private void DoIsoWrite(MemoryStream e)
+        private void DoIsoWrite(MemoryStream data)
         {
             if (outPipeBulk != null && !outPipeBulk.IsControlPipe())
             {
-                outPipeBulk.Write(e.ToArray(), TIME_OUT, (uint)(e.Length));
+                outPipeBulk.Write(data.ToArray(), TIME_OUT, (uint)(data.Length));
             }
         }
 
@@ -1035,9 +1035,9 @@ namespace Weltezo.UsbExpert.Panels
             }
         }
       
-        private void ProcessResetReport(BinaryReader e)
+        private void ProcessResetReport(BinaryReader data)
         {
-            PanelDefs.ResetConditions Condition = (PanelDefs.ResetConditions)e.ReadByte();
+            PanelDefs.ResetConditions Condition = (PanelDefs.ResetConditions)data.ReadByte();
             RaiseResetReport(new ResetEventArgs(Condition));
         }
 
