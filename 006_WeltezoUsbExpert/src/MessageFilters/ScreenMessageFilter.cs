@@ -345,20 +345,20 @@ namespace Weltezo.UsbExpert.MessageFilters
             switch (state)
             {
                 case StrobeStates.StrobeSelected:
-                    SendSendControlContrast_UpdateMethod(screenId, PanelDefs.ScreenStrobeStates.StrobeLoHi, 0, 1023, 256, 49152);
+                    SetBacklightStrobeState(screenId, PanelDefs.ScreenStrobeStates.StrobeLoHi, 0, 1023, 256, 49152);
                     break;
                 case StrobeStates.StrobeAllScreensLampOff:
-                    SendSendControlContrast_UpdateMethod(screenId, PanelDefs.ScreenStrobeStates.StrobeLoHi, 0, 1, 256, 49152);
+                    SetBacklightStrobeState(screenId, PanelDefs.ScreenStrobeStates.StrobeLoHi, 0, 1, 256, 49152);
                     break;
                 case StrobeStates.FlashLampOn:
-                    SendSendControlContrast_UpdateMethod(screenId, PanelDefs.ScreenStrobeStates.StrobeLoHi, 0, 1023, 65535, 49152);
+                    SetBacklightStrobeState(screenId, PanelDefs.ScreenStrobeStates.StrobeLoHi, 0, 1023, 65535, 49152);
                     break;
                 default:
                     break;
             }
         }
 
-        private void SendSendControlContrast_UpdateMethod(int screenId, PanelDefs.ScreenStrobeStates updateType, int min, int max, int period, int frequency)
+        private void SetBacklightStrobeState(int screenId, PanelDefs.ScreenStrobeStates updateType, int min, int max, int period, int frequency)
         {
             var memoryStream = new MemoryStream(64);
             var data = new BinaryWriter(memoryStream);
