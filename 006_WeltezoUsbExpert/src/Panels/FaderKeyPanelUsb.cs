@@ -269,55 +269,55 @@ namespace Weltezo.UsbExpert.Panels
             }
         }
 
-        private void ProcessItemHardwareID(byte itemTypeId, byte btn, UsbPanelItem.Actions action)
+        private void ProcessItemHardwareID(byte itemTypeId, byte value, UsbPanelItem.Actions action)
         {
             // The top three bits of the hardware id choose the kind of item, and the low five bits
             // give its index.
-            byte ctype = (byte)(itemTypeId & 0x1f);
+            byte itemId = (byte)(itemTypeId & 0x1f);
             switch (itemTypeId & 0xE0)
             {
                 case 0x60:
-                    ProcessKey(ctype, btn, action, LastReadTime);
+                    ProcessKey(itemId, value, action, LastReadTime);
                     return;
 
                 case 0x40:
-                    ProcessFaderLevel(ctype, btn, action, LastReadTime);
+                    ProcessFaderLevel(itemId, value, action, LastReadTime);
                     return;
 
                 case 0xA0:
-                    ProcessWheel(ctype, btn, action, LastReadTime);
+                    ProcessWheel(itemId, value, action, LastReadTime);
                     return;
 
                 case 0xC0:
-                    ProcessRoller(ctype, btn, action, LastReadTime);
+                    ProcessRoller(itemId, value, action, LastReadTime);
                     return;
             }
         }
 
-        private void ProcessItemLiteral(PanelDefs.ItemTypes itemType, byte typeAction, byte btn)
+        private void ProcessItemLiteral(PanelDefs.ItemTypes itemType, byte typeAction, byte value)
         {
             // Bits 1 to 2 of the second byte give the action, and bits 3 to 7 give the item index.
             var action = (UsbPanelItem.Actions)((typeAction >> 1) & 0x3);
-            byte ctype = (byte)((typeAction >> 3) & 0x1F);
+            byte itemId = (byte)((typeAction >> 3) & 0x1F);
             switch (itemType)
             {
                 case PanelDefs.ItemTypes.Key:
-                    ProcessKey(ctype, btn, action, LastReadTime);
+                    ProcessKey(itemId, value, action, LastReadTime);
                     break;
                 case PanelDefs.ItemTypes.Fader:
-                    ProcessFaderLevel(ctype, btn, action, LastReadTime);
+                    ProcessFaderLevel(itemId, value, action, LastReadTime);
                     break;
                 case PanelDefs.ItemTypes.Wheel:
-                    ProcessWheel(ctype, btn, action, LastReadTime);
+                    ProcessWheel(itemId, value, action, LastReadTime);
                     break;
                 case PanelDefs.ItemTypes.Roller:
-                    ProcessRoller(ctype, btn, action, LastReadTime);
+                    ProcessRoller(itemId, value, action, LastReadTime);
                     break;
                 case PanelDefs.ItemTypes.FaderTouchDown:
-                    ProcessTouchDown(ctype, btn, action, LastReadTime);
+                    ProcessTouchDown(itemId, value, action, LastReadTime);
                     break;
                 case PanelDefs.ItemTypes.FaderTouchUp:
-                    ProcessTouchUp(ctype, btn, action, LastReadTime);
+                    ProcessTouchUp(itemId, value, action, LastReadTime);
                     break;
                 default:
                     break;
@@ -523,14 +523,14 @@ namespace Weltezo.UsbExpert.Panels
 				lock (m_LedLevelDirtyCache)
 				{
 					m = new MemoryStream(64);
-					BinaryWriter br = new BinaryWriter(m);
+					BinaryWriter writer = new BinaryWriter(m);
                     int write = m_LedLevelDirtyCache.Count *2;
 					// No more than 60 data bytes go in one packet; a new header starts each
 					// further 64-byte block of the stream.
 					int thisWrite = write > 60 ? 60 : write;
 					// Each LED level takes two bytes, LED id then level, so 40 dirty LEDs give 80
 					// bytes: a first packet of 60 bytes and a second of 20.
-					ConstructPacketHeader(br, 74, (ushort)thisWrite);
+					ConstructPacketHeader(writer, 74, (ushort)thisWrite);
 
 					foreach (var LoopVariable in m_LedLevelDirtyCache)
 					{
@@ -538,11 +538,11 @@ namespace Weltezo.UsbExpert.Panels
 						{
 							thisWrite = write > 60 ? 60 : write;
 							m.SetLength(m.Length + 64);
-							ConstructPacketHeader(br, 74, (ushort)thisWrite);
+							ConstructPacketHeader(writer, 74, (ushort)thisWrite);
 						}
 
-						br.Write((byte)LoopVariable.Key);
-						br.Write(LoopVariable.Value);
+						writer.Write((byte)LoopVariable.Key);
+						writer.Write(LoopVariable.Value);
 						write -= 2;
                     }
 
@@ -568,13 +568,13 @@ namespace Weltezo.UsbExpert.Panels
                     }
 
                     m = new MemoryStream(64);
-                    BinaryWriter br = new BinaryWriter(m);
+                    BinaryWriter writer = new BinaryWriter(m);
 
                     // With tri-state LEDs on, each entry carries a third byte holding the
                     // brightness bits next to the on/off byte.
                     int write = m_BinaryStateDirtyCache.Count *(TriStateLedsEnabled ? 3 : 2);
                     int thisWrite = write > 60 ? 60 : write;
-                    ConstructPacketHeader(br, (byte)cmd, (ushort)thisWrite);
+                    ConstructPacketHeader(writer, (byte)cmd, (ushort)thisWrite);
 
                     foreach (var LoopVariable in m_BinaryStateDirtyCache)
                     {
@@ -582,16 +582,16 @@ namespace Weltezo.UsbExpert.Panels
                         {
                             thisWrite = write > 60 ? 60 : write;
                             m.SetLength(m.Length + 64);
-                            ConstructPacketHeader(br, (byte)cmd, (ushort)thisWrite);
+                            ConstructPacketHeader(writer, (byte)cmd, (ushort)thisWrite);
                         }
 
-                        br.Write((byte)LoopVariable.Key);
-                        br.Write(LoopVariable.Value);
+                        writer.Write((byte)LoopVariable.Key);
+                        writer.Write(LoopVariable.Value);
                         if (TriStateLedsEnabled)
                         {
                             byte value = 0xff;
 							m_BinaryBrightnessCache.TryGetValue(LoopVariable.Key, out value);
-                            br.Write(value);
+                            writer.Write(value);
                         }
                         write -= TriStateLedsEnabled ? 3 : 2;
                     }
@@ -616,12 +616,12 @@ namespace Weltezo.UsbExpert.Panels
                     }
 
                     m = new MemoryStream(64);
-                    BinaryWriter br = new BinaryWriter(m);
+                    BinaryWriter writer = new BinaryWriter(m);
 
                     // Each colour takes four bytes: the item id, then red, green and blue.
                     int write = m_LedColourStateDirtyCache.Count * 4;
                     int thisWrite = write > 60 ? 60 : write;
-                    ConstructPacketHeader(br, (byte)cmd, (ushort)thisWrite);
+                    ConstructPacketHeader(writer, (byte)cmd, (ushort)thisWrite);
 
                     foreach (var LoopVariable in m_LedColourStateDirtyCache)
                     {
@@ -629,13 +629,13 @@ namespace Weltezo.UsbExpert.Panels
                         {
                             thisWrite = write > 60 ? 60 : write;
                             m.SetLength(m.Length + 64);
-                            ConstructPacketHeader(br, (byte)cmd, (ushort)thisWrite);
+                            ConstructPacketHeader(writer, (byte)cmd, (ushort)thisWrite);
                         }
 
-                        br.Write((byte)LoopVariable.Key);
-                        br.Write(LoopVariable.Value.Red);
-                        br.Write(LoopVariable.Value.Green);
-                        br.Write(LoopVariable.Value.Blue);
+                        writer.Write((byte)LoopVariable.Key);
+                        writer.Write(LoopVariable.Value.Red);
+                        writer.Write(LoopVariable.Value.Green);
+                        writer.Write(LoopVariable.Value.Blue);
                         write -= 4;
                     }
 
