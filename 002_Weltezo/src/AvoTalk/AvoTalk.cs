@@ -196,8 +196,7 @@ public class AvoTalkMessage
     {
         get 
         {
-            AvoTalkLib.SAvoTalkHeader tempheader = Header;
-            return new DeviceId(tempheader.ManufacturerId, Header.DeviceId);
+            return new DeviceId(Header.ManufacturerId, Header.DeviceId);
         }
         set
         {
