@@ -68,8 +68,6 @@ namespace Weltezo.UsbExpert
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private void ReadHeader()
 		{
-			var ascii = new UTF7Encoding();
-
 			br.BaseStream.Seek(0, SeekOrigin.Begin);
 
 			// The header is big-endian; each Int16 is reordered to host order and then widened to

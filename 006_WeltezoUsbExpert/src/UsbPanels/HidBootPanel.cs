@@ -64,8 +64,6 @@ namespace Weltezo.UsbExpert.UsbPanels
                         SetPanelId(response[31]);
                     }
 
-                    int panelRevision = RevisionNumber;
-
                     OnStatusChanged(new StatusChangedEventArgs(state, 338.AGT7PZUW()));
                 }
             }
