@@ -157,11 +157,11 @@ namespace Weltezo.UsbExpert.Panels
                     lock (this._ScreenProperties)
                     {
                         int value = Data.ReadByte();
-                        this._ScreenProperties.Contrast = (float)value / 255f;
+                        this._ScreenProperties.Contrast = value / 255f;
                         value = (Data.ReadByte() << 8) + Data.ReadByte();
-                        this._ScreenProperties.Brightness = (float)value / 1023f;
+                        this._ScreenProperties.Brightness = value / 1023f;
                         value = (Data.ReadByte() << 8) + Data.ReadByte();
-                        this._ScreenProperties.LampIntensity = (float)value / 1023f;
+                        this._ScreenProperties.LampIntensity = value / 1023f;
                     }
                     break;
                 default:

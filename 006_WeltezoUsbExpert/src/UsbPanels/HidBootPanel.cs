@@ -32,7 +32,7 @@ namespace Weltezo.UsbExpert.UsbPanels
         {
             using (new CompressedCode())
             {
-                panelType = ((int)RevisionNumber) << 8;
+                panelType = RevisionNumber << 8;
                 this._PanelId = id + panelType;
                 this.Name = this.GetPanelName();
 
