@@ -467,7 +467,7 @@ namespace Weltezo.UsbExpert.Panels
                                 }
                                 break;
 
-                            case 258: //TimeoutExpired       
+                            case WaitHandle.WaitTimeout:
                                 OnStatusChanged(new StatusChangedEventArgs(PanelState.Error, "Write Timeout Expired", null));
                                 break;
 
@@ -688,7 +688,7 @@ namespace Weltezo.UsbExpert.Panels
 
                 // Version reply starts a chain: each reply below sends the next request (boot
                 // version, chip revision, chip configuration, then serial, MAC and optionally IP).
-                case 76:
+                case (byte)PanelDefs.PanelCommands.GetVersion:
                     try
                     {
                         _SoftwareVersion = ProcessVersionString(Data.ReadBytes(Header.PacketSize), 1);
@@ -703,19 +703,19 @@ namespace Weltezo.UsbExpert.Panels
                     OnInfoChanged();
                     break;
 
-                case 92:
+                case (byte)PanelDefs.PanelCommands.BootVersion:
                     _BootVersion = ProcessVersionString(Data.ReadBytes(Header.PacketSize), 1);
                     SendSimpleCommand(PanelDefs.PanelCommands.ChipRevision);
                     OnInfoChanged();
                     break;
 
-                case 94:
+                case (byte)PanelDefs.PanelCommands.ChipRevision:
                     _ChipRevision = Data.ReadByte();
                     SendSimpleCommand(PanelDefs.PanelCommands.ChipConfiguration);
                     OnInfoChanged();
                     break;
 
-                case 95:
+                case (byte)PanelDefs.PanelCommands.ChipConfiguration:
                     ProcessChipConfigurationReply(Data);
                     SendSimpleCommand(PanelDefs.PanelCommands.SerialNumber);
                     SendSimpleCommand(PanelDefs.PanelCommands.MACAddress);
@@ -725,27 +725,27 @@ namespace Weltezo.UsbExpert.Panels
                     }
                     break;
 
-                case 97:
+                case (byte)PanelDefs.PanelCommands.SerialNumber:
                     ProcessSerialNumberReply(Data);
                     OnInfoChanged();
                     break;
 
-                case 98:
+                case (byte)PanelDefs.PanelCommands.MACAddress:
                     ProcessMacAddressReply(Data);
                     OnInfoChanged();
                     break;
 
-                case 110:
+                case (byte)PanelDefs.PanelCommands.IPAddress:
                     ProcessIpAddressReply(Data);
                     OnInfoChanged();
                     break;
 
-                case 88:
+                case (byte)PanelDefs.PanelCommands.Poll:
                     SetPanelId(Header.PanelId);
                     ProcessPollReply(Data);
                     break;
 
-                case 87:
+                case (byte)PanelDefs.PanelCommands.ResetInfo:
                     SetPanelId(Header.PanelId);
                     ProcessResetReport(Data);
                     // After a reset report the whole version and information chain is requested
@@ -753,7 +753,7 @@ namespace Weltezo.UsbExpert.Panels
                     RequestVersion();
                     break;
 
-                case 105:
+                case (byte)PanelDefs.PanelCommands.SetTime:
                     ProcessSetTime(Data);
                     break;
 
@@ -761,21 +761,21 @@ namespace Weltezo.UsbExpert.Panels
                     ProcessTokenReply(Header.PacketSize, Data);
                     break;
 
-                case 102:
+                case (byte)PanelDefs.PanelCommands.Error:
                     ProcessPipeMessages(Data);
                     break;
 
-                case 109:
+                case (byte)PanelDefs.PanelCommands.TemperatureAndFan:
                     ProcessAnalogSampleReply(Data);
                     break;
 
-                case 112:
+                case (byte)PanelDefs.PanelCommands.Control:
                     ProcessControlResponse(Data);
                     break;
 
                 // no response packets
-                case 83:
-                case 84:
+                case (byte)PanelDefs.PanelCommands.EchoOn:
+                case (byte)PanelDefs.PanelCommands.EchoOff:
                     break;
             }
         }
@@ -833,7 +833,7 @@ namespace Weltezo.UsbExpert.Panels
             MemoryStream buffer = new MemoryStream(64);
             BinaryWriter stream = new BinaryWriter(buffer);
 
-            ConstructPacketHeader(stream, 88, 1);
+            ConstructPacketHeader(stream, (byte)PanelDefs.PanelCommands.Poll, 1);
             stream.Write(PollToken);
             WriteToPipe(buffer);
         }
@@ -1205,7 +1205,7 @@ namespace Weltezo.UsbExpert.Panels
             var Packet = new MemoryStream(64);
             var stream = new BinaryWriter(Packet);
 
-            ConstructPacketHeader(stream, 105, 8);
+            ConstructPacketHeader(stream, (byte)PanelDefs.PanelCommands.SetTime, 8);
             WritePanelTime(stream, DateTime.Now);
             WriteToPipe(Packet);
         }
