@@ -142,9 +142,9 @@ namespace Weltezo.UsbExpert.Panels
             byte command = Header.CommandType;
             switch (command)
             {
-                case 79:
+                case (byte)PanelDefs.PanelCommands.ScreenCommand:
                     command = Data.ReadByte();
-                    if (command == 70)
+                    if (command == (byte)PanelDefs.ScreenCommands.SetCursor)
                     {
                         int position = Data.ReadByte() + (Data.ReadByte() << 8);
                         this.SendScreenBuffer(position / 9600);
@@ -153,7 +153,7 @@ namespace Weltezo.UsbExpert.Panels
                 // Contrast is one byte scaled to 0 to 1, so 128 gives about 0.50. Brightness and
                 // lamp are 10-bit big-endian values, so bytes 0x02 0x00 give 512 / 1023, about
                 // 0.50.
-                case 91:
+                case (byte)PanelDefs.PanelCommands.GetParameters:
                     lock (this._ScreenProperties)
                     {
                         int value = Data.ReadByte();
@@ -235,7 +235,7 @@ namespace Weltezo.UsbExpert.Panels
         {
             MemoryStream memoryStream = new MemoryStream(64);
             BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
-            this.ConstructPacketHeader(binaryWriter, 91, 2);
+            this.ConstructPacketHeader(binaryWriter, (byte)PanelDefs.PanelCommands.GetParameters, 2);
             this.WriteToPipe(memoryStream);
         }
 
@@ -356,7 +356,7 @@ namespace Weltezo.UsbExpert.Panels
                     BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
                     for (int i = 0; i < this._ScreenProperties.Height; i++)
                     {
-                        this.ConstructPacketHeader(binaryWriter, 79, 33);
+                        this.ConstructPacketHeader(binaryWriter, (byte)PanelDefs.PanelCommands.ScreenCommand, 33);
                         binaryWriter.Write((byte)255);
                         binaryWriter.Write(this.Overlays[LayerId].Data, i * 32, 32);
                         binaryWriter.Write(this.Overlays[LayerId].Data, 0, 27);
@@ -379,8 +379,8 @@ namespace Weltezo.UsbExpert.Panels
         {
             MemoryStream memoryStream = new MemoryStream(64);
             BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
-            this.ConstructPacketHeader(binaryWriter, 79, 4);
-            binaryWriter.Write((byte)70);
+            this.ConstructPacketHeader(binaryWriter, (byte)PanelDefs.PanelCommands.ScreenCommand, 4);
+            binaryWriter.Write((byte)PanelDefs.ScreenCommands.SetCursor);
             binaryWriter.Write(Position);
             binaryWriter.Write((byte)66);
             this.WriteToPipe(memoryStream);
@@ -391,8 +391,8 @@ namespace Weltezo.UsbExpert.Panels
         {
             MemoryStream memoryStream = new MemoryStream(64);
             BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
-            this.ConstructPacketHeader(binaryWriter, 79, 2);
-            binaryWriter.Write((byte)89);
+            this.ConstructPacketHeader(binaryWriter, (byte)PanelDefs.PanelCommands.ScreenCommand, 2);
+            binaryWriter.Write((byte)PanelDefs.ScreenCommands.ShowScreen);
             binaryWriter.Write(Index);
             this.WriteToPipe(memoryStream);
             return this._TransferCompleted.WaitOne(TransferTimeout, exitContext: false);
@@ -415,7 +415,7 @@ namespace Weltezo.UsbExpert.Panels
                 BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
                 this._ScreenProperties.Contrast = level;
                 int raw = (int)(level * 255f);
-                this.ConstructPacketHeader(binaryWriter, 80, 1);
+                this.ConstructPacketHeader(binaryWriter, (byte)PanelDefs.PanelCommands.ScreenContrast, 1);
                 binaryWriter.Write((byte)raw);
                 this.WriteToPipe(memoryStream);
             }
@@ -432,7 +432,7 @@ namespace Weltezo.UsbExpert.Panels
                 BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
                 this._ScreenProperties.Brightness = level;
                 int raw = (int)(level * 1023f);
-                this.ConstructPacketHeader(binaryWriter, 82, 2);
+                this.ConstructPacketHeader(binaryWriter, (byte)PanelDefs.PanelCommands.ScreenBacklight, 2);
                 binaryWriter.Write((byte)(raw >> 8));
                 binaryWriter.Write((byte)raw);
                 this.WriteToPipe(memoryStream);
@@ -466,7 +466,7 @@ namespace Weltezo.UsbExpert.Panels
         {
             MemoryStream memoryStream = new MemoryStream(64);
             BinaryWriter binaryWriter = new BinaryWriter(memoryStream);
-            this.ConstructPacketHeader(binaryWriter, 93, 9);
+            this.ConstructPacketHeader(binaryWriter, (byte)PanelDefs.PanelCommands.ScreenStrobe, 9);
             binaryWriter.Write((byte)state);
             binaryWriter.Write((byte)(UpTime >> 8));
             binaryWriter.Write((byte)UpTime);
