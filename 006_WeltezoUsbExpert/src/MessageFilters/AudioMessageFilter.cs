@@ -113,7 +113,7 @@ namespace Weltezo.UsbExpert.MessageFilters
 
             // The size counts the command byte as well as the body, hence size + 1; callers must
             // pass exactly the number of bytes fillContent writes.
-            parent.ConstructPacketHeader(data, 121, (UInt16)(size + 1));
+            parent.ConstructPacketHeader(data, (byte)PanelDefs.PanelCommands.Audio, (UInt16)(size + 1));
             data.Write((byte)command);
 
             fillContent(data);
@@ -123,7 +123,7 @@ namespace Weltezo.UsbExpert.MessageFilters
 
         public bool ProcessPacket(PanelDefs.PanelPacketHeader header, BinaryReader data)
         {
-            if (header.CommandType == 121)
+            if (header.CommandType == (byte)PanelDefs.PanelCommands.Audio)
             {
                 // Command type 121 carries one audio sub-command byte first; unknown sub-commands
                 // fall through and report the packet as not handled.

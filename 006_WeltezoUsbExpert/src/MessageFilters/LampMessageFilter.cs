@@ -55,7 +55,7 @@ namespace Weltezo.UsbExpert.MessageFilters
                 // gives 0x03 then 0xFF.
                 int raw = (int)(level * 1023);
                 // Command 81 with a two-byte body holding the 10-bit intensity.
-                parent.ConstructPacketHeader(data, 81, (ushort)2);
+                parent.ConstructPacketHeader(data, (byte)PanelDefs.PanelCommands.LampIntensity, (ushort)2);
                 data.Write((Byte)(raw >> 8));
                 data.Write((Byte)(raw));
 

@@ -101,7 +101,7 @@ namespace Weltezo.UsbExpert.MessageFilters
             byte incomingCommandType = header.CommandType;
             switch (incomingCommandType)
             {
-                case 91:
+                case (byte)PanelDefs.PanelCommands.GetParameters:
                     lock (currentProperties)
                     {
                         byte screenId = 0;
@@ -158,7 +158,7 @@ namespace Weltezo.UsbExpert.MessageFilters
             var memoryStream = new MemoryStream(64);
             var data = new BinaryWriter(memoryStream);
 
-            parent.ConstructPacketHeader(data, 91, 1);
+            parent.ConstructPacketHeader(data, (byte)PanelDefs.PanelCommands.GetParameters, 1);
             data.Write((Byte)screenId);
 
             // Send to the system pipe
@@ -228,8 +228,8 @@ namespace Weltezo.UsbExpert.MessageFilters
 
             // Command 79 tells the device an image transfer follows on the bulk pipe; the short
             // sleep gives it time before the data arrives.
-            parent.ConstructPacketHeader(data, 79, 1);
-            data.Write((Byte)1);
+            parent.ConstructPacketHeader(data, (byte)PanelDefs.PanelCommands.ScreenCommand, 1);
+            data.Write((Byte)PanelDefs.ScreenCommands.WriteImage);
 
             // Send to the system pipe
             parent.WriteToPipe(memoryStream);
@@ -294,7 +294,7 @@ namespace Weltezo.UsbExpert.MessageFilters
 
                 // Contrast is sent as one byte, 0 to 255; 0.5 gives 127.
                 int raw = (int)(level * 255);
-                parent.ConstructPacketHeader(data, 80, 2);
+                parent.ConstructPacketHeader(data, (byte)PanelDefs.PanelCommands.ScreenContrast, 2);
                 data.Write((Byte)(raw));
                 data.Write((Byte)(screenId));
 
@@ -324,7 +324,7 @@ namespace Weltezo.UsbExpert.MessageFilters
                 // Brightness uses the same 10-bit big-endian encoding as lamp intensity, followed
                 // by the screen id.
                 int raw = (int)(level * 1023);
-                parent.ConstructPacketHeader(data, 82, 3);
+                parent.ConstructPacketHeader(data, (byte)PanelDefs.PanelCommands.ScreenBacklight, 3);
                 data.Write((Byte)(raw >> 8));
                 data.Write((Byte)(raw));
                 data.Write((Byte)(screenId));
@@ -365,7 +365,7 @@ namespace Weltezo.UsbExpert.MessageFilters
 
             // Ten-byte body: update type, four big-endian 16-bit values (min, max, period,
             // frequency), then the screen id.
-            parent.ConstructPacketHeader(data, 93, 10);
+            parent.ConstructPacketHeader(data, (byte)PanelDefs.PanelCommands.ScreenStrobe, 10);
             var updateMethod = (byte)updateType;
             data.Write(updateMethod);
 
