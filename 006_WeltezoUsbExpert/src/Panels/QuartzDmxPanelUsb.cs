@@ -110,7 +110,7 @@ namespace Weltezo.UsbExpert.Panels
 
             // Address counts from 1 and gives each port 513 slots, e.g. port 2 at StartOffset 10
             // gives 10 + 1 + 513 = 524.
-            ConstructPacketHeader(Packet, 0x4D, (ushort)(StartOffset + 1 + (PortId - 1) * 513));
+            ConstructPacketHeader(Packet, (byte)PanelDefs.PanelCommands.HostRawDmxPacket, (ushort)(StartOffset + 1 + (PortId - 1) * 513));
 
             Packet.Write((byte)Length);
 

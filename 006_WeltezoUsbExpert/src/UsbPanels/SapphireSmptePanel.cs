@@ -144,7 +144,7 @@ namespace Weltezo.UsbExpert.UsbPanels
 				//
 				// write out the packet header
 				//
-				ConstructPacketHeader(packet: Packet, commandType: 0x4D, sizeOrAddress: (ushort)(StartOffset + 1 + (PortId - 1) * 513));
+				ConstructPacketHeader(packet: Packet, commandType: (byte)PanelDefs.PanelCommands.HostRawDmxPacket, sizeOrAddress: (ushort)(StartOffset + 1 + (PortId - 1) * 513));
 
 				//
 				// write out the data
