@@ -530,7 +530,7 @@ namespace Weltezo.UsbExpert.Panels
 					int thisWrite = write > 60 ? 60 : write;
 					// Each LED level takes two bytes, LED id then level, so 40 dirty LEDs give 80
 					// bytes: a first packet of 60 bytes and a second of 20.
-					ConstructPacketHeader(writer, 74, (ushort)thisWrite);
+					ConstructPacketHeader(writer, (byte)PanelDefs.PanelCommands.SetLevelLeds, (ushort)thisWrite);
 
 					foreach (var LoopVariable in m_LedLevelDirtyCache)
 					{
@@ -538,7 +538,7 @@ namespace Weltezo.UsbExpert.Panels
 						{
 							thisWrite = write > 60 ? 60 : write;
 							m.SetLength(m.Length + 64);
-							ConstructPacketHeader(writer, 74, (ushort)thisWrite);
+							ConstructPacketHeader(writer, (byte)PanelDefs.PanelCommands.SetLevelLeds, (ushort)thisWrite);
 						}
 
 						writer.Write((byte)LoopVariable.Key);

@@ -50,7 +50,7 @@ namespace Weltezo.UsbExpert.UsbPanels
 				{
 					// Each fader entry is two bytes, type then value; an odd last byte is left
 					// unread.
-					case 0x63:    // PanelCommands.GetFaderMultipleControl
+					case (byte)PanelDefs.PanelCommands.FaderLevel:
 						// Entries are read only if the stream holds the whole declared size.
 						if (data.BaseStream.Length >= Size)
 							while (Size > 1)
@@ -119,7 +119,7 @@ namespace Weltezo.UsbExpert.UsbPanels
 						Remaining = FaderValuesOut.Count * 6;
 						Length = Remaining > 60 ? 60 : Remaining;
 
-						ConstructPacketHeader(packet: Packet, commandType: 0x63 /* PanelCommands.GetFaderMultipleControl */, sizeOrAddress: (ushort)Length);
+						ConstructPacketHeader(packet: Packet, commandType: (byte)PanelDefs.PanelCommands.FaderLevel, sizeOrAddress: (ushort)Length);
 
 						foreach (KeyValuePair<int, FaderValue> faderValue in FaderValuesOut)
 						{
@@ -131,7 +131,7 @@ namespace Weltezo.UsbExpert.UsbPanels
 
 								updatePacket.SetLength(updatePacket.Length + 64);
 
-								ConstructPacketHeader(packet: Packet, commandType: 0x63 /* PanelCommands.GetFaderMultipleControl */, sizeOrAddress: (ushort)Length);
+								ConstructPacketHeader(packet: Packet, commandType: (byte)PanelDefs.PanelCommands.FaderLevel, sizeOrAddress: (ushort)Length);
 							}
 
 							Packet.Write((byte)faderValue.Key);
