@@ -119,7 +119,8 @@ namespace Weltezo.Stubs.TcpPortSharing
         }
 
         // The session starts with the version (00 major minor), mode (01 mode) and via (02 length uri)
-        // records; the length is a 7-bit variable-length number.
+        // records; the length is a 7-bit variable-length number. The encoding (03 encoding) record
+        // and the preamble end (0C) follow, and the client then waits for the service's answer.
         private static void Forward(TcpClient client)
         {
             using (client)
@@ -152,6 +153,18 @@ namespace Weltezo.Stubs.TcpPortSharing
                     read += count;
                 }
                 preamble.Write(via, 0, length);
+                for (byte record = ReadByte(stream); ; record = ReadByte(stream))
+                {
+                    preamble.WriteByte(record);
+                    if (record == 0x0C)
+                    {
+                        break;
+                    }
+                    if (record == 0x03)
+                    {
+                        preamble.WriteByte(ReadByte(stream));
+                    }
+                }
 
                 int target;
                 lock (routes)
@@ -161,17 +174,32 @@ namespace Weltezo.Stubs.TcpPortSharing
                         return;
                     }
                 }
-                using (TcpClient service = new TcpClient())
+                // Mono's net.tcp listener now and then loses a connection that comes while a
+                // session of the same host is closing, and never answers it: the preamble is then
+                // sent again on a new connection.
+                TcpClient service = Connect(target, preamble);
+                for (int attempt = 1; attempt < 3 && !service.Client.Poll(5000000, SelectMode.SelectRead); attempt++)
                 {
-                    service.Connect(IPAddress.Loopback, target);
+                    service.Close();
+                    service = Connect(target, preamble);
+                }
+                using (service)
+                {
                     NetworkStream serviceStream = service.GetStream();
-                    serviceStream.Write(preamble.ToArray(), 0, (int)preamble.Length);
                     Thread up = new Thread(() => Copy(stream, serviceStream, service)) { IsBackground = true };
                     up.Start();
                     Copy(serviceStream, stream, client);
                     up.Join();
                 }
             }
+        }
+
+        private static TcpClient Connect(int port, MemoryStream preamble)
+        {
+            TcpClient service = new TcpClient();
+            service.Connect(IPAddress.Loopback, port);
+            service.GetStream().Write(preamble.ToArray(), 0, (int)preamble.Length);
+            return service;
         }
 
         private static byte ReadByte(Stream stream)
