@@ -84,7 +84,7 @@ namespace Weltezo.ActiveFixture
             }
         }
 
-        public Boolean GetFixtureManufacturer(FixtureId ID, String Manufacturer)
+        public Boolean GetFixtureManufacturer(FixtureId ID, out String Manufacturer)
         {
             ActiveFixture AF = GetFixture(ID);
             if (AF != null)
@@ -94,6 +94,7 @@ namespace Weltezo.ActiveFixture
             }
             else
             {
+                Manufacturer = null;
                 return false;
             }
         }

@@ -1264,8 +1264,10 @@ namespace Weltezo.UI.GUI
             {
                 if(TempRubrikItem != null)
                 {
-                    // The current TempRubrikItem is added first and then replaced below, so later
-                    // edits never touch the Rubrik that is already in the list.
+                    // The current TempRubrikItem takes a copy of the collected display items and is
+                    // added first, then replaced below, so later edits never touch the Rubrik that
+                    // is already in the list.
+                    TempRubrikItem.DisplayItemList = new List<DisplayMemberItem>(RubrikTempDisplayItemList);
                     RubrikList.Add(TempRubrikItem);
                 }
                 

@@ -79,11 +79,9 @@ namespace Weltezo.UsbExpert
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public void Repair()
 		{
-			// Scans forward for a 1 followed by 36; on a mismatch one further byte is also
-			// consumed.
+			// Scans forward, one byte at a time, for a 1 followed by 36.
 			while (this.m_reader.ReadByte() != 1 || this.m_reader.PeekChar() != 36)
 			{
-				this.m_reader.ReadByte();
 			}
 			// Steps back over the consumed 1 so the next ReadItem sees a complete record header.
 			this.m_reader.BaseStream.Seek(-1L, SeekOrigin.Current);

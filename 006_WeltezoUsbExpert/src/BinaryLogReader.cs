@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using Weltezo.Branolia.UsbExpert;
@@ -113,7 +114,7 @@ namespace Weltezo.UsbExpert
 
         private void LogPanelConnected(BinaryReader reader)
         {
-            var bf = new BinaryFormatter();
+            var bf = new BinaryFormatter { Binder = new PanelInfoBinder() };
 
             if (PanelConnected != null)
             {
@@ -128,7 +129,7 @@ namespace Weltezo.UsbExpert
 
         private void LogPanelDisconnected(BinaryReader reader)
         {
-            var bf = new BinaryFormatter();
+            var bf = new BinaryFormatter { Binder = new PanelInfoBinder() };
        
             if (PanelDisconnected != null)
             {
@@ -139,6 +140,23 @@ namespace Weltezo.UsbExpert
                 }
             }
 
+        }
+
+        /// <summary>
+        /// A panel record holds only what BinaryLog writes into it: the wrapper and its PanelState.
+        /// Any other type in the file is refused.
+        /// </summary>
+        private sealed class PanelInfoBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = typeof(PanelInfoSerializableWrapper).Assembly.GetType(typeName);
+                if (type != typeof(PanelInfoSerializableWrapper) && type != typeof(PanelState))
+                {
+                    throw new SerializationException("Log item type not allowed: " + typeName);
+                }
+                return type;
+            }
         }
     }
 }

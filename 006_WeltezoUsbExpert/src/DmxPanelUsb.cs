@@ -95,7 +95,11 @@ namespace Weltezo.UsbExpert
             PanelItemEventHandler<MidiCommand> handler = Events[NewMidiCommandEvent] as PanelItemEventHandler<MidiCommand>;
             if (handler != null)
             {
-                handler.BeginInvoke(e, null, null);
+                // BeginInvoke takes a single target, so each subscriber is started on its own.
+                foreach (PanelItemEventHandler<MidiCommand> target in handler.GetInvocationList())
+                {
+                    target.BeginInvoke(e, null, null);
+                }
             }
         }
         public event PanelItemEventHandler<MidiData> NewMidiData
@@ -109,7 +113,10 @@ namespace Weltezo.UsbExpert
             PanelItemEventHandler<MidiData> handler = Events[NewMidiDataEvent] as PanelItemEventHandler<MidiData>;
             if (handler != null)
             {
-                handler.BeginInvoke(e, null, null);
+                foreach (PanelItemEventHandler<MidiData> target in handler.GetInvocationList())
+                {
+                    target.BeginInvoke(e, null, null);
+                }
             }
         }
         public event PanelItemEventHandler<MidiTimeInformation> NewMidiTimecode
@@ -123,7 +130,10 @@ namespace Weltezo.UsbExpert
             PanelItemEventHandler<MidiTimeInformation> handler = Events[NewMidiTimecodeEvent] as PanelItemEventHandler<MidiTimeInformation>;
             if (handler != null)
             {
-                handler.BeginInvoke(e, null, null);
+                foreach (PanelItemEventHandler<MidiTimeInformation> target in handler.GetInvocationList())
+                {
+                    target.BeginInvoke(e, null, null);
+                }
             }
         }
         public event PanelItemEventHandler<MidiTimeInformation> NewMidiOutTimecode
@@ -137,7 +147,10 @@ namespace Weltezo.UsbExpert
             PanelItemEventHandler<MidiTimeInformation> handler = Events[NewMidiOutTimecodeEvent] as PanelItemEventHandler<MidiTimeInformation>;
             if (handler != null)
             {
-                handler.BeginInvoke(e, null, null);
+                foreach (PanelItemEventHandler<MidiTimeInformation> target in handler.GetInvocationList())
+                {
+                    target.BeginInvoke(e, null, null);
+                }
             }
         }
 
@@ -669,6 +682,11 @@ namespace Weltezo.UsbExpert
             data[0] = (Byte)(((Byte)(command.Channel & 0x0f)) | ((Byte)command.Command << 4));
             data[1] = command.Data1;
             data[2] = command.Data2;
+            // Program change and channel pressure carry one data byte only.
+            if (MidiCommand.CommandLength(command.Command) == 1)
+            {
+                Array.Resize(ref data, 2);
+            }
             SendMidiData(data);
         }
 
@@ -722,7 +740,9 @@ namespace Weltezo.UsbExpert
                     {
                         if (!GetMidiStreamByte(midiCommandBuffer, out dataValue))
                         {
-                            lengthNeeded = 2;
+                            // Under running status no header byte precedes Data1 in the buffer,
+                            // so only Data1 is kept.
+                            lengthNeeded = midiCommandBuffer.Position > 1 && midiCommandBuffer.GetBuffer()[midiCommandBuffer.Position - 2] == RunningHeader ? 2 : 1;
                         }
                         midiCommand.Data2 = dataValue;
                     }
@@ -1029,11 +1049,11 @@ namespace Weltezo.UsbExpert
 
             MemoryStream packet = new MemoryStream(64);
             BinaryWriter writer = new BinaryWriter(packet);
-            ConstructPacketHeader(writer, 0x74, 2);
+            // The size counts the port, mode, endpoint, manufacturer and device bytes below.
+            ConstructPacketHeader(writer, 0x74, 16);
             writer.Write((Byte)portId);
             // Mode 3 is full discovery and mode 2 is the other kind, with StopDiscovery using 1.
-            // The mode is written as a 4-byte int, because the ternary has type int.
-            writer.Write(fullDiscovery ? 3 : 2);
+            writer.Write((Byte)(fullDiscovery ? 3 : 2));
             writer.Write(System.Net.IPAddress.HostToNetworkOrder((Int16)endpointId));
             writer.Write(System.Net.IPAddress.HostToNetworkOrder((Int32)manufacturerId));
             writer.Write(System.Net.IPAddress.HostToNetworkOrder((Int64)deviceId));

@@ -339,8 +339,8 @@ namespace Weltezo.WinUSB
                 case 0x80: break; // DMX frame synchronisation pulse
                 case 0x59: DmxControl(pipe, p); break;
                 case 0x55: MidiOut(p); break;
-                case 0x74: // RdmDiscovery: no RDM device answers on the simulated line
-                    Print("RDM discovery on port {0}", p[0]);
+                case 0x74: // RdmDiscovery: port, mode, parameters; no RDM device answers on the simulated line
+                    Print("RDM discovery on port {0}: {1}", p[0], Hex(p.Skip(1)));
                     if (p.Length > 1 && p[1] != 1)
                         Reply(pipe, command, p[0], 3, 1, 0);
                     break;

@@ -345,7 +345,8 @@ namespace Weltezo.Tests.UsbConsole
                 CloseWindow<DmxView>();
 
                 Sends("dmx: command 0x73 size 2: 01 01", "rdmOn");
-                Sends("dmx: RDM discovery on port 1", "rdmFullDiscovery");
+                // Full discovery (mode 3), endpoint 1, manufacturer 0x4D56, device 1.
+                Sends("dmx: RDM discovery on port 1: 03 00 01 00 00 4D 56 00 00 00 00 00 00 00 01", "rdmFullDiscovery");
                 Sends("dmx: command 0x72 size 2: 01 01", () => Check("identifySelect", true));
                 Sends("dmx: command 0x72 size 2: 01 00", () => Check("identifySelect", false));
                 Set("rdmBreak", 200);
@@ -395,11 +396,20 @@ namespace Weltezo.Tests.UsbConsole
                 Set("midiData1", 7);
                 Set("midiData2", 99);
                 Sends("smpte: MIDI out B2 07 63", "sendMidiCommand");
+                console.Ui(() => console.Find<ComboBox>("midiCommand").SelectedItem = Weltezo.Branolia.UsbExpert.Midi.MidiCommands.ProgramChange);
+                int mark = console.Service.LineCount;
+                console.Click("sendMidiCommand");
+                Assert.EndsWith("MIDI out C2 07", console.Service.WaitFor("smpte: MIDI out C2", mark));
 
                 console.Click("watchMIDIBut");
                 console.WaitUntil(() => Application.OpenForms.OfType<MidiWatcher>().Any(), 20, "the MIDI window");
                 console.Service.Input("smpte midi 92 40 7F");
                 UsbServiceRig.WaitUntil(() => WindowText<MidiWatcher>().EndsWith(" Channel: 3 NoteOn Data: 64 127"), 20, "the note in the MIDI window");
+                // A note under running status whose last byte comes in the next packet.
+                console.Service.Input("smpte midi 92 40 7F 41");
+                console.Service.Input("smpte midi 7E");
+                UsbServiceRig.WaitUntil(() => WindowText<MidiWatcher>().Contains(" Channel: 3 NoteOn Data: 65 126"), 20, "the second note in the MIDI window");
+                Assert.DoesNotContain("Data: 127 65", WindowText<MidiWatcher>());
                 CloseWindow<MidiWatcher>();
             }
             finally

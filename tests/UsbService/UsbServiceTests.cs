@@ -534,6 +534,17 @@ namespace Weltezo.Tests.UsbService
                     AddItem((byte)LogItemTypes.StatusMessage, message);
                 Close();
             }
+
+            /// <summary>A message record whose count leaves out the message's last byte, as the log counted it before it held the length prefix.</summary>
+            public void WriteOneShort(string folder, string message, string next)
+            {
+                Open(folder);
+                byte[] bytes = Encoding.UTF8.GetBytes(message);
+                AddItem((byte)LogItemTypes.StatusMessage, new[] { (byte)bytes.Length }.Concat(bytes.Take(bytes.Length - 1)).ToArray());
+                LogFile.Write(bytes.Last());
+                AddItem((byte)LogItemTypes.StatusMessage, next);
+                Close();
+            }
         }
 
         [Fact]
@@ -545,6 +556,11 @@ namespace Weltezo.Tests.UsbService
                 var messages = new[] { new string('x', 200), "Fader ½ níveau", "next" };
                 new MessageLog().Write(folder, messages);
                 Assert.Equal(messages, ReadLog(folder).Messages);
+
+                // The reader repairs a short record by stepping over the byte left behind.
+                Directory.Delete(folder, true);
+                new MessageLog().WriteOneShort(folder, "hello", "next");
+                Assert.Equal("next", ReadLog(folder).Messages.Last());
             }
             finally
             {

@@ -150,23 +150,22 @@ namespace Weltezo.ShowSafe.Controller
             {
                 case Subnets.Ten:
                     {
-                        // Adding 43 to a byte above 212 gives a second octet over 255.
-                        ip = string.Format("10.{0}.{1}.{2}", int.Parse(macBreakout[3], System.Globalization.NumberStyles.HexNumber)+43,
+                        // The sum is taken as a byte, so a MAC byte above 212 wraps round.
+                        ip = string.Format("10.{0}.{1}.{2}", (int.Parse(macBreakout[3], System.Globalization.NumberStyles.HexNumber)+43) & 0xFF,
                             int.Parse(macBreakout[4], System.Globalization.NumberStyles.HexNumber),
                             int.Parse(macBreakout[5], System.Globalization.NumberStyles.HexNumber));
                         break;
                     }
                 case Subnets.Two:
                     {
-                        ip = string.Format("2.{0}.{1}.{2}", int.Parse(macBreakout[3], System.Globalization.NumberStyles.HexNumber) + 43,
+                        ip = string.Format("2.{0}.{1}.{2}", (int.Parse(macBreakout[3], System.Globalization.NumberStyles.HexNumber) + 43) & 0xFF,
                             int.Parse(macBreakout[4], System.Globalization.NumberStyles.HexNumber),
                             int.Parse(macBreakout[5], System.Globalization.NumberStyles.HexNumber));
                         break;
                     }
-                // OneNineSix has no case, so ip stays empty and SetIP is called with an empty
-                // address.
+                // OneNineSix has no address scheme, so the adapter is left as it is.
                 default:
-                    break;
+                    return;
             }
             
             // Gateway and DNS are passed as empty strings, so each becomes a one-element array

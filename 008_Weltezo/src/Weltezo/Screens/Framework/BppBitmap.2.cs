@@ -151,7 +151,7 @@ namespace Weltezo.Screens.Framework
 			byte[] bytes = null;
 			Bitmap bmp = BitmapToBpp(_image, 1);
 
-			BitmapData bitmapData = bmp.LockBits(new Rectangle(Point.Empty, bmp.Size), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
+			BitmapData bitmapData = bmp.LockBits(new Rectangle(Point.Empty, bmp.Size), ImageLockMode.ReadOnly, PixelFormat.Format1bppIndexed);
 
 			// len is positive only when Stride is negative, meaning rows are stored bottom-up. The
 			// copy then starts at the bottom row, the lowest address of the buffer.

@@ -159,7 +159,7 @@ namespace Weltezo.Screens.Framework
 
             BitmapData bmpData = bmp1bpp.LockBits(
                 new Rectangle(new Point(0, 0), bmp1bpp.Size),
-                ImageLockMode.WriteOnly,
+                ImageLockMode.ReadOnly,
                 PixelFormat.Format1bppIndexed);
 
             // Expects a negative Stride (rows stored bottom-up), which makes this size positive. A
